@@ -5,8 +5,6 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using PelraTia.App.Models;
-using PelraTia.App.Text;
 
 /// <summary>
 /// Client for the bundled localhost server. POST bodies use Content-Type: application/json;

@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace PelraTia.App.Services;
 
 /// <summary>One candidate profile: its id, sample count, training family, date and optional use.</summary>
-public sealed record Candidate(string Profile, int N, string Training, string? Date, string? Use = null)
+public sealed record Candidate(string Profile, int N, string Training, string? Date = null, string? Use = null)
 {
     /// <summary>Parse one candidate row; a row without a profile, a positive count or a training
     /// family is no candidate (null).</summary>

@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using PelraTia.App;
-using PelraTia.App.Services.Files;
 
 namespace PelraTia.App.Services;
 
@@ -47,7 +46,7 @@ public static class FilesRules
     public static FilesPlan AddingFolders(IReadOnlyList<FilePlanRow> folders, FilesPlan plan)
     {
         // A null plan yields the folder rows alone, with no error.
-        if (plan is null) return new FilesPlan(folders.ToList());
+        if (plan is null) return new FilesPlan(folders.ToList(), 0, 0, null, null);
         // A plan with an error is kept as it is, so folder rows never hide its error.
         if (plan.Error != null || folders.Count == 0) return plan;
         return plan with { Files = [.. plan.Files, .. folders] };

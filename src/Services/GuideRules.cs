@@ -1,4 +1,3 @@
-using PelraTia.Shared.Models;
 
 namespace PelraTia.App.Services;
 

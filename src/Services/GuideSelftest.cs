@@ -1,8 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using PelraTia.App.Clients;
-using PelraTia.App.Models;
-using PelraTia.App.Pages;
 
 namespace PelraTia.App.Services;
 

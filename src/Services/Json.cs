@@ -9,7 +9,7 @@ namespace PelraTia.App.Services;
 internal static class Json
 {
     // Lenient accessors: a missing or mistyped field reads as null.
-    public static string? Str(JsonObject o, string k) =>
+    public static string? Str(this JsonObject o, string k) =>
         o.TryGetPropertyValue(k, out var n) && n is JsonValue v && v.TryGetValue<string>(out var s)
             ? s : null;
 
@@ -19,7 +19,7 @@ internal static class Json
     /// <summary>
     /// A number with a fraction or outside the int range also reads as null.
     /// </summary>
-    public static int? Int(JsonObject o, string k) =>
+    public static int? Int(this JsonObject o, string k) =>
         o.TryGetPropertyValue(k, out var n) && n is JsonValue v && v.TryGetValue<int>(out var i) ? i : null;
 
     public static double? Double(JsonObject o, string k) =>

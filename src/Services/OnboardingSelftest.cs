@@ -1,7 +1,5 @@
 using System.Text.Json;
 using System.Text.Json.Nodes;
-using PelraTia.App.Models;
-using PelraTia.App.ViewModels;
 
 namespace PelraTia.App.Services;
 

@@ -13,14 +13,8 @@ public enum TrayCommand
     SignOut, Licenses, Unload, Quit,
 }
 
-/// <summary>How a capture gets at the text.</summary>
-public enum CaptureRoute { Busy, OwnWindow, Clipboard, SynthCopy }
-
 /// <summary>The onboarding's phases.</summary>
 public enum OnbPhase { Connecting, Unreachable, Intro, Route, Write, Upload, Done }
-
-/// <summary>The steps of a paste.</summary>
-public enum PasteStep { ReleaseHeld, TapAlt, Escape, Wait, CtrlV, CtrlC }
 
 /// <summary>
 /// <para>What "exit" asks (SW-240 W16), as on the Mac. Plain when nothing is on its way; the split
@@ -198,11 +192,11 @@ public static class WindowRulesSelftest
         check(!QuitRules.RecordsAgreement(QuitRules.Ask.Files, false) && !QuitRules.RecordsAgreement(QuitRules.Ask.Split, false), "quit: a no is never kept");
 
         say("--- the start-up problem (SW-240 W19) ---");
-        check(Mod.Models.AppModel.StartupProblemLines(null, null).Count == 0, "startup: nothing unreadable, nothing failed: no dialog");
-        var both = Mod.Models.AppModel.StartupProblemLines("C:\\copy\\app_strings.ja.json: unexpected end", "C:\\state\\server.out");
+        check(AppModel.StartupProblemLines(null, null).Count == 0, "startup: nothing unreadable, nothing failed: no dialog");
+        var both = AppModel.StartupProblemLines("C:\\copy\\app_strings.ja.json: unexpected end", "C:\\state\\server.out");
         check(both.Count == 2 && both[0].StartsWith("C:\\copy\\", StringComparison.Ordinal) && both[1] == "C:\\state\\server.out",
             "startup: the copy file's error first, then where the engine's problem is (the Mac's order)");
-        check(Mod.Models.AppModel.StartupProblemLines(" ", "x").Count == 1 && Mod.Models.AppModel.StartupProblemLines("x", "x").Count == 1,
+        check(AppModel.StartupProblemLines(" ", "x").Count == 1 && AppModel.StartupProblemLines("x", "x").Count == 1,
             "startup: a blank line or the same place twice is not repeated");
     }
 }

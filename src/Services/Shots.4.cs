@@ -2,9 +2,6 @@ using System.Diagnostics;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.UI.Xaml;
-using PelraTia.App.Models;
-using PelraTia.App.Views.Output;
-using PelraTia.Interop;
 
 namespace PelraTia.App.Services;
 

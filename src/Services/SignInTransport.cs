@@ -19,8 +19,8 @@ public sealed record SignInTransport(
     /// before the backend is known still works.
     /// </summary>
     public static SignInTransport FromBackend(Func<Backend?> provide) => new(
-        Start: () => (provide() ?? throw new ApiException("status_error_generic")).AccountBrowserStart(),
-        Status: () => (provide() ?? throw new ApiException("status_error_generic")).AccountBrowserStatus(),
+        Start: () => (provide() ?? throw new ApiException("status_error_generic", 0)).AccountBrowserStart(),
+        Status: () => (provide() ?? throw new ApiException("status_error_generic", 0)).AccountBrowserStatus(),
         Cancel: () => provide()?.AccountBrowserCancel() ?? Task.CompletedTask);
 }
 

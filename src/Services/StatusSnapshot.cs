@@ -124,7 +124,7 @@ public sealed class StatusSnapshot
 /// <summary>A profile generation's id and date — <c>Sid</c> is the full id the save wire takes
 /// verbatim; a legacy row answers as a bare id, parsed here. <c>Date</c> is the date it was written
 /// (null when the engine does not have it).</summary>
-public sealed record ProfileRef(string Sid, string? Date)
+public sealed record ProfileRef(string Sid, string? Date = null)
 {
     /// <summary>The dropdown/summary label: the id stays whole and the date rides along, empty
     /// dates dropping out.</summary>

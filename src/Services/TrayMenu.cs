@@ -117,8 +117,8 @@ public static class TrayMenu
     }
 
     /// <summary>Whether the shared tray icon must be re-sliced: the size it was sliced at differs from what the tray wants now. A zero want (no screen yet) never forces a reload.</summary>
-    public static bool IconNeedsReload((int X, int Y) loaded, (int X, int Y) wanted)
-        => wanted.X > 0 && wanted.Y > 0 && loaded != wanted;
+    public static bool IconNeedsReload((int X, int Y) currentSize, (int X, int Y) wanted)
+        => wanted.X > 0 && wanted.Y > 0 && currentSize != wanted;
 
     /// <summary>Stamp a busy dot onto bgra in place: an anti-aliased filled circle of colour rgb (0x00RRGGBB, alpha ignored) in the bottom-right corner, radius 0.22 of the smaller side (at least 2 pixels), with a transparent ring cut out of the icon around it. Pure pixel math, no GDI; a non-positive size or a buffer smaller than w*h pixels is a no-op.</summary>
     public static void DrawBadge(byte[] bgra, int w, int h, uint rgb)

@@ -1,5 +1,4 @@
 using PelraTia.App.Services;
-using PelraTia.App.Util;
 
 namespace PelraTia.App.Services;
 

@@ -129,10 +129,10 @@ public static class TraySelftest
             "tray: another use is there and off when the guide says off");
         check(!noPortable.Single(e => e.Command == TrayCommand.CheckUpdates).Enabled,
             "tray: the update check is off while WinSparkle is not running");
-        // offerChecking false with offer and canCheck true stands for a check already under way;
-        // the row must still be there, but off.
-        var checking = MenuRules.CheckUpdates(offerChecking: false, offer: true, canCheck: true);
-        var checkingRow = TrayMenu.Build(cloud with { UpdatesOffered = checking.Offered, UpdatesCanCheck = checking.CanCheck }, key => $"<{key}>")
+        // A check already under way outside the Store build, WinSparkle running: the row must still be
+        // there, but off.
+        var checking = MenuRules.CheckUpdates(storeBuild: false, running: true, checking: true);
+        var checkingRow = TrayMenu.Build(cloud with { UpdatesOffered = checking.Shown, UpdatesCanCheck = checking.Enabled }, key => $"<{key}>")
             .Single(e => e.Command == TrayCommand.CheckUpdates);
         check(!checkingRow.Enabled, "tray: the update check is there and off while a check is under way (the window's rule)");
         // The cloud engine, one style, the Store build: the rows the screen does not have are gone.

@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using PelraTia.App.Models;
 
 namespace PelraTia.App.Services;
 

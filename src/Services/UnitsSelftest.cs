@@ -1,8 +1,6 @@
 namespace PelraTia.App.Services;
 
 using System.Text.Json.Nodes;
-using PelraTia.App.Models;
-using PelraTia.App.Stores;
 
 /// <summary>
 /// --selftest's proof of units.py on this side.
