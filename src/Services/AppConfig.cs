@@ -27,7 +27,7 @@ public sealed class AppConfig
     /// </summary>
     public string? ServerUrl { get; set; }
 
-    /// <summary>The File-tab destination directory; null = the switcher default.</summary>
+    /// <summary>The folder the copy catalogues are read from; null = the app's own copy folder.</summary>
     public string? CopyDir { get; set; }
 
     /// <summary>Training-sample-harvest session id; null = unset.</summary>

@@ -2645,6 +2645,16 @@ public sealed partial class AppModel
     };
 
     /// <summary>
+    /// The copy keys of a result's warnings: <c>warn_&lt;code&gt;</c> for each known code, in the form's
+    /// variant, once each, leaving out what the catalogue does not have.
+    /// </summary>
+    public static IEnumerable<string> WarnCopyKeys(IReadOnlyList<string> warns, string form, Func<string, bool> has)
+        => warns.Where(KnownWarns.Contains)
+            .Select(w => InputForm.CopyKey("warn_" + w, form, has))
+            .Where(has)
+            .Distinct();
+
+    /// <summary>
     /// Read once at type load, so --selftest or --shots fixes unattended mode for the whole
     /// process.
     /// </summary>
