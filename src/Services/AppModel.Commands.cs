@@ -1081,7 +1081,7 @@ public sealed partial class AppModel
         };
     }
 
-    internal (string Id, int? Part, bool Revert)? RedoSend(int? part, string? forId, bool revert = false)
+    internal (string Id, int? Part, bool Revert)? RedoSend(int? part = null, string? forId = null, bool revert = false)
     {
         var id = JobId ?? RedoTargetId;
         if (id == null || !CanRedo) return null;
@@ -2413,18 +2413,18 @@ public sealed partial class AppModel
         FinishWithError(r.ErrorKey ?? "status_error_generic");
     }
 
-    internal Func<ApiException, bool>? BeginRedoForSelftest(int? part, string? forId, bool revert)
+    internal Func<ApiException, bool>? BeginRedoForSelftest(int? part = null, string? id = null, bool revert = false)
     {
-        if (RedoSend(part, forId, revert) is not { } send) return null;
+        if (RedoSend(part, id, revert) is not { } send) return null;
         var screen = SnapshotDone();
         BeginRun();
         var seq = _runSeq;
         return e => RedoRefused(e, send, screen, seq);
     }
 
-    internal Action<string, int>? BeginRedoStoppedForSelftest(int? part, string? forId)
+    internal Action<string, int>? BeginRedoStoppedForSelftest(int? part = null, string? id = null)
     {
-        if (!OnStoppedScreen || !RedoSend(part, forId).HasValue) return null;
+        if (!OnStoppedScreen || !RedoSend(part, id).HasValue) return null;
         return BeginRedoStopped();
     }
 

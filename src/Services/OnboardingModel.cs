@@ -633,6 +633,38 @@ public sealed partial class OnboardingModel : INotifyPropertyChanged
 			NativeLog.Write($"onb: tab left (sid={Sid ?? "-"} phase={Phase})");
 		}
 
+		/// <summary>Opens the session: while the engine does not know the account yet it is asked
+		/// again every second, up to AccountLoadingTries answers; another failure is tried again a
+		/// few times. A session put away meanwhile ends it.</summary>
+		async Task Connect()
+		{
+			int gen = _gen;
+			int loading = 0, failed = 0;
+			while (gen == _gen)
+			{
+				try
+				{
+					await ResumeOrStart(_backend() ?? throw new ApiException("status_error_generic", 0), gen);
+					return;
+				}
+				catch (ApiException e) when (e.AccountLoading)
+				{
+					if (++loading >= AccountLoadingTries) { GiveUp($"the account was still loading after {loading} answers", gen); return; }
+					await Task.Delay(ConnectLoadingWait);
+				}
+				catch (Exception ex)
+				{
+					if (++failed >= ConnectTries) { GiveUp($"{failed} failures, the last {ex.GetType().Name} {(ex as ApiException)?.Key}", gen); return; }
+					NativeLog.Write($"onb: connecting failed ({ex.GetType().Name} {(ex as ApiException)?.Key}); trying again");
+					await Task.Delay(ConnectRetryWait);
+				}
+			}
+		}
+
+		static readonly TimeSpan ConnectLoadingWait = TimeSpan.FromSeconds(1);
+		static readonly TimeSpan ConnectRetryWait = TimeSpan.FromSeconds(2);
+		const int ConnectTries = 3;
+
 		void GiveUp(string why, int gen)
 		{
 			if (gen != _gen) return;

@@ -20,5 +20,5 @@ public static class StartPage
     /// A null anchor gives the bare page; an empty one still appends a lone "#".
     /// </summary>
     public static string Url(string? anchor) =>
-        "https://guide.example/" + Path + (anchor is null ? "" : "#" + anchor);
+        Site.Host + Path + (anchor is null ? "" : "#" + anchor);
 }

@@ -19,4 +19,14 @@ public class SelftestTests
     [Fact] public void DialogRules() => Passes(DialogRulesSelftest.Run);
     [Fact] public void KeypointFields() => Passes(KeypointFieldsSelftest.Run);
     [Fact] public void Units() => Passes(UnitsSelftest.Run);
+    [Fact] public void WindowRules() => Passes(WindowRulesSelftest.Run);
+    [Fact] public void Diff() => Passes(DiffSelftest.Run);
+    [Fact] public void Guide() => Passes(GuideSelftest.Run);
+    [Fact] public void Onboarding() => Passes(OnboardingSelftest.Run);
+    [Fact] public void Quota() => Passes(QuotaSelftest.Run);
+    [Fact] public void Trial() => Passes(TrialSelftest.Run);
+    [Fact] public void SleepGuard() => Passes(SleepGuardSelftest.Run);
+    [Fact] public void InputBox() => Passes(InputBoxSelftest.Run);
+    [Fact] public void SplitModel() => Passes(SplitModelSelftest.Run);
+    [Fact] public void AccountSwitch() => Passes(AccountSwitchSelftest.Run);
 }
