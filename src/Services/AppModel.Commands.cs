@@ -322,7 +322,7 @@ public sealed partial class AppModel
 
     // -- startup and shutdown -------------------------------------------------
 
-    private void StartOn(Func<bool> onUi, Func<Action, bool> enqueue)
+    internal void StartOn(Func<bool> onUi, Func<Action, bool> enqueue)
     {
         _onUi = onUi;
         _enqueue = enqueue;
