@@ -100,6 +100,7 @@ public class EngineJobTests
 
         // After a hand edit the redo would undo it: the app asks first (the window's question),
         // and sends nothing until it is answered.
+        await Until(() => m.CanEdit, "the result may be edited");
         m.BeginEdit();
         m.EditingText = "手で直した文です。";
         m.SaveEdit();
@@ -130,6 +131,7 @@ public class EngineJobTests
         await using var app = await Ready();
         var m = app.Model;
         await Rewritten(m, Plain);
+        await Until(() => m.CanEdit, "the result may be edited");
         m.BeginEdit();
         m.EditingText = "手で直した文です。";
         m.SaveEdit();
@@ -201,6 +203,7 @@ public class EngineJobTests
         await m.Pick("work_mail");
         await m.ChooseRoute("upload");
         await m.AddFiles([texts]);
+        await Until(() => m.CanStartUpload, "the handed-over texts are enough");
         await m.StartUpload();
         await Until(() => app.Model.Training.IsOnItsWay, "the training is watched");
         await Until(() => app.Model.Training.IsDone, "the training is done", 40);
