@@ -71,10 +71,11 @@ public sealed record TrayMenuState
     public bool IsCloud { get; init; }
 
     /// <summary>
-    /// Purchase and resume rows show by default until the state says otherwise.
+    /// The purchase row shows by default until the state says otherwise; it says "resume" only when
+    /// the state says the plan can be resumed (the model's ResumeOffered).
     /// </summary>
     public bool ShowsPurchase { get; init; } = true;
-    public bool ResumeOffered { get; init; } = true;
+    public bool ResumeOffered { get; init; }
     public bool SignedIn { get; init; }
     public bool LicensesAvailable { get; init; }
     public bool Ready { get; init; }

@@ -29,4 +29,5 @@ public class SelftestTests
     [Fact] public void InputBox() => Passes(InputBoxSelftest.Run);
     [Fact] public void SplitModel() => Passes(SplitModelSelftest.Run);
     [Fact] public void AccountSwitch() => Passes(AccountSwitchSelftest.Run);
+    [Fact] public void Tray() => Passes(TraySelftest.Run);
 }
