@@ -10,6 +10,7 @@ using WinRT.Interop;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Animation;
 using PelraTia.App.Services;
+using PelraTia.App.UI;
 using Windows.System;
 using Windows.UI;
 
@@ -283,7 +284,7 @@ public sealed partial class OnboardingView : UserControl
             _ => c.T("guide_blocked_other"),
         };
         // An offered retrain purchase replaces every other exit.
-        var exit = price is null ? GuideRules.CardExit(presented.Reason, resume: _app?.ResumeOffered == true) : GuideRules.RefusalExit.None;
+        var exit = price is null ? GuideRules.CardExit(presented.Reason, resumeOffered: _app?.ResumeOffered == true) : GuideRules.RefusalExit.None;
         StartRetrainButton.Visibility = Vis(price is not null);
         StartRetrainButton.Content = price is null ? "" : c.T("guide_buy_retrain_button");
         // The consent reason reuses the account button, so the flag records what that button

@@ -9,6 +9,7 @@ using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Automation;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
+using Microsoft.UI.Xaml.Media;
 
 using PelraTia.App.Services;
 
@@ -58,7 +59,7 @@ public sealed partial class OnboardingView : UserControl
                 text.Children.Add(lr);
 
                 StackPanel sub = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
-                sub.Children.Add(bcr(bcq(item.Kind)));
+                sub.Children.Add(KindChip(KindLabel(item.Kind)));
                 sub.Children.Add(new TextBlock
                 {
                     Text = t.Fill("upload_masked_count_pattern", ("n", Fmt.Count(item.N))),
@@ -99,12 +100,12 @@ public sealed partial class OnboardingView : UserControl
             wordsTitle.Text = t.T("upload_words_title");
             hint.Text = t.T("upload_words_hint");
             field.PlaceholderText = t.T("upload_words_placeholder");
-            kindName.Content = bcq("name");
-            kindCompany.Content = bcq("company");
+            kindName.Content = KindLabel("name");
+            kindCompany.Content = KindLabel("company");
             add.Content = t.T("upload_words_add");
             // This matches the check in Field_TextChanged, so the Add button has the same state
             // after a rebuild as after typing.
-            add.IsEnabled = bcs().Length > 0 && !m.MaskBusy;
+            add.IsEnabled = Word().Length > 0 && !m.MaskBusy;
 
             words.Children.Clear();
             if (up.MaskWords.Count == 0)
@@ -126,7 +127,7 @@ public sealed partial class OnboardingView : UserControl
                     TextTrimming = TextTrimming.CharacterEllipsis,
                     VerticalAlignment = VerticalAlignment.Center,
                 });
-                Border b = bcr(bcq(w.Kind));
+                Border b = KindChip(KindLabel(w.Kind));
                 Grid.SetColumn(b, 1);
                 row.Children.Add(b);
                 Button rm = new() { Content = t.T("upload_words_remove"), IsEnabled = !m.MaskBusy };
@@ -151,7 +152,7 @@ public sealed partial class OnboardingView : UserControl
             pause?.Cancel();
             pause = new CancellationTokenSource();
             CancellationToken token = pause.Token;
-            string w = bcs();
+            string w = Word();
             // The old count is hidden right away so it is never shown next to text it does not
             // belong to.
             left.Visibility = Visibility.Collapsed;
@@ -182,7 +183,7 @@ public sealed partial class OnboardingView : UserControl
 
         internal void AddWord()
         {
-            string w = bcs();
+            string w = Word();
             // Empty text and busy states are rejected here as well as by the button, because the
             // Enter key reaches this method without going through the button.
             if (w.Length == 0 || m.MaskBusy)
@@ -243,11 +244,113 @@ public sealed partial class OnboardingView : UserControl
         }
     }
 
-    private enum BandNames
+    /// <summary>
+    /// The masked-words dialog: what the upload masked (each kept or masked again), and the user's
+    /// own words to mask. A fresh dialog each time; it follows the model only while it is open.
+    /// </summary>
+    internal ContentDialog MaskedDialog()
     {
-        All,
-        Current,
-        None,
+        dg d = new()
+        {
+            bco = this,
+            m = _m!,
+            secondary = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
+            note = (Style)Resources["NoteText"],
+        };
+        StackPanel stack = new() { Spacing = 12 };
+        d.scroll = new ScrollViewer { Content = stack, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, IsTabStop = false };
+        d.intro = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        d.stored = new TextBlock { Style = d.note };
+        d.items = new StackPanel { Spacing = 8 };
+        d.more = new TextBlock { Style = d.note };
+        d.wordsTitle = new TextBlock { Style = (Style)Resources["StrongText"] };
+        d.hint = new TextBlock { Style = d.note };
+        // A single-line field, so Enter reaches WordText_KeyDown instead of adding a line break.
+        d.field = new TextBox { MaxLength = 60, AcceptsReturn = false };
+        AutomationProperties.SetAutomationId(d.field, "masked-word-field");
+        d.kindName = new RadioButton { GroupName = "masked-kind", IsChecked = true, MinWidth = 0 };
+        d.kindCompany = new RadioButton { GroupName = "masked-kind", MinWidth = 0 };
+        d.add = new Button();
+        AutomationProperties.SetAutomationId(d.add, "masked-word-add");
+        d.left = new TextBlock { Style = d.note, Visibility = Visibility.Collapsed };
+        d.words = new StackPanel { Spacing = 6 };
+        d.refusal = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = d.secondary };
+
+        Grid entry = new() { ColumnSpacing = 8 };
+        entry.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+        entry.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        entry.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+        entry.Children.Add(d.field);
+        // Tab treats the two kind buttons as one stop, so the field and the add button are two
+        // presses apart.
+        StackPanel kind = new() { Orientation = Orientation.Horizontal, Spacing = 4, TabFocusNavigation = KeyboardNavigationMode.Local };
+        kind.Children.Add(d.kindName);
+        kind.Children.Add(d.kindCompany);
+        Grid.SetColumn(kind, 1);
+        entry.Children.Add(kind);
+        Grid.SetColumn(d.add, 2);
+        entry.Children.Add(d.add);
+        foreach (UIElement e in new UIElement[] { d.intro, d.stored, d.items, d.more,
+            new Border { Height = 1, Background = d.secondary, Opacity = 0.35 },
+            d.wordsTitle, d.hint, entry, d.left, d.words, d.refusal })
+        {
+            stack.Children.Add(e);
+        }
+
+        d.field.TextChanged += d.Field_TextChanged;
+        d.add.Click += d.AddWord_Click;
+        d.field.KeyDown += d.WordText_KeyDown;
+        d.follow = d.Follow_PropertyChanged;
+        d.Rebuild();
+
+        ContentDialog dialog = new()
+        {
+            XamlRoot = XamlRoot,
+            Language = AppLanguage.TypesettingTag,
+            Title = Typesetting.DialogTitle(d.m.Copy.T("upload_masked_title")),
+            Content = d.scroll,
+            CloseButtonText = d.m.Copy.T("upload_masked_close"),
+            DefaultButton = ContentDialogButton.Close,
+        };
+        dialog.Opened += d.ConsentDialog_Opened;
+        dialog.Closed += d.ConsentDialog_Closed;
+        return dialog;
+    }
+
+    // The other half of the dialog's state: what MaskedDialog builds, and the helpers Rebuild uses.
+    private sealed partial class dg
+    {
+        internal OnboardingView bco = null!;
+        internal OnboardingModel m = null!;
+        internal Brush secondary = null!;
+        internal Style note = null!;
+        internal ScrollViewer scroll = null!;
+        internal TextBlock intro = null!, stored = null!, more = null!, wordsTitle = null!, hint = null!, left = null!, refusal = null!;
+        internal StackPanel items = null!, words = null!;
+        internal TextBox field = null!;
+        internal RadioButton kindName = null!, kindCompany = null!;
+        internal Button add = null!;
+        // The pending count of the typed word; each keystroke cancels it.
+        internal CancellationTokenSource? pause;
+        internal PropertyChangedEventHandler? follow;
+
+        // The label of a word's kind, "name" or "company".
+        internal string KindLabel(string kind)
+            => m.Copy.T(kind == "company" ? "masked_words_kind_company" : "masked_words_kind_name");
+
+        // A small outlined chip with the kind's label.
+        internal Border KindChip(string label) => new()
+        {
+            BorderBrush = secondary,
+            BorderThickness = new Thickness(1),
+            CornerRadius = new CornerRadius(9),
+            Padding = new Thickness(6, 0, 6, 1),
+            VerticalAlignment = VerticalAlignment.Center,
+            Child = new TextBlock { Text = label, Style = note },
+        };
+
+        // The typed word, trimmed.
+        internal string Word() => field.Text.Trim();
     }
 
     private async void DropTarget_Drop(object sender, DragEventArgs e)

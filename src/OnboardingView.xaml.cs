@@ -47,10 +47,10 @@ namespace PelraTia.App
         private bool _settingEditor;
 
         // Text of the writing editor.
-        private readonly OwnedText _editorText = new();
+        private readonly OwnedText _editorText;
 
         // Text of the paste box.
-        private readonly OwnedText _pasteText = new();
+        private readonly OwnedText _pasteText;
 
         // Phase this control last rendered.
         private OnbPhase? _shownPhase;
