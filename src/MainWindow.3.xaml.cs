@@ -322,6 +322,16 @@ public sealed partial class MainWindow
         IsOpen = false,
         Visibility = Microsoft.UI.Xaml.Visibility.Collapsed,
       };
+      // The outcome's sentence; only an opened bundle is good news, the others point at the
+      // steps below.
+      void Display(ClaudeOutcome o)
+      {
+        outcome.Message = m.T(AIConnect.OutcomeKey(o));
+        outcome.Severity = o == ClaudeOutcome.Opened ? InfoBarSeverity.Success : InfoBarSeverity.Warning;
+        outcome.IsOpen = true;
+        outcome.Visibility = Microsoft.UI.Xaml.Visibility.Visible;
+      }
+
       // A dialog reopened with an earlier outcome shows it at once.
       if (shown is not null)
       {
@@ -331,16 +341,28 @@ public sealed partial class MainWindow
       body.Children.Add(outcome);
       connect.Click += async (_, _) =>
       {
-        Claude w = AIConnect.Interpret(await AIConnect.WriteViaClaudeAsync());
-        // When the taskbar was recreated during the write, the tray icon is put back and the
-        // outcome logged.
-        if (!NativeMethods.TaskbarCreated())
+        // One write at a time; the ring says it is on its way.
+        connect.IsEnabled = false;
+        ring.IsActive = true;
+        ClaudeOutcome w;
+        try
         {
-          // For NoTray the detail is logged, otherwise just the outcome name.
-          NativeLog.Understood("win_again", new() { ["claude"] = w.Outcome == ClaudeOutcome.NoTray ? w.Detail : w.Outcome.ToString() });
-          Retray();
+          w = await AIConnect.ConnectClaudeAsync(m.T("ai_connect_claude_description"), AppLanguage.Current.Code);
+        }
+        catch (Exception ex)
+        {
+          // A click handler's throw would end the app; the dialog says it did not work instead.
+          NativeLog.Write("ai connect: claude: the connect failed (" + ex.GetType().Name + ")");
+          w = ClaudeOutcome.Failed;
+        }
+        finally
+        {
+          ring.IsActive = false;
+          connect.IsEnabled = true;
         }
 
+        // If the shell started again during the write, the tray icon is put back.
+        Retray();
         Display(w);
       };
 
@@ -500,7 +522,7 @@ public sealed partial class MainWindow
     }
 
     var ask = _model!.QuitAsk;
-    if (ask == QuitRules.Ask.None)
+    if (ask == QuitRules.Ask.Plain)
     {
       return true; // nothing would be ended.
     }

@@ -39,7 +39,7 @@ public sealed partial class MainWindow : Window
             if (App.UpdateQuitAgreed.Holds(DateTime.UtcNow))
                 return true;
             ask = _model.QuitAsk;
-            if (ask == QuitRules.Ask.None)
+            if (ask == QuitRules.Ask.Plain)
             {
                 // Only logs when an earlier pass was waiting; with no quit to ask, the installer
                 // gets yes.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.UI.Xaml.Controls;
 using PelraTia.App.Services;
@@ -10,7 +11,7 @@ namespace PelraTia.App;
 public sealed partial class MainWindow
 {
     /// <summary>Picks input files and hands them to the run; only when files may start and no sign-in is open.</summary>
-    private async Task PickAndStartFiles()
+    private async Task PickAndAsk()
     {
         if (!_model.CanStartFiles || _signIn != null) return;
         // Starting files switches the view to the Rewrite tab first.
@@ -18,10 +19,10 @@ public sealed partial class MainWindow
         List<string> files;
         try
         {
+            // This picker takes no title of its own; the system's wording stands.
             var picker = new Microsoft.Windows.Storage.Pickers.FileOpenPicker(AppWindow.Id)
             {
                 SuggestedStartLocation = Microsoft.Windows.Storage.Pickers.PickerLocationId.DocumentsLibrary,
-                Title = _model.T("files_pick_title"),
             };
             foreach (var ext in _model.FileExts) picker.FileTypeFilter.Add(ext);
             var picked = await picker.PickMultipleFilesAsync();
@@ -38,13 +39,15 @@ public sealed partial class MainWindow
     }
 
     /// <summary>The Redo parts dialog loop. At most one at a time, and never over the sign-in dialog.</summary>
-    private async Task PickRedoParts(string id, IReadOnlyList<RedoPart> parts)
+    private async Task PickRedoPart(string id, IReadOnlyList<RedoPart> parts)
     {
         if (_signIn != null || _redoPartsDialog != null) return;
         while (true)
         {
             int? chosen = null;
-            var d = RedoPartsDialog(parts, i => chosen = i);
+            ContentDialog? d = null;
+            // A pick closes the list; the dialog's own buttons only ever cancel.
+            d = RedoPartsDialog(parts, i => { chosen = i; d?.Hide(); });
             // The predicate keeps the dialog tied to this run; the loop then ends unless a part
             // was chosen through the callback.
             await ShowRedoDialog(d, () => _model.RedoPick?.Item1 == id);
@@ -53,7 +56,7 @@ public sealed partial class MainWindow
             // The pick must still belong to this run.
             if (_model.RedoPick is not { } cur || cur.Item1 != id) return;
             var seen = cur.Item2;
-            var unit = seen.FirstOrDefault(p => p.Index == part);
+            var unit = seen.FirstOrDefault(p => p.I == part);
             // Only a part marked Edited needs the revert question; any other part, or an index not
             // found in the current pick, is redone straight away without reverting.
             if (unit is not { Edited: true }) { _model.Redo(part, id, false); return; }
@@ -64,18 +67,26 @@ public sealed partial class MainWindow
         }
     }
 
-    /// <summary>Shows a dialog unless another one is open; the main UI is frozen behind it while it shows.</summary>
-    private async Task<ContentDialogResult> ShowDialogAsync(ContentDialog dialog)
+    /// <summary>
+    /// Shows a dialog unless another one is open; the main UI is frozen behind it while it shows.
+    /// <paramref name="why"/> names it in the log; when <paramref name="withdrawn"/> fires, the
+    /// dialog is put away as if cancelled.
+    /// </summary>
+    private async Task<ContentDialogResult> ShowOther(ContentDialog dialog, string? why = null, CancellationToken withdrawn = default)
     {
         if (!DialogRules.CanOpenAnother(_otherDialogs, _signIn != null))
         {
-            NativeLog.Write("dialog: another dialog is open; the second one is not shown");
+            NativeLog.Write("dialog: another dialog is open; the second one is not shown" + (why is null ? "" : " (" + why + ")"));
             return ContentDialogResult.None;
         }
+        if (withdrawn.IsCancellationRequested) return ContentDialogResult.None;
+        if (why != null) NativeLog.Write("dialog: shown for " + why);
         // The count rises before showing and falls in finally, so a failed or thrown show never
         // leaves the UI counting a dialog that is gone.
         _otherDialogs++;
         dialog.Language = AppLanguage.TypesettingTag;
+        // The withdrawal can come from any thread; the dialog is the window's.
+        using var withdrawal = withdrawn.Register(() => DispatcherQueue.TryEnqueue(dialog.Hide));
         try
         {
             return await dialog.ShowAsync();
@@ -93,7 +104,7 @@ public sealed partial class MainWindow
     }
 
     /// <summary>Shows the sign-in dialog; if it cannot be shown, it is released so a later request can retry.</summary>
-    private async Task ShowSignInAsync(SignInDialog dialog)
+    private async void ShowSignIn(SignInDialog dialog)
     {
         try
         {

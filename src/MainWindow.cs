@@ -41,7 +41,7 @@ public sealed partial class MainWindow {
 			StatusAccountLink.Content = m.T("account_menu_open_page");
 			StatusAccountLink.Visibility = Vis(statusExit == GuideRules.RefusalExit.AccountPage);
 			StatusPurchaseLink.Content = m.T(m.PurchaseEntryKey);
-			StatusPurchaseLink.Visibility = Vis(statusExit is GuideRules.RefusalExit.PurchasePage or GuideRules.RefusalExit.PurchaseLabelled);
+			StatusPurchaseLink.Visibility = Vis(statusExit is GuideRules.RefusalExit.PurchasePage or GuideRules.RefusalExit.ResumePage);
 			StatusGuideLink.Content = m.T("status_open_guide");
 			StatusGuideLink.Visibility = Vis(statusExit == GuideRules.RefusalExit.Guide);
 			StatusContactLink.Content = m.T("status_open_contact");
@@ -224,7 +224,7 @@ public sealed partial class MainWindow {
 			RefusalAccountButton.Content = m.T("account_menu_open_page");
 			RefusalAccountButton.Visibility = Vis(exit == GuideRules.RefusalExit.AccountPage);
 			RefusalPurchaseButton.Content = m.T(m.PurchaseEntryKey);
-			RefusalPurchaseButton.Visibility = Vis(exit is GuideRules.RefusalExit.PurchasePage or GuideRules.RefusalExit.PurchaseLabelled);
+			RefusalPurchaseButton.Visibility = Vis(exit is GuideRules.RefusalExit.PurchasePage or GuideRules.RefusalExit.ResumePage);
 			RefusalGuideButton.Content = m.T("status_open_guide");
 			RefusalGuideButton.Visibility = Vis(exit == GuideRules.RefusalExit.Guide);
 			RefusalContactButton.Content = m.T("status_open_contact");

@@ -33,9 +33,9 @@ public static partial class Shots
         model.SetInputFormForShots("keypoints");
         model.ShowEmptyForShots();
         kp.SetWayForShots(KeypointFields.Way.Fields);
-        // Waits for at least one redraw before reading the schema, since it is checked right after
-        // the form and the way are set.
-        await Until(() => model.Redrawn > 0, 15);
+        // Waits for the trial use's schema to load before reading it, since it is checked right
+        // after the form and the way are set.
+        await Until(() => kp.Schema is { Use: "work_mail" }, 15);
         await Settle(root);
         bool shows = kp.Schema is { Use: "work_mail" } && kp.ShowsFields;
         log.Add($"kp fields : schema for {kp.Schema?.Use ?? "-"} with {kp.Schema?.Fields.Count ?? 0} fields; the fields are shown: {kp.ShowsFields}" + (shows && kp.Schema!.Fields.Count == 6 ? "" : " FAILED"));
@@ -84,7 +84,8 @@ public static partial class Shots
         // The title shown as the first line with its head.
         Assemble("blog", "title", "はじめて食パンを焼いてみた");
         Assemble("blog", "events", "材料はスーパーで買えるものだけ\r\n1回目は生地がふくらまなかった");
-        var shownTitle = await Until(() => (kp.Schema?.HasLineTitle ?? false) && (kp.FieldViews?.Any(f => f.Key == KeypointFields.TitleKey) ?? false), 10);
+        var shownTitle = await Until(() => (kp.Schema?.Fields.Any(f => f.Id == "title") ?? false)
+            && (kp.Assembled?.Text.Split('\n')[0].Contains("はじめて食パンを焼いてみた") ?? false), 10);
         log.Add($"kp fields : the title is the first line with its head (blog): {shownTitle}"
             + (shownTitle ? "" : " FAILED"));
         // The blog fields are emptied so their text does not carry into the later scenes.
@@ -207,7 +208,7 @@ public static partial class Shots
         await Settle(root);
         return taken;
 
-        void Assemble(string use, string key, string value) => kp.SetValue(use, key, value);
+        void Assemble(string use, string key, string value) => kp.SetValue(key, value);   // into the shown use (`use` names it)
 
         // The box is found by its localized header, so this lookup follows the language being
         // shot.

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
+using Microsoft.UI.Xaml;
 
 namespace PelraTia.App.Services;
 
@@ -13,7 +14,7 @@ namespace PelraTia.App.Services;
 // the app drew.
 public static partial class Shots
 {
-    public static async Task<int> TrainSessions(ShellWindow window, ShellPage root, AppModel model, string lang, List<string> log)
+    public static async Task<int> TrainSessions(MainWindow window, FrameworkElement root, AppModel model, string lang, List<string> log)
     {
         int taken = 0;
         var m = model.Onboarding;
@@ -223,5 +224,109 @@ public static partial class Shots
         // here leaves the next language starting from the same state.
         if (thrown != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(thrown).Throw();
         return taken;
+
+        // One check's line in the log: the shot's name, what was seen, and FAILED when it is not
+        // what the shot stands for. A mismatch never stops the run.
+        void Expect(string name, bool ok, string seen) =>
+            log.Add($"guide     : {name}: {seen}" + (ok ? "" : " FAILED"));
+
+        // The band's three steps as the model works them out, against the states this shot stands
+        // for; the view must draw a band, and its progress line only where one is wanted.
+        void GuideTrace(string name, GuideRules.StepState use, GuideRules.StepState prepare,
+            GuideRules.StepState train, bool progress)
+        {
+            GuideRules.Band? band = m.Band(model.Training.IsDone, model.Training.IsFailed);
+            string drawn = onb!.BandForShots() ?? "no band";
+            bool progressShown = onb.BandProgressShownForShots;
+            Expect(name, band is { } b && b.Use == use && b.Prepare == prepare && b.Train == train
+                    && drawn != "no band" && progressShown == progress,
+                $"band {Steps(band)} (want {use}/{prepare}/{train}), drawn as {drawn}; "
+                + $"progress line shown: {progressShown} (want {progress})");
+        }
+
+        // The route page: the ways the use's guide recommends are the ones marked, in the order the
+        // buttons stand (write, then upload), and only when both ways are offered.
+        void RouteTrace(string name, string use)
+        {
+            var recommended = GuideRules.UseGuideFor(use)?.Recommended ?? Array.Empty<GuideRules.Way>();
+            string want = m.WriteRouteOpen
+                ? string.Join("+", new[] { GuideRules.Way.Write, GuideRules.Way.Upload }
+                    .Where(recommended.Contains).Select(w => w.ToString().ToLowerInvariant()))
+                : "";
+            string marked = onb!.RouteMarksForShots();
+            bool reason = onb.RouteReasonShownForShots;
+            Expect(name, marked == want && reason == (want.Length > 0),
+                $"route for {use}: marked {(marked.Length > 0 ? marked : "none")} (want {(want.Length > 0 ? want : "none")}), "
+                + $"the reason shown: {reason}");
+        }
+
+        // The upload page: the source whose steps are open (none for null), with one step line for
+        // each of its steps, and a button for every shown source.
+        void SourceTrace(string name, string? id)
+        {
+            string open = onb!.SourceForShots();
+            int lines = onb.SourceStepLinesForShots();
+            int wantLines = GuideRules.ShownSources.FirstOrDefault(s => s.Id == id)?.Steps ?? 0;
+            string buttons = onb.SourceButtonsForShots();
+            bool allButtons = buttons.Split(',', StringSplitOptions.RemoveEmptyEntries).OrderBy(b => b, StringComparer.Ordinal)
+                .SequenceEqual(GuideRules.ShownSources.Select(s => s.Id).OrderBy(b => b, StringComparer.Ordinal));
+            Expect(name, open == (id ?? "") && lines == wantLines && allButtons,
+                $"source {(open.Length > 0 ? open : "none")} (want {id ?? "none"}) with {lines} step lines (want {wantLines}); "
+                + $"buttons {buttons}");
+        }
+
+        // The finished screen: the training step's state, and whether training for another use is
+        // offered on it.
+        void DoneTrace(string name, GuideRules.StepState train, bool another)
+        {
+            GuideRules.Band? band = m.Band(model.Training.IsDone, model.Training.IsFailed);
+            bool offered = onb!.AnotherButtonShownForShots;
+            Expect(name, band?.Train == train && offered == another,
+                $"training step {band?.Train.ToString() ?? "none"} (want {train}); another use offered: {offered} (want {another})");
+        }
+
+        // A training that failed or was refused, shown on the finished screen: the shot, then the
+        // way on the screen draws and the training step's state.
+        async Task ShootFailedTrain(string name, TrainStatus status, string route, GuideInfo? guide,
+            string way, GuideRules.StepState train)
+        {
+            model.Training.IngestForSelftest(status);
+            m.ShowDoneForShots(route, guide, true);
+            taken += await Shoot(root, lang, name, log, onb!.PageForShots,
+                $"shots-only: OnboardingModel.ShowDoneForShots + Training.IngestForSelftest ({status.State}, {status.ErrorKey})");
+            string drawn = onb.FailedWayShownForShots;
+            GuideRules.Band? band = m.Band(model.Training.IsDone, model.Training.IsFailed);
+            Expect(name, drawn == way && band?.Train == train,
+                $"the way on drawn: {drawn} (want {way}); training step {band?.Train.ToString() ?? "none"} (want {train})");
+        }
+
+        // The account menu's another-use item for one guide answer: what the rule says against what
+        // the menu draws, one line of the menu file each. A training on its way is watched for the
+        // check alone and put away after it.
+        async Task CheckStartButton(string label, GuideInfo? guide, bool onItsWay)
+        {
+            if (onItsWay) model.Training.Watch("onb-shots");
+            m.ShowIntroForShots(guide);
+            await Settle(root);
+            GuideRules.AnotherUse rule = model.AnotherUse;
+            string drawn = window.AnotherUseItemStateForShots();
+            if (onItsWay)
+            {
+                model.Training.Stop();
+                model.Training.ForgetFinished();
+            }
+            menu.Add($"{model.T(GuideRules.AnotherUseMenuKey)} | {label} | {rule} | {drawn}");
+            Expect("menu " + label, drawn == rule.ToString(), $"the another-use item: the rule says {rule}, drawn {drawn}");
+        }
+
+        static string Steps(GuideRules.Band? band) =>
+            band is null ? "none" : $"{band.Use}/{band.Prepare}/{band.Train}";
     }
+
+    /// <summary>
+    /// The guide's screens (shots 70-92): the pass's name for <see cref="TrainSessions"/>, in the
+    /// core's argument order.
+    /// </summary>
+    private static Task<int> GuideScreenShots(AppModel model, MainWindow window, FrameworkElement page,
+        string lang, List<string> log) => TrainSessions(window, page, model, lang, log);
 }

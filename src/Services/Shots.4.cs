@@ -17,7 +17,7 @@ public static partial class Shots
     /// checks go to the log. Whatever happens, the log is appended and the app quits, so an
     /// exception ends the pass early but still leaves a RESULT line.
     /// </summary>
-    private static async Task Run(AppModel model, MainWindow window)
+    internal static async Task Run(AppModel model, MainWindow window)
     {
         const string sample = "サンプルの書き換えです。Sample output for the screenshot only.";
         string lang = AppLanguage.Current.Code;
@@ -46,27 +46,26 @@ public static partial class Shots
 
             // Sign-in has to settle before the copy counts are read. Otherwise the language and
             // missing-string figures may come from a state that is still changing.
-            await Until(() => !model.SignInBusy, timeoutSeconds: 30);
+            await Until(() => model.SignIn.Step != SignInFlow.StepKind.Waiting, seconds: 30);
             log.Add($"copy      : app={model.Strings.Language} missing={model.Strings.Missing.Count} " +
                 $"onboarding={m.Copy.Language} missing={m.Copy.Missing.Count}");
             model.Tab = AppModel.AppTab.Rewrite;
             // The first picture needs the mock server's status to have arrived through the real
-            // poll, so the pass waits for CanStart first.
-            await Until(() => model.CanStart, timeoutSeconds: 30);
-            saved += await Shoot(page, lang, "01-main", log, tip: "status from the mock server (the real poll)");
+            // poll, so the pass waits for it (a ready state) first.
+            await Until(() => model.IsReady, seconds: 30);
+            saved += await Shoot(page, lang, "01-main", log, via: "status from the mock server (the real poll)");
             model.OpenOnboarding();
-            await Until(() => model.OnboardingVisible, timeoutSeconds: 40);
+            await Until(() => model.Tab == AppModel.AppTab.Onboarding && m.Phase != OnbPhase.Connecting, seconds: 40);
             log.Add($"onboarding: phase={m.Phase} uses={m.Uses.Count}");
 
-            // The session is dated 1260 seconds in the past, with a 10800-second span and a last
-            // touch at started + 1260. That makes it look 21 minutes old with time still left.
+            // The session is dated 1260 seconds in the past, so it looks 21 minutes old.
             long started = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 1260;
-            // The session's id and use follow model.style_has. With a style present it is
-            // "sid-demo" / "work_mail", otherwise an empty id and "blog". The box, counts, phase
-            // and upload vary per shot.
-            OnbSession Session(string box, int chars, int pieces, string? phase, OnbUpload? upload) =>
-                new(model.style_has ? "sid-demo" : "", started, 10800, started + 1260, "before 12:00 on the day before the renewal",
-                    model.style_has ? "work_mail" : "blog", 920, box, null, chars, phase, upload, "", pieces);
+            // The session's id follows whether the guide says a style exists: "sid-demo" with one,
+            // otherwise an empty id. The use (the box), counts, phase and upload vary per shot; the
+            // pieces count picks the task shown (0 is the warm-up).
+            OnbSession Session(string box, int pieces, int chars, string? phase, OnbUpload? upload) =>
+                new() { Sid = model.Onboarding.Guide?.HasStyle == true ? "sid-demo" : "", Started = started,
+                    Use = box, Chars = chars, Route = phase, Upload = upload, Pieces = pieces };
 
             m.ShowForShots(Session("", 0, 0, null, null), "", null, null);
             saved += await Shoot(page, lang, "02-onb-intro", log, null, ViaSession);

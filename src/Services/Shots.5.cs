@@ -36,12 +36,12 @@ public static partial class Shots
             model.PinStatusForShots(StyleSwitchStatus(latest, false, today, latest));
             await Settle(root);
             CheckStyleSwitch(window, model, log, "56-style-switch-two", true, true);
-            captured += await Shoot(root, lang, "56-style-switch-two", log, outName: null, "PinStatusForShots (two styles, no trial)");
+            captured += await Shoot(root, lang, "56-style-switch-two", log, page: null, "PinStatusForShots (two styles, no trial)");
 
             model.PinStatusForShots(StyleSwitchStatus([.. latest, older], false, today, latest));
             await Settle(root);
             CheckStyleSwitch(window, model, log, "57-style-switch-three", true, true);
-            captured += await Shoot(root, lang, "57-style-switch-three", log, outName: null, "PinStatusForShots (three styles, no trial)");
+            captured += await Shoot(root, lang, "57-style-switch-three", log, page: null, "PinStatusForShots (three styles, no trial)");
 
             // A failure writing the text dump is logged and skipped, so the screenshots after it
             // are still taken.
@@ -68,7 +68,7 @@ public static partial class Shots
                 log.Add($"shot      : {lang}-57a-style-switch-three-open.png FAILED no open list");
             else
                 captured += await Capture(list, Path.Combine(Dir, $"{lang}-57a-style-switch-three-open.png"),
-                    log, outName: null, "the style row's list (popup layer)");
+                    log, backdrop: null, "the style row's list (popup layer)");
             window.OpenStyleSwitchForShots(false);
             // The list is given time to close before the next state, so it does not show up in the
             // working shot.
@@ -77,14 +77,14 @@ public static partial class Shots
             model.ShowRedoingForShots();
             await Settle(root);
             CheckStyleSwitch(window, model, log, "58-style-switch-working", true, false);
-            captured += await Shoot(root, lang, "58-style-switch-working", log, outName: null, "ShowRedoingForShots (three styles)");
+            captured += await Shoot(root, lang, "58-style-switch-working", log, page: null, "ShowRedoingForShots (three styles)");
 
             model.ShowEmptyForShots();
             model.Input = string.Concat(Enumerable.Repeat("サンプルの書き換えです。Sample output for the screenshot only.", 3));
             window.ResizeForShots(760);
             await Settle(root);
             CheckStyleSwitch(window, model, log, "58a-style-switch-narrow", true, true);
-            captured += await Shoot(root, lang, "58a-style-switch-narrow", log, outName: null, "the window resized to 760 effective pixels wide");
+            captured += await Shoot(root, lang, "58a-style-switch-narrow", log, page: null, "the window resized to 760 effective pixels wide");
             // Width goes back to normal before the trial shot, so only the 58a shot is narrow.
             window.ResizeForShots(null);
             await Settle(root);
@@ -94,7 +94,7 @@ public static partial class Shots
             model.PinStatusForShots(StyleSwitchStatus([.. latest, older], true, today, latest));
             await Settle(root);
             CheckStyleSwitch(window, model, log, "59-style-switch-trial-bar-instead", false, true);
-            captured += await Shoot(root, lang, "59-style-switch-trial-bar-instead", log, outName: null, "PinStatusForShots (three styles, in the trial)");
+            captured += await Shoot(root, lang, "59-style-switch-trial-bar-instead", log, page: null, "PinStatusForShots (three styles, in the trial)");
         }
         finally
         {
@@ -106,4 +106,11 @@ public static partial class Shots
         }
         return captured;
     }
+
+    /// <summary>
+    /// The style switch's layouts (shots 56-59): the pass's name for <see cref="StyleSwitchLayouts"/>,
+    /// in the core's argument order.
+    /// </summary>
+    private static Task<int> StyleSwitchShots(AppModel model, MainWindow window, FrameworkElement page,
+        string lang, List<string> log) => StyleSwitchLayouts(window, model, lang, page, log);
 }
