@@ -75,8 +75,9 @@ public partial class App : Application, IXamlMetadataProvider
             window.DispatcherQueue.TryEnqueue(() => window.BringToFront("a second launch")), "Local\\works.zalvaren.style.app.activate");
         instance.ListenForQuit(QuitForInstaller, "Local\\works.zalvaren.style.app.quit");
         _installerAnswer = instance.QuitAnswer;
+        // The hotkeys are the settings file's, which the model reads as it starts.
+        Model.ConfigRead += () => HotkeyHost.Shared.Install(Model);
         Model.Start(window.DispatcherQueue);
-        HotkeyHost.Shared.Install(Model);
         window.InstallTray();
         // Self-test and screenshot runs return before the update check starts.
         if (Selftest.Requested) { Selftest.Run(Model, window.DispatcherQueue); return; }

@@ -369,20 +369,20 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    /// <summary>The tray's quit item: the same confirmation as the window's, with the
-    /// sign-in dialog parked away rather than raced. Guard: the tray menu reopens while
-    /// the question is up.</summary>
-    internal async void QuitFromTray()
+    /// <summary>The tray's quit item, and the window's close button (<paramref name="asker"/>): one
+    /// confirmation, with the sign-in dialog parked away rather than raced. Guard: the tray menu
+    /// reopens while the question is up.</summary>
+    internal async void QuitFromTray(string asker = "the menu's quit item")
     {
         if (App.IsQuitting) return;
         // The tray menu can reopen while the question is up; a second quit only brings the
         // existing question forward instead of stacking another.
-        if (_askingToQuit) { BringToFront("the menu's quit item (its question is up)"); return; }
+        if (_askingToQuit) { BringToFront(asker + " (its question is up)"); return; }
         _askingToQuit = true;
         var signInPutAway = false;           // the sign-in was parked for the question
         try
         {
-            BringToFront("the menu's quit item");
+            BringToFront(asker);
             switch (DialogRules.ForQuit(_otherDialogs, _signIn is not null))
             {
                 case DialogRules.QuitPath.PutSignInAwayThenAsk:
@@ -417,12 +417,12 @@ public sealed partial class MainWindow : Window
                 if (signInPutAway) UnparkSignIn();
                 return;
             }
-            NativeLog.Write($"quit: confirmed from the menu (owns server: {(_model.OwnsServer ? "yes" : "no")})");
+            NativeLog.Write($"quit: confirmed from {asker} (owns server: {(_model.OwnsServer ? "yes" : "no")})");
             await App.QuitAsync();
         }
         catch (Exception ex)
         {
-            NativeLog.Write($"quit: the menu's quit failed ({ex.GetType().Name}: {ex.Message})");
+            NativeLog.Write($"quit: the quit from {asker} failed ({ex.GetType().Name}: {ex.Message})");
             if (signInPutAway) UnparkSignIn();
         }
         finally { _askingToQuit = false; }

@@ -115,11 +115,22 @@ public sealed partial class MainWindow : Window
         // The model checks the tab itself; what it cannot see is whether the window is up.
         model.RewriteScreenShowing = () => WindowShowing();
         AppWindow.Changed += (_, _) => WindowShowing();
+        // Closing the window asks as the tray's quit item does; the close waits for that answer.
+        AppWindow.Closing += (_, e) =>
+        {
+            if (App.IsQuitting) return;
+            e.Cancel = true;
+            QuitFromTray("the window's close button");
+        };
+        // The floor is in the screen's pixels: set again once the content knows its scale, and as that changes.
+        HoldFloor();
+        RootGrid.Loaded += (_, _) => { HoldFloor(); RootGrid.XamlRoot.Changed += (_, _) => HoldFloor(); };
 
         // Changes come from the model's own thread and from the flows' posts alike; Sync runs on
         // the window's, once for however many arrive before it gets there.
         model.PropertyChanged += (_, _) => QueueSync();
         model.Files.Changed += QueueSync;
+        model.Kp.Changed += QueueSync;
 
         // The hotkeys, when this app is the one in front, take and give text here.
         HotkeyHost.Shared.SelectionInOwnWindow = SelectedTextInWindow;
@@ -145,6 +156,15 @@ public sealed partial class MainWindow : Window
         if (!DispatcherQueue.HasThreadAccess) return _windowShowing;
         return _windowShowing = AppWindow.IsVisible
             && AppWindow.Presenter is not OverlappedPresenter { State: OverlappedPresenterState.Minimized };
+    }
+
+    /// <summary>Holds <see cref="WindowFloor"/> for the UI language as the window's minimum width while it is on.</summary>
+    internal void HoldFloor()
+    {
+        if (AppWindow.Presenter is not OverlappedPresenter presenter) return;
+        double scale = Content?.XamlRoot?.RasterizationScale ?? 1.0;
+        presenter.PreferredMinimumWidth = WindowFloor.Enabled
+            ? (int)Math.Round(WindowFloor.For(AppLanguage.Current.Code) * scale) : null;
     }
 
     /// <summary>Shows, restores and activates the window; <paramref name="why"/> goes to the log.</summary>

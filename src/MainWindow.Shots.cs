@@ -40,6 +40,8 @@ public sealed partial class MainWindow
     /// </summary>
     internal void ResizeForShots(int? width)
     {
+        // The pass turns the floor off before its first resize; the window lets go of it here.
+        HoldFloor();
         double scale = Content?.XamlRoot?.RasterizationScale ?? 1.0;
         AppWindow.ResizeClient(new SizeInt32(
             (int)Math.Round((width ?? ShotsWidth) * scale), (int)Math.Round(ShotsHeight * scale)));

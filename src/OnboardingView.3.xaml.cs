@@ -292,7 +292,7 @@ public sealed partial class OnboardingView : UserControl
         _startOpensConsent = presented.Reason == "policy_consent";
         StartAccountButton.Visibility = Vis(exit == GuideRules.RefusalExit.AccountPage || _startOpensConsent);
         StartAccountButton.Content = _app?.T("account_menu_open_page") ?? "";
-        StartPurchaseButton.Visibility = Vis(exit is GuideRules.RefusalExit.PurchasePage or GuideRules.RefusalExit.ContactPage);
+        StartPurchaseButton.Visibility = Vis(exit is GuideRules.RefusalExit.PurchasePage or GuideRules.RefusalExit.ResumePage);
         StartPurchaseButton.Content = _app?.T(_app.PurchaseEntryKey) ?? "";
         // The extra-use button belongs only to the new-style card, so it is collapsed here.
         StartExtraUseButton.Visibility = Visibility.Collapsed;

@@ -342,6 +342,7 @@ public sealed partial class AppModel
             return (c, Strings.Load(), Strings.LoadOnboarding());
         });
         Config = config;
+        ConfigRead?.Invoke();
         // The backing field is set directly, so the language setter's save, the server calls and
         // the onboarding notice do not fire during startup.
         _writingLang = WritingLanguage.Resolve(config.WritingLang);

@@ -173,6 +173,9 @@ public sealed partial class AppModel : INotifyPropertyChanged
 
     public AppConfig Config { get; private set; } = new AppConfig();
 
+    /// <summary>Raised on the starting thread once <see cref="Config"/> holds the settings file.</summary>
+    public event Action? ConfigRead;
+
     private Strings _strings = Strings.Placeholder;
     private string _input = "";
     private string _writingLang = "ja";

@@ -30,7 +30,8 @@ internal sealed class EngineApp : IAsyncDisposable
         => typeof(AppLanguage).GetField("_current", BindingFlags.NonPublic | BindingFlags.Static)!
             .SetValue(null, AppLanguage.Resolve(["ja"]) with { Rule = "forced (--lang)" });
 
-    public static async Task<EngineApp> Start(string? settings = null)
+    /// <param name="wire">What App.OnLaunched joins to the model before its start.</param>
+    public static async Task<EngineApp> Start(string? settings = null, Action<AppModel>? wire = null)
     {
         var root = Directory.CreateTempSubdirectory("pelratia-app-").FullName;
         Environment.SetEnvironmentVariable("ZALVAREN_STYLE_ROOT", root);
@@ -40,6 +41,7 @@ internal sealed class EngineApp : IAsyncDisposable
             File.WriteAllText(AppPaths.ConfigPath, settings);
         }
         var model = new AppModel();
+        wire?.Invoke(model);
         model.StartOn(() => true, work => { work(); return true; });
         var app = new EngineApp(model, root);
         await Until(() => model.Status is not null && model.Backend is not null, "the engine answers");

@@ -25,8 +25,12 @@ public class EngineJobTests
     [Fact]
     public async Task TheEngineStartsAndTurnsReady()
     {
-        await using var app = await EngineApp.Start();
+        // The hotkeys are installed when the model says that it has read the settings file.
+        string? capture = null;
+        await using var app = await EngineApp.Start("{\"hotkey_capture\": \"ctrl+shift+F10\"}",
+            m => m.ConfigRead += () => capture = HotkeySpec.Parse(m.Config.HotkeyCapture)?.Display);
         await Until(() => app.Model.IsReady, "the status reads ready");
+        Assert.Equal("Ctrl+Shift+F10", capture);
         Assert.True(app.Model.OwnsServer);
         Assert.Null(app.Model.StatusErrorKey);
         Assert.True(app.Model.Strings.Loaded);
