@@ -39,20 +39,28 @@ Job cycles (P = config "polls_per_step", T = config "train_polls"):
   files:   GET /api/files/job: each read moves one step: a row goes waiting -> running (each
            rewrite press, ceil(units / split_units), takes P reads) -> saved; the read that saves
            the last row says "done". Unchanged rows are saved as they are, with no output file.
-  train:   GET /api/train/status?sid=: "running" for T-1 reads, then "done" (a new style).
-           The write route starts training by itself once the pieces reach the target.
+  train:   GET /api/train/status?sid=: "running" for T-1 reads, then "done" (a new style, the one in use).
+           The write route starts training by itself once the pieces reach the target, unless /api/train
+           would refuse it; then the session's status is "none" with that refusal as its error.
   sign-in: POST /api/account/browser/start -> "waiting" until POST /api/stub/browser_done.
 
 Control endpoints (for tests only; key-checked like the rest; nothing in the app calls them):
   POST /api/stub/set {"engine": "cloud"|"local", "signed_in": bool, "entitled": bool,
                       "quota": {"limit": n, "used": n, "extra": n}, "inbox": "<text>",
-                      "fail_next": "<error key>"}   (any subset) -> the stand-in's settings.
+                      "fail_next": "<error key>", "trial": {"limit": n, "used": n} | null,
+                      "bought": {"retrain": n, "extra_use": n}}   (any subset) -> the stand-in's settings.
        quota: the cloud allowance (default 100000 a month, no extra). Cloud rewrites and file
        presses draw on it; a split run that runs short stops with "stop": "purchase" and is
        resumable again once the allowance covers its next part. inbox: a draft-form text to take.
        fail_next: the next rewrite, files run or training ends in that error (a split rewrite after
        all but its last part, so it stops resumable; a files run at the
        last press of the first file it rewrites).
+       trial: a signed-in cloud account that has not bought is in a trial of `limit` rewrites: it may
+       rewrite and train; every rewrite part and file press takes one (status account.trial, a files
+       plan's trial_left), and when none is left the engine refuses with status_error_trial_exhausted.
+       A training done in a trial makes 2 candidate styles (status candidates, newest training first),
+       to try (a rewrite's "profile") and choose (POST /api/profile).
+       bought: retrains and extra uses bought, added to those held (each held until 30 days after).
   POST /api/stub/browser_done {}: the person finished signing in in the browser: the account is
        signed in and the browser sign-in's next status read is "done".
   POST /api/stub/die {}: the engine crashes (exits with code 1) just after answering.
@@ -60,8 +68,15 @@ By default the engine is "local": no account at all. With "cloud", nobody is sig
 is bought (status error status_error_signin, then status_error_not_entitled) until a test's own
 call says otherwise. There is no licence or purchase check anywhere, and none is offered.
 
-Not done: PDF files are not read (Files leaves them out; the upload says "no_text"); trial
-candidates, training allowances and the monthly redo count are not modelled.
+Training allowances (cloud, GET /api/guide train): the plan includes 3 trainings, and at most 3 in any
+30 days; both gate only remaking a style (a use and language that already has one: train_allowance_used,
+quota_exceeded), and a retrain held (bought) counts as one more. A new use needs a free style slot: 1,
+and one more for each extra use bought (style_slots_used). A retrain costs 3000, an extra use 6000; one
+can be bought with a monthly plan (entitled) while none is held. /api/train and the write route's own
+start refuse with status_error_<gate> (status_error_quota for the window).
+
+Not done: PDF files are not read (Files leaves them out; the upload says "no_text"); the monthly redo
+count and the retrain and extra-use tries are not modelled.
 """
 import argparse
 import datetime
@@ -96,6 +111,11 @@ LANGS = ("ja", "en")
 SEC_PER_PART = 30          # the eta a part (or a file press) is said to take
 CONFIRM_PARTS = 10         # a split plan above this asks before it starts
 REDO_LIMIT = 3             # redos per result, and per part
+TRAIN_INCLUDED = 3         # the trainings a cloud plan includes
+TRAIN_WINDOW, WINDOW_DAYS = 3, 30   # and at most 3 in any 30 days (both gate remaking a style only)
+STYLE_SLOTS = 1            # the uses a cloud account may hold styles for, before bought extra uses
+PRICES = {"retrain": 3000, "extra_use": 6000}
+TRIAL_CANDIDATES = 2       # the styles a training in a trial makes, to try before choosing one
 STAGES = ("check_files", "load_model", "apply_style", "warmup")
 FILE_EXTS = (".txt", ".md", ".docx")
 UPLOAD_EXTS = (".txt", ".md", ".docx", ".eml", ".mbox")
@@ -219,17 +239,29 @@ def quota_left():
     return max(0, q["limit"] - q["used"]) + q["extra"]
 
 
+def trial():
+    """The trial ({limit, used}) while a signed-in cloud account that has not bought is in one, else None."""
+    return S["trial"] if cloud() and S["signed_in"] and not S["entitled"] else None
+
+
 def charge(units):
-    """Takes units off the cloud allowance (the month first, then extra); False when short."""
+    """Takes one rewrite off a trial, else units off the cloud allowance (the month first, then extra);
+    the error key when short, else None."""
+    t = trial()
+    if t:
+        if t["used"] >= t["limit"]:
+            return "status_error_trial_exhausted"
+        t["used"] += 1
+        return None
     if not cloud():
-        return True
+        return None
     q = S["quota"]
     if units > quota_left():
-        return False
+        return "status_error_quota"
     month = min(units, max(0, q["limit"] - q["used"]))
     q["used"] += month
     q["extra"] -= units - month
-    return True
+    return None
 
 
 def refusal():
@@ -239,7 +271,8 @@ def refusal():
     if not S["signed_in"]:
         return "status_error_signin"
     if not S["entitled"]:
-        return "status_error_not_entitled"
+        t = trial()
+        return "status_error_not_entitled" if not t else "status_error_trial_exhausted" if t["used"] >= t["limit"] else None
     if quota_left() <= 0:
         return "status_error_quota"
     return None
@@ -292,10 +325,14 @@ def api_status(q, b):
                         for ps in [[p for p in S["profiles"] if p["lang"] == l]] if ps}
         if cloud():
             st["kp_use"] = cur["use"]
+            if S["candidates"]:
+                st["candidates"] = S["candidates"]
     if cloud():
         st["account"] = {"signed_in": S["signed_in"], "can_resume": False}
         if S["signed_in"]:
             st["account"].update(email=S["email"], quota=quota_view())
+        if trial():
+            st["account"]["trial"] = dict(trial())
     return st
 
 
@@ -410,8 +447,9 @@ def advance(j):
     last = j["done"] == len(j["run"]) - 1
     if last and j["fail"]:
         return end_job(j, "error", j["fail"])
-    if not charge(next_units(j)):
-        return end_job(j, "error", "status_error_quota", "purchase" if j["done"] else None)
+    short = charge(next_units(j))
+    if short:
+        return end_job(j, "error", short, "purchase" if j["done"] and short == "status_error_quota" else None)
     j["done"] += 1
     if last:
         finish_job(j)
@@ -684,14 +722,68 @@ def api_quota_refresh(q, b):
     return {}
 
 
+def offer(kind, held):
+    """A retrain or an extra use: the bought ones held (until a window after the purchase), and whether one
+    more can be bought (with a monthly plan, while none is held)."""
+    can, at = S["entitled"] and held <= 0, S["bought_at"].get(kind)
+    return {"can_buy": can, "held": held, "price": PRICES[kind],
+            "reason": None if can else "already_held" if S["entitled"] else "no_monthly",
+            "expires_at": int((at + WINDOW_DAYS * 86400) * 1000) if held > 0 and at else None}
+
+
+def allowance():
+    """A cloud account's training allowances, counted from the trainings done here and what a test's own
+    call bought: the plan's trainings (remaining), the window, the styles' uses and the two purchases."""
+    done, bought, now = S["trainings"], S["bought"], time.time()
+    recent = sorted(t["at"] for t in done if t["at"] > now - WINDOW_DAYS * 86400)
+    held = sorted({(t["use"], t["lang"]) for t in done})
+    retrains = bought["retrain"] - sum(t["retrain"] for t in done)
+    slots = STYLE_SLOTS + bought["extra_use"]
+    return {"included": TRAIN_INCLUDED, "remaining": max(0, TRAIN_INCLUDED - len(done)) + retrains,
+            "window": {"days": WINDOW_DAYS, "limit": TRAIN_WINDOW, "used": len(recent), "next_free_at":
+                       int((recent[0] + WINDOW_DAYS * 86400) * 1000) if len(recent) >= TRAIN_WINDOW else None},
+            "retrain": offer("retrain", retrains), "extra_use": offer("extra_use", slots - max(STYLE_SLOTS, len(held))),
+            "styles": {"held": [{"use": u, "lang": l} for u, l in held], "slots": slots, "new_ok": len(held) < slots,
+                       "blocked_by": None if len(held) < slots else "style_slots_used"}}
+
+
+def train_gate(a, running=False):
+    """Why no style may be remade now (the guide's blocked_by), or None. A new use asks only for a slot."""
+    if cloud() and not S["entitled"] and not trial():
+        return "not_entitled"
+    if running:
+        return "job_busy"
+    if a.get("remaining", 1) <= 0:
+        return "train_allowance_used"
+    return "quota_exceeded" if a["window"]["used"] >= a["window"]["limit"] > 0 else None
+
+
+def train_refusal(s):
+    """The key /api/train refuses the session's training with, or None: remaking a style meets the guide's
+    gates, a new use asks for a free slot. The write route's own start asks the same."""
+    if not cloud():
+        return None
+    a, style = allowance(), {"use": s["use"] or "general", "lang": s["lang"]}
+    gate = train_gate(a)
+    if gate == "not_entitled" or gate and style in a["styles"]["held"]:
+        return "status_error_" + ("quota" if gate == "quota_exceeded" else gate)
+    if style not in a["styles"]["held"] and not a["styles"]["new_ok"]:
+        return "status_error_style_slots_used"
+    return None
+
+
 def api_guide(q, b):
     running = [s for s in SESS.values() if s["train"] and s["train"]["state"] == "running"]
-    entitled = not cloud() or S["entitled"]
-    train = {"entitled": entitled, "done": S["trained"], "can_start": entitled and not running,
-             "window": {"limit": 0, "used": 0}}
-    if not entitled or running:
-        train["blocked_by"] = "not_entitled" if not entitled else "job_busy"
-    training = {"state": "training" if running else "idle", "candidates": 0}
+    train = {"entitled": not cloud() or S["entitled"], "done": len(S["trainings"]), "window": {"limit": 0, "used": 0}}
+    if cloud():
+        train.update(allowance())
+    gate = train_gate(train, bool(running))
+    train["can_start"] = gate is None
+    if gate:
+        train["blocked_by"] = gate
+    training = {"state": "training" if running else "idle", "candidates": len(S["candidates"])}
+    if S["last_train"]:
+        training["last"] = {"status": S["last_train"]}
     if running:
         train["open"] = training["running"] = {"id": "train-" + running[0]["id"], "sid": running[0]["id"], "status": "running"}
     return {"signed_in": account_known(), "has_style": bool(S["profiles"]),
@@ -991,7 +1083,9 @@ def api_onb_piece(q, b):
     s["pieces"].append({"task": b.get("task"), "scene": b.get("scene"), "chars": n, "sec": b.get("sec")})
     s["chars"] += n
     if s["chars"] >= t["target"] and not s["train"]:
-        start_train(s, False)                             # the write route trains by itself
+        s["refused"] = train_refusal(s)                   # the write route trains by itself, if /api/train would
+        if not s["refused"]:
+            start_train(s, False)
     return {"ok": True, "chars": s["chars"], "target": t["target"], "n": len(s["pieces"])}
 
 
@@ -1084,8 +1178,9 @@ def api_train(q, b):
         return err
     if s["train"] and s["train"]["state"] == "running":
         return 409, {"error": "train_running"}
-    if cloud() and not S["entitled"]:
-        return 403, {"error": "status_error_not_entitled"}
+    key = train_refusal(s)
+    if key:
+        return 403, {"error": key}
     if b.get("retry") is True and s["train"] and s["train"]["state"] == "failed":
         start_train(s, s["train"]["use_stored"])          # goes on from the failed run
         return {"ok": True}
@@ -1099,13 +1194,30 @@ def api_train(q, b):
     return {"ok": True}
 
 
+def train_done(s):
+    """Counts a done training against the allowances and adds its style, the one in use from now; in a
+    trial, its candidates (the first one in use)."""
+    today, use, n = datetime.date.today(), s["use"] or "general", TRIAL_CANDIDATES if trial() else 1
+    remake = {"use": use, "lang": s["lang"]} in allowance()["styles"]["held"]
+    S["trainings"].append({"at": time.time(), "use": use, "lang": s["lang"],
+                           "retrain": remake and len(S["trainings"]) >= TRAIN_INCLUDED})   # past the plan's: a bought one
+    S["stored"].add((s["use"], s["lang"]))
+    sids = ["style-%s-%d" % (today.strftime("%Y%m%d"), len(S["trainings"])) + ("-%d" % i if trial() else "")
+            for i in range(1, n + 1)]
+    S["profiles"] += [{"sid": sid, "date": today.isoformat(), "use": use, "lang": s["lang"]} for sid in sids]
+    if trial():                                           # the newest training's candidates come first
+        S["candidates"][:0] = [{"profile": sid, "n": i, "training": s["id"], "date": today.isoformat(), "use": use}
+                               for i, sid in enumerate(sids, 1)]
+    S["profile"] = sids[0]
+
+
 def api_train_status(q, b):
     s = SESS.get(q.get("sid", ""))
     if s is None:
         return 404, {"error": "status_error_generic"}
     t = s["train"]
-    if t is None:
-        return {"state": "none", "sid": s["id"]}
+    if t is None:                                         # not started, or refused at the write route's start
+        return dict({"state": "none", "sid": s["id"]}, **({"error": s["refused"]} if s.get("refused") else {}))
     if t["state"] == "running":
         t["reads"] += 1
         if t["reads"] >= max(1, int(CFG["train_polls"])):
@@ -1113,11 +1225,8 @@ def api_train_status(q, b):
                 t.update(state="failed", error=t["fail"])
             else:
                 t["state"] = "done"
-                S["trained"] += 1
-                S["stored"].add((s["use"], s["lang"]))
-                sid = "style-%s-%d" % (datetime.date.today().strftime("%Y%m%d"), S["trained"])
-                S["profiles"].append({"sid": sid, "date": datetime.date.today().isoformat(), "use": s["use"] or "general", "lang": s["lang"]})
-                S["profile"] = sid
+                train_done(s)
+            S["last_train"] = t["state"]
             t["elapsed"] = round(time.time() - t["t0"], 1)
     v = {"state": t["state"], "sid": s["id"], "stage": ("select", "train", "save")[min(t["reads"], 3) - 1] if t["reads"] else "select",
          "elapsed_sec": t.get("elapsed", round(time.time() - t["t0"], 1)), "use_stored": t["use_stored"], "log_tail": ""}
@@ -1183,6 +1292,8 @@ def api_files_plan(q, b):
     with LOCK:
         if cloud():
             v["remaining"] = quota_left()
+        if trial():
+            v["trial_left"] = max(0, trial()["limit"] - trial()["used"])
     return v
 
 
@@ -1249,8 +1360,9 @@ def files_step(fj):
             last = row["done"] == row["presses"] - 1
             units = count("\n".join(row["paras"][i][0] for i in row["groups"][row["done"]]), fj["lang"])
             fail = fj["fail"] if last else None
-            if fail or not charge(units):
-                return end_files(fj, row, fail or "status_error_quota")
+            short = fail or charge(units)
+            if short:
+                return end_files(fj, row, short)
             row["done"] += 1
             if last:
                 row["out_path"] = save_file(row, fj["lang"], fj["suffix"], row["presses"])
@@ -1321,14 +1433,24 @@ def api_stub_set(q, b):
         return 400, {"error": "quota takes limit, used, extra (ints >= 0)"}
     if "inbox" in b and not isinstance(b["inbox"], str) or "fail_next" in b and not isinstance(b["fail_next"], (str, type(None))):
         return 400, {"error": "inbox and fail_next are strings"}
+    counts = lambda v, keys: isinstance(v, dict) and all(k in keys and type(n) is int and n >= 0 for k, n in v.items())
+    if "trial" in b and b["trial"] is not None and not (counts(b["trial"], ("limit", "used")) and b["trial"].get("limit", 0) > 0):
+        return 400, {"error": "trial takes limit (> 0) and used, or null"}
+    if not counts(b.get("bought", {}), ("retrain", "extra_use")):
+        return 400, {"error": "bought takes retrain, extra_use (ints >= 0)"}
     S.update({k: b[k] for k in ("engine", "signed_in", "entitled", "fail_next") if k in b})
     if quota:
         S["quota"].update(quota, seen=False)
+    if "trial" in b:
+        S["trial"] = b["trial"] and {"limit": b["trial"]["limit"], "used": b["trial"].get("used", 0)}
+    for kind, n in b.get("bought", {}).items():
+        S["bought"][kind] += n
+        S["bought_at"][kind] = time.time()
     if b.get("inbox"):
         S["inbox"].append({"text": b["inbox"], "form": "draft"})
     if "signed_in" in b:
         S["browser"] = "done" if b["signed_in"] and S["browser"] == "waiting" else S["browser"]
-    return {k: S[k] for k in ("engine", "signed_in", "entitled", "fail_next")} | {
+    return {k: S[k] for k in ("engine", "signed_in", "entitled", "fail_next", "trial", "bought")} | {
         "quota": {k: S["quota"][k] for k in ("limit", "used", "extra")}, "inbox": len(S["inbox"])}
 
 
@@ -1451,7 +1573,8 @@ def init_state():
              state="idle", load_reads=0, signed_in=False, entitled=False, email="someone@example.com", browser="idle",
              quota={"limit": 100000, "used": 0, "extra": 0, "seen": False}, inbox=[], fail_next=None,
              profiles=[{"sid": "style-base", "date": datetime.date.today().isoformat(), "use": "general", "lang": lang}],
-             profile="style-base", trained=0, stored=set(), kp_values={}, onb_n=0, files_job=None)
+             profile="style-base", trainings=[], last_train=None, candidates=[], trial=None,
+             bought={"retrain": 0, "extra_use": 0}, bought_at={}, stored=set(), kp_values={}, onb_n=0, files_job=None)
     if CFG["load_on_start"]:
         api_load({}, {})
 

@@ -214,6 +214,80 @@ public class EngineJobTests
         Assert.Equal(m.Sid, app.Model.Training.Sid);
     }
 
+    /// <summary>The onboarding's write route for a use, its pieces up to the target, where the engine
+    /// starts the training itself.</summary>
+    private static async Task WrittenToTheTarget(EngineApp app, string use)
+    {
+        var m = app.Model.Onboarding;
+        app.Model.OpenOnboarding();
+        await Until(() => m.Sid is not null && m.Phase == OnbPhase.Intro, "a session at the intro");
+        await m.Pick(use);
+        await m.ChooseRoute("write");
+        foreach (var c in "あい") { m.Text = new string(c, 1000); await m.Submit(); }
+        Assert.Equal(OnbPhase.Done, m.Phase);
+    }
+
+    [Fact]
+    public async Task TheWriteRouteTrainsNothingForAnAccountThatHasNotBought()
+    {
+        await using var app = await Ready();
+        await app.Stub("set", new JsonObject { ["engine"] = "cloud", ["signed_in"] = true });
+        await Until(() => app.Model.IsSignedIn, "signed in");
+        await WrittenToTheTarget(app, "work_mail");
+        await Until(() => app.Model.Training.HasState, "the training's answer");
+        Assert.Equal("status_error_not_entitled", app.Model.Training.RefusalKey);
+        Assert.True(app.Model.Onboarding.TrainingStopped);
+    }
+
+    [Fact]
+    public async Task InATrialATrainingsCandidatesAreTriedAndOneIsChosen()
+    {
+        await using var app = await Ready();
+        var m = app.Model;
+        await app.Stub("set", new JsonObject { ["engine"] = "cloud", ["signed_in"] = true, ["trial"] = new JsonObject { ["limit"] = 5 } });
+        await Until(() => m.IsInTrial && m.IsReady, "in the trial and ready");
+        await WrittenToTheTarget(app, "work_mail");
+        await Until(() => m.TrialCandidates.Count == 2, "the training's candidates are offered", 40);
+        var second = m.TrialCandidates[1].Profile;
+        m.TryingProfile = second;
+        await Rewritten(m, Plain);
+        await Until(() => m.Status?.Trial?.Used == 1, "the rewrite is counted against the trial");
+        m.ConfirmChoice = (_, _) => Task.FromResult(true);
+        m.ChooseTriedCandidate();
+        await Until(() => m.CurrentProfileSid == second, "the tried candidate is chosen");
+    }
+
+    [Fact]
+    public async Task WithTheOnlyStyleSlotUsedAnotherUseIsOfferedForPurchase()
+    {
+        await using var app = await SignedIn();
+        var m = app.Model.Onboarding;
+        await WrittenToTheTarget(app, "work_mail");
+        await Until(() => app.Model.Training.IsDone && m.Guide?.Train?.Styles is { NewOk: false }, "the style holds the only slot", 40);
+        await m.StartNewSession();
+        await Until(() => m.Phase == OnbPhase.Intro, "a new session at the intro");
+        await m.Pick("blog");
+        Assert.Equal(new GuideRules.NewStyle("buy", 6000), m.UseCard?.New);
+    }
+
+    [Fact]
+    public async Task AIConnectWritesTheClaudeExtensionThatReadsBackAsWritten()
+    {
+        await using var app = await Ready();
+        var description = app.Model.T("ai_connect_claude_description");
+        string? opened = null;
+        AIConnect.OverrideHandler = () => "Claude";
+        AIConnect.OverrideOpener = path => { opened = path; return true; };
+        try
+        {
+            Assert.Equal(AIConnect.ClaudeOutcome.Opened, await AIConnect.ConnectClaudeAsync(description, "ja"));
+            Assert.Equal(AIConnect.BundlePath, opened);
+            var (unexpected, _) = await AIConnect.CheckWrittenBundleAsync(AIConnect.Current()!.Value, description);
+            Assert.Empty(unexpected);
+        }
+        finally { AIConnect.OverrideHandler = null; AIConnect.OverrideOpener = null; }
+    }
+
     [Fact]
     public async Task KeyPointsHaveASchemaAndAreAssembled()
     {
