@@ -49,14 +49,6 @@ def blank_png(side=BLANK_SIDE):
     return PNG_SIG + png_chunk(b"IHDR", ihdr) + png_chunk(b"IDAT", zlib.compress(rows, 9)) + png_chunk(b"IEND", b"")
 
 
-def png_area(data):
-    """width * height from the PNG's IHDR, or 0 when it is too short to say."""
-    if len(data) < 24 or data[12:16] != b"IHDR":
-        return 0
-    w, h = struct.unpack(">II", data[16:24])
-    return w * h
-
-
 def ico_pngs(data):
     """The PNG images a .ico holds (entries stored as bitmaps are left out)."""
     if len(data) < 6:
@@ -89,7 +81,7 @@ def icon_png(path):
         return data, "icon: %s (png)" % path
     pngs = ico_pngs(data)
     if pngs:
-        best = max(pngs, key=lambda p: (png_area(p), len(p)))
+        best = max(pngs, key=len)
         return best, "icon: largest of %d png images in %s" % (len(pngs), path)
     return blank_png(), "icon: %s holds no png, blank placeholder" % path
 
@@ -103,12 +95,7 @@ def check_order(order):
     for key in ("out", "command"):
         if not isinstance(order.get(key), str) or not order[key]:
             return "no %s" % key
-    args = order.get("args")
-    if not isinstance(args, list) or not args or not all(isinstance(a, str) for a in args):
-        return "args is not a non-empty list of strings"
-    if "env" in order and not isinstance(order["env"], dict):
-        return "env is not an object"
-    return None
+    return None if isinstance(order.get("args"), list) and order["args"] else "no args"
 
 
 def manifest_of(order):
