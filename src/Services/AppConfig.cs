@@ -128,7 +128,7 @@ public sealed class AppConfig
     /// Write this state to <c>settings/config.json</c>.
     /// Merges into the EXISTING object rather than rewriting the file, so every key this
     /// writer does not own is untouched and the switcher's own dialect round-trips; an
-    /// unreadable existing file is replaced by a fresh object.
+    /// existing file that cannot be read or parsed is left as it is and the save is skipped, with a log line.
     /// </summary>
     public void Save()
     {
@@ -137,9 +137,13 @@ public sealed class AppConfig
         if (File.Exists(path))
         {
             // A file that parses but is not an object becomes null through the "as" cast, so an
-            // array is replaced by a fresh object just like unparsable text.
+            // array is replaced by a fresh object.
             try { existing = JsonNode.Parse(File.ReadAllText(path, System.Text.Encoding.UTF8)) as JsonObject; }
-            catch { existing = null; }
+            catch (Exception ex)
+            {
+                NativeLog.Write($"config: {path} unreadable ({ex.Message}); not saved, file left as it is");
+                return;
+            }
         }
 
         var merged = MergeInto(existing);

@@ -37,6 +37,15 @@ public class EngineJobTests
     }
 
     [Fact]
+    public async Task ASettingsFileWithASlipIsLeftAsItIsWhenASettingChanges()
+    {
+        const string slip = "{\"switcher_profile\": \"work\",}";
+        await using var app = await EngineApp.Start(slip);
+        app.Model.WritingLang = "en";
+        Assert.Equal(slip, File.ReadAllText(AppPaths.ConfigPath));
+    }
+
+    [Fact]
     public async Task ARewriteShowsTheEnginesResult()
     {
         await using var app = await EngineApp.Start();
