@@ -28,12 +28,12 @@ public sealed class Backend
     /// Both clients are static and shared by every Backend instance, so sockets are pooled across
     /// instances; they are never disposed.
     /// </summary>
-    private static readonly HttpClient Http = new(NewHandler(true));
+    private static readonly HttpClient Http = new(NewHandler(true)) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
     /// <summary>
     /// Direct ignores the system proxy so loopback traffic to the bundled server never leaves the
     /// machine through a proxy.
     /// </summary>
-    private static readonly HttpClient Direct = new(NewHandler(false));
+    private static readonly HttpClient Direct = new(NewHandler(false)) { Timeout = System.Threading.Timeout.InfiniteTimeSpan };
 
     /// <summary>
     /// authKey and childAlive work together: with a key set, nothing is sent unless childAlive
