@@ -129,7 +129,7 @@ public sealed class OnbSession
         // 8000 and WriteRoute stays null.
         var limits = d["limits"] as JsonObject ?? s["limits"] as JsonObject;
         // the session's own lang, limited to the writing languages
-        var lang = Json.Str(d, "lang");
+        var lang = Json.Str(s, "lang") ?? Json.Str(d, "lang");
         // A lang outside Units.WritingLanguages falls back to "ja" rather than passing through, so
         // Unit below is always derived from a supported language when the reply names no unit.
         if (lang is null || Array.IndexOf(Units.WritingLanguages, lang) < 0) lang = "ja";
