@@ -574,6 +574,13 @@ public sealed partial class OnboardingModel : INotifyPropertyChanged
 			// same. The new language is picked up the next time a session is opened.
 			if ((Sid == null && _connect is not { IsCompleted: false }) || Lang == lang) return;
 			SaveDraftNow();
+			// The generation goes up so every await still in flight drops its answer, and the
+			// pending connect is let go so Open can connect for the new language. A call still in
+			// flight leaves Sending alone once the generation has moved on, so it is reset here,
+			// as ClearSession does.
+			_gen++;
+			_connect = null;
+			Sending = false;
 			Sid = null;
 			Phase = OnbPhase.Connecting;
 			NativeLog.Write($"onb: writing language {Lang} -> {lang}; the tab follows");

@@ -202,6 +202,16 @@ public class EngineJobTests
         Assert.Null(m.RefusalKey);
         Assert.Equal(2, m.Pieces);
         Assert.Equal(500, m.Chars);
+        // The writing language changes while a piece is on its way: the tab follows, and the
+        // session for the new language is not left sending.
+        m.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(m.Sending) && m.Sending && app.Model.WritingLang != "en") app.Model.WritingLang = "en";
+        };
+        m.Text = new string('う', 200);
+        await m.Submit();
+        await Until(() => m.Sid is not null && m.Lang == "en", "a session for the new language");
+        Assert.False(m.Sending);
     }
 
     [Fact]
