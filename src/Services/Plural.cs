@@ -253,7 +253,7 @@ public static class Plural
     }
 
     private static bool IsSelector(string s) =>
-        s is "one" or "other" || (s.Length > 1 && s[0] == '=' && s[1..].All(char.IsAsciiDigit));
+        s is "zero" or "one" or "two" or "few" or "many" or "other" || (s.Length > 1 && s[0] == '=' && s[1..].All(char.IsAsciiDigit));
 
     private static int SkipSpaces(string c, int from)
     {
