@@ -48,7 +48,7 @@ public static class SplitRules {
 
     // resume only a resumable run that wasn't stopped for a reason
     public static bool OffersResume(string state, int? doneParts, bool resumable, string? stop = null) =>
-        resumable && stop == null && ShowsStopped(state, doneParts);
+        resumable && string.IsNullOrEmpty(stop) && ShowsStopped(state, doneParts);
 
     // a hard stop's reason as ipc sent it; blank otherwise
     public static string? StopKind(string? stop, bool resumable) =>
