@@ -184,7 +184,7 @@ public sealed partial class MainWindow : Window
         Content = RootGrid;
 
         // Looked up by key: NoteStyle by Note (MainWindow.cs), the segment styles by the trial
-        // choices and the input-form switch (MainWindow.3).
+        // choices and the input-form switch (MainWindow.TrialBarAndQuit).
         var noteStyle = new Style(typeof(TextBlock)) { BasedOn = AppStyle("BodyTextBlockStyle") };
         noteStyle.Setters.Add(new Setter(TextBlock.TextWrappingProperty, TextWrapping.Wrap));
         noteStyle.Setters.Add(new Setter(TextBlock.ForegroundProperty, AppBrush("TextFillColorSecondaryBrush")));
