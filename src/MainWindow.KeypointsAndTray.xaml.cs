@@ -15,7 +15,7 @@ namespace PelraTia.App;
 /// <summary>The app's one window.</summary>
 public sealed partial class MainWindow : Window
 {
-    // ----- the key point tab's boxes and preview (§9) -----
+    // ----- the key point tab's boxes and preview -----
     // Built from the schema's use and fields; nothing rebuilds while one of
     // the boxes has an unfinished word.
 
@@ -36,7 +36,7 @@ public sealed partial class MainWindow : Window
         // Same key as the last build: the boxes on screen already match, so nothing is torn down.
         if (_kpBuilt == key) return;
         // Never under a live composition: the rebuild would end the candidate window
-        // and take its word with it (S32).
+        // and take its word with it.
         if (_kpComposing.Count > 0) { _kpBuildWaiting = true; return; }
         _kpBuildWaiting = false;
         // boxes that ended while the build waited commit theirs
@@ -107,7 +107,7 @@ public sealed partial class MainWindow : Window
             // user edit.
             box.TextChanged += (_, _) => { if (!_syncingKpBox) _model.Kp.SetValue(f.Id, TextNorm.Newlines(box.Text)); };
             // composition tracking: a box under an open candidate window waits out
-            // its commit (S32)
+            // its commit
             box.TextCompositionStarted += (_, _) =>
             {
                 // Add returns false when the box is already tracked, so a repeated start keeps the
@@ -115,7 +115,7 @@ public sealed partial class MainWindow : Window
                 if (_kpComposing.Add(box)) _kpCompositionStart[box] = box.Text;
             };
             box.TextCompositionEnded += (_, _) => KpCompositionOver(box);
-            // focus-leave ends a composition that never got its End notification (S32)
+            // focus-leave ends a composition that never got its End notification
             box.LostFocus += (_, _) => KpCompositionOver(box);
             // a rebuild drops the box from the tracking
             box.Unloaded += (_, _) => { _kpComposing.Remove(box); _kpCompositionStart.Remove(box); };
@@ -176,7 +176,7 @@ public sealed partial class MainWindow : Window
         // The settle waits for the last open candidate window; rebuilding now would cut off the
         // others.
         if (_kpComposing.Count > 0) return;   // another window is still open
-        // the settle runs a tick out, after the remaining events on this dispatcher (S32)
+        // the settle runs a tick out, after the remaining events on this dispatcher
         DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, () =>
         {
             if (_kpComposing.Count == 0 && _kpBuildWaiting) KpSync(_model);
@@ -207,7 +207,7 @@ public sealed partial class MainWindow : Window
                 yield return (AutomationProperties.GetName(box), box);
     }
 
-    // ----- the notification-area icon (§7.3) -----
+    // ----- the notification-area icon -----
 
     /// <summary>Installs the notification-area icon with the window's hooks and refreshes
     /// it when the model's working state or strings change.</summary>

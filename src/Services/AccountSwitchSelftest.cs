@@ -28,15 +28,15 @@ public static class AccountSwitchSelftest
         StoreTable(check);
         MonitorTable(check);
         Flow(check).GetAwaiter().GetResult();
-        say("--- 土台なし一本: the 8,000 floor and the written route shut (SW-274) ---");
+        say("--- 土台なし一本: the 8,000 floor and the written route shut ---");
         WriteRouteTable(check).GetAwaiter().GetResult();
         TriggerTable(check);
         GateTable(check).GetAwaiter().GetResult();
         LoadingTable(check).GetAwaiter().GetResult();
-        say("--- the training watch picked up again at a start-up and a sign-in (SW-240) ---");
+        say("--- the training watch picked up again at a start-up and a sign-in ---");
         RestoreTable(check).GetAwaiter().GetResult();
         RestorePendingTable(check).GetAwaiter().GetResult();
-        say("--- the failed screen's 「やり直す」 after the app is opened again (SW-207 / DB-271) ---");
+        say("--- the failed screen's 「やり直す」 after the app is opened again ---");
         RelaunchRetryTable(check).GetAwaiter().GetResult();
         say("--- the rewrite history belongs to the account (1.0.4) ---");
         HistoryTable(check).GetAwaiter().GetResult();
@@ -1373,7 +1373,7 @@ public static class AccountSwitchSelftest
               && !CanResume("{\"signed_in\": true, \"can_resume\": 1}")
               && !CanResume("{\"signed_in\": true}")
               && !CanResume("null"),
-            "account.can_resume is true only when it is a real true (CL-184)");
+            "account.can_resume is true only when it is a real true");
     }
 
     /// <summary>Reads status.account.provider through StatusSnapshot.</summary>

@@ -4,7 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
 
-// The difference view (§C-3, SW-220): the runs diff behind the Result
+// The difference view: the runs diff behind the Result
 // window's colour, and what the view shows.
 namespace PelraTia.App.Services;
 
@@ -12,7 +12,7 @@ public static class DiffSelftest
 {
     public static void Run(Action<bool, string> check, Action<string> say)
     {
-        say("--- the difference view (§C-3, SW-220) ---");
+        say("--- the difference view ---");
         Table(check, say);
         Model(check, say);
     }

@@ -3,7 +3,7 @@ using System.Text.Json.Nodes;
 namespace PelraTia.App.Services;
 
 /// <summary>
-/// Typed shape <c>"file.status"</c> — the file-type toggle and its limits (spec §9.4).
+/// Typed shape <c>"file.status"</c> — the file-type toggle and its limits.
 /// <see cref="From"/> reads an <c>invoke("file.status")</c> result; <c>exts</c> keep only entries
 /// shaped like <c>".x"</c>, and a missing or empty list falls back to the defaults.
 /// </summary>
@@ -33,7 +33,7 @@ public sealed record FilesStatus(bool Enabled, IReadOnlyList<string> Exts, int M
 /// <c>temp.files</c> queue. <see cref="From"/> decodes one row — a JSON object carrying a
 /// non-empty <c>path</c>, anything else reads as nil. <see cref="Excluded"/> flags a file left
 /// out of jobs (its <c>error</c> names why). <see cref="PdfCutPages"/> is the cut's page count
-/// when the source PDF would exceed the output cap. Spec §9.3, §9.5.
+/// when the source PDF would exceed the output cap.
 /// </summary>
 public sealed record FilePlanRow(
     string Path,
@@ -79,7 +79,7 @@ public sealed record FilePlanRow(
 
 /// <summary>
 /// Typed shape of the <c>files.plan</c> / <c>files.queue</c> response — a preview of the exclusive
-/// jobs those messages would start (spec §9). <see cref="From"/> decodes the response object;
+/// jobs those messages would start. <see cref="From"/> decodes the response object;
 /// <c>error</c> is only set by <see cref="Failed"/>.
 /// </summary>
 public sealed record FilesPlan(

@@ -404,7 +404,7 @@ public static class GuideSelftest
                 G(TrainJ("quota_exceeded")), null),
             ("…a gate the app does not know: no band", OnbPhase.Intro, null, false,
                 G(TrainJ("other")), null),
-            ("…no consent to the terms on record (HQ-133): no band", OnbPhase.Intro, null, false,
+            ("…no consent to the terms on record: no band", OnbPhase.Intro, null, false,
                 G(TrainJ("policy_consent")), null),
             ("…a training on another device: 5 now", OnbPhase.Intro, null, false,
                 G(TrainJ("job_busy")),
@@ -615,7 +615,7 @@ public static class GuideSelftest
             && en.OnbSwapKeep * 2 == ja.OnbSwapKeep && en.OnbTarget == 2000 && en.UploadMinAny == 8000,
             "the English per-piece figures are half of Japanese and the total stays 2,000 words");
         Check(ja is not null && ja.OnbTarget == 2000 && ja.UploadMinAny == 8000 && ja.UploadMinFull == 8000 && !ja.WriteRoute,
-            "the Japanese total is 2,000 characters (SW-216); the hand-over floor is 8,000 for both (SW-274) and the written route reads closed");
+            "the Japanese total is 2,000 characters; the hand-over floor is 8,000 for both and the written route reads closed");
         // The same use is given in characters for Japanese and half as many words for English.
         // Example: 300 characters take 8 pieces, while 150 words take 14.
         foreach (var (length, jaExpected, enExpected) in new (int, int, int)[] { (300, 8, 14), (500, 5, 9), (800, 4, 6) })

@@ -1,7 +1,7 @@
 namespace PelraTia.App.Services;
 
 /// <summary>
-/// The hotkey toast's rules (SW-240 W22), plain arithmetic so the self-test can check them: how long
+/// The hotkey toast's rules, plain arithmetic so the self-test can check them: how long
 /// the toast stays, and where it sits in the work area.
 /// </summary>
 public static class HudRules
@@ -13,7 +13,7 @@ public static class HudRules
     public const double EdgeDip = 20;
 
     /// <summary>How long a toast with this many lines stays (ms): 2.5 s for the first line, 1.2 s more for
-    /// each line after it, at most four lines more — the Mac's rule (W22). A count below one is one
+    /// each line after it, at most four lines more — the Mac's rule. A count below one is one
     /// line.</summary>
     public static int StayMs(int lines)
         => 2500 + (1200 * System.Math.Clamp(lines - 1, 0, 4));

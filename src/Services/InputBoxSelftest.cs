@@ -345,7 +345,7 @@ public static class InputBoxSelftest
         conv.Owned.Composing = true;
         conv.Box.Replace("か");            // the conversion's word in the emptied box
         check(conv.Model.Input == "" && conv.Model.InputIsComposing && conv.Model.InputIsUnsent,
-            "inputbox: a conversion open in the emptied box is unsent typing before its text reaches the model (SW-211)");
+            "inputbox: a conversion open in the emptied box is unsent typing before its text reaches the model");
 
         // The text reaches the model.
         conv.Box.Deliver();

@@ -3,12 +3,12 @@ using System.Text.Json.Nodes;
 namespace PelraTia.App.Services;
 
 /// <summary>
-/// Job result from <c>vs-analyze</c> (Section 16.7).
+/// Job result from <c>vs-analyze</c>.
 /// <list type="bullet">
-/// <item><description><see cref="State"/> done/partial/stopped/stale/cancelled/error(/running/missing). State is source of truth (Section 13.4).</description></item>
+/// <item><description><see cref="State"/> done/partial/stopped/stale/cancelled/error(/running/missing). State is source of truth.</description></item>
 /// <item><description><see cref="WaitMin"/> rate limit basis (minutes, only when rate_limit).</description></item>
 /// <item><description><see cref="EtaSec"/> rough remaining estimate (seconds, only while running, may be null).</description></item>
-/// <item><description><see cref="ErrorKey"/> failure reason (Section 18.1.1).</description></item>
+/// <item><description><see cref="ErrorKey"/> failure reason.</description></item>
 /// <item><description><see cref="DoneParts"/> FIX-based frontier (not completed count).</description></item>
 /// <item><description><see cref="PartsTotal"/> total parts. Null if unknown (old job).</description></item>
 /// <item><description><see cref="Resumable"/> shows resume button (stopped/partial).</description></item>
@@ -31,12 +31,12 @@ public sealed class JobResult
     public bool Redoing { get; init; }             // A redo is currently running
     /// <summary>A redo already spent one per-month generation on this record. Further
     /// redoing would stop partway and have to be resumed, so the UI blocks it rather
-    /// than waiting for the run to fail (docs/design.md Section 12.4.2).</summary>
+    /// than waiting for the run to fail.</summary>
     public bool RedoMonthUsedUp { get; init; }
     public IReadOnlyList<RedoPart>? RedoParts { get; init; }
     public bool RedoEdited { get; init; }          // Confirm/edit existence (ML panel)
     public bool ProfileChanged { get; init; }
-    public string Form { get; init; } = "draft";  // draft/keypoints (Section 14.8.1)
+    public string Form { get; init; } = "draft";  // draft/keypoints
     public bool InputProse { get; init; }
     public int? EtaSec { get; init; }
     public int? DoneParts { get; init; }
@@ -88,7 +88,7 @@ public sealed class JobResult
     }
 
     /// <summary>True once the record's monthly redo slot is spent: the month's used
-    /// count has reached its limit (Section 12.4.2).</summary>
+    /// count has reached its limit.</summary>
     public static bool RedoMonthIsUsedUp(JsonObject? redo)
     {
         // The check needs both counts under "month"; if either is missing or not an integer the
@@ -102,11 +102,11 @@ public sealed class JobResult
         return false;
     }
 
-    public IReadOnlyList<DiffPair> Pairs { get; init; } = Array.Empty<DiffPair>(); // Before/after pairs (Section 22.30)
+    public IReadOnlyList<DiffPair> Pairs { get; init; } = Array.Empty<DiffPair>(); // Before/after pairs
 }
 
-/// <summary>A before/after pair shared by the preview's diff view and Reconcile
-/// (Section 17.13, 22.30). The runner supplies both sides verbatim — a missing
+/// <summary>A before/after pair shared by the preview's diff view and Reconcile.
+/// The runner supplies both sides verbatim — a missing
 /// side becomes empty — so the app never truncates or reconstructs them.</summary>
 public sealed record DiffPair(string Before, string After)
 {
@@ -121,12 +121,12 @@ public sealed record DiffPair(string Before, string After)
     }
 }
 
-/// <summary>redo.parts entry (I-DE-051/Three-part tension). Reverts = contiguous run
-/// connecting I (Section 12.4.3.8, blank means no revert part).</summary>
+/// <summary>redo.parts entry. Reverts = contiguous run
+/// connecting I (blank means no revert part).</summary>
 public sealed record RedoPart(int I, int Left, string Head, bool Edited = false, RevertRange? Reverts = null)
 {
     /// <summary>Collects from redo.parts (I/left/head). Excludes invalid entries and duplicate I
-    /// to prevent division by zero (Section 21.14.27).</summary>
+    /// to prevent division by zero.</summary>
     public static IReadOnlyList<RedoPart>? ListFrom(JsonObject? redo)
     {
         if (redo?["parts"] is not JsonArray arr)
@@ -153,11 +153,11 @@ public sealed record RedoPart(int I, int Left, string Head, bool Edited = false,
 
     /// <summary>What this trial would snap back with — the current attempt for a part
     /// never edited, so confirming without touching the box is a call to look at the
-    /// new text rather than an error (Section 12.4.3.8).</summary>
+    /// new text rather than an error.</summary>
     public RevertRange RevertRun => Reverts ?? new RevertRange(I, I);
 }
 
-/// <summary>A contiguous run of parts: From..To inclusive (Section 12.4.3.8).</summary>
+/// <summary>A contiguous run of parts: From..To inclusive.</summary>
 public readonly record struct RevertRange(int From, int To)
 {
     public static RevertRange? FromJson(JsonNode? node)
@@ -171,7 +171,7 @@ public readonly record struct RevertRange(int From, int To)
     }
 }
 
-/// <summary>Split plan (<c>plan-split</c>, Section 16.9). Estimate/confirm only (no rewriting).
+/// <summary>Split plan (<c>plan-split</c>). Estimate/confirm only (no rewriting).
 /// <c>confirm</c> true when exceeding the device's parts limit.</summary>
 public sealed record SplitPlan(int Parts, int EtaSec, bool Confirm)
 {
@@ -185,9 +185,9 @@ public sealed record SplitPlan(int Parts, int EtaSec, bool Confirm)
     }
 }
 
-/// <summary>Local history item (Section 17.10/16.3.1). The app remembers but does not touch the
-/// server (Section 13.5). If <c>job_id</c> still exists on the server, diagnostics/reconstruction
-/// is possible (Section 12.7.1).</summary>
+/// <summary>Local history item. The app remembers but does not touch the
+/// server. If <c>job_id</c> still exists on the server, diagnostics/reconstruction
+/// is possible.</summary>
 public sealed class HistoryItem
 {
     public double At { get; init; }             // Unix seconds
@@ -196,39 +196,39 @@ public sealed class HistoryItem
     public IReadOnlyList<string> Warns { get; init; } = Array.Empty<string>();
     public int Regen { get; init; }
     public bool Edited { get; init; }
-    public string Lang { get; init; } = "ja";    // Target language (Section 14.8.1a)
-    public string Form { get; init; } = "draft"; // Material form (Section 14.8.1)
+    public string Lang { get; init; } = "ja";    // Target language
+    public string Form { get; init; } = "draft"; // Material form
     public string? JobId { get; init; }
 
-    /// <summary>Remaining per-record redo count. Restored from the result (Section 13.5.1,
-    /// I-DE-024). null means not acquired (plan resumption or old job) so only Empty
+    /// <summary>Remaining per-record redo count. Restored from the result.
+    /// null means not acquired (plan resumption or old job) so only Empty
     /// display (not N/max).</summary>
     public int? RedoLeft { get; init; }
 
     /// <summary>The record already spent its one monthly generation on a redo, so a
     /// further redo stops partway and needs resuming rather than succeeding in place —
-    /// the UI blocks it up front (Section 12.4.2).</summary>
+    /// the UI blocks it up front.</summary>
     public bool RedoMonthUsedUp { get; init; }
 
     public IReadOnlyList<RedoPart>? RedoParts { get; init; }
     public bool RedoEdited { get; init; }
 
-    /// <summary>This item ended stopped (Section 12.7.3): restoring reports it as
-    /// stopped with its resume frontier (Section 13.5.1, I-DE-108), choices locked.</summary>
+    /// <summary>This item ended stopped: restoring reports it as
+    /// stopped with its resume frontier, choices locked.</summary>
     public bool Partial { get; init; }
 
     public int? DoneParts { get; init; }
     public int? PartsTotal { get; init; }
 
-    /// <summary>Reason for a failure (ⅤⅠ-A-14). Null for done/stopped. Used for row
+    /// <summary>Reason for a failure. Null for done/stopped. Used for row
     /// tooltips and restoring error diagnostics (<see cref="Diagnostics.DiagnoseStatus"/>).</summary>
     public string? ErrorKey { get; init; }
 
     public string? Stop { get; init; }
 
     /// <summary>The item stopped with at least one part produced, so it can be opened
-    /// as stopped (Section 12.7.5). <c>Partial</c> alone is also true for an empty
-    /// start, whose rows cannot be opened or diagnosed (CI-D-082).</summary>
+    /// as stopped. <c>Partial</c> alone is also true for an empty
+    /// start, whose rows cannot be opened or diagnosed.</summary>
     public bool OpensAsStopped => Partial && DoneParts is > 0;
 
     public static HistoryItem? From(JsonNode node)

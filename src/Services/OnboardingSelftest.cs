@@ -199,7 +199,7 @@ public static class OnboardingSelftest
         check(warm.Warm && warm.Prompt == "wp" && !warm.HasAlts && model.Minimum(warm) == 150 && model.Goal(warm) == 150,
               "onb: piece 0 is the warmup (150 to write, no alternative)");
         check(model.LeadText.Length == 0,
-              "onb: the warmup has no lead line (warmup_lead is not shown, SW-213) (" + model.LeadText + ")");
+              "onb: the warmup has no lead line (warmup_lead is not shown) (" + model.LeadText + ")");
         // A task's goal is the use's len (300) and its minimum is a fixed 180.
         check(second.Prompt == "p1" && second.Scene == 1 && second.Material == "m1" && second.HasAlts &&
               model.Minimum(second) == 180 && model.Goal(second) == 300 && third.Prompt == "p1",

@@ -85,7 +85,7 @@ public static class PastePlanSelftest
         foreach (var c in new[] { "Notepad", "Chrome_WidgetWin_1", "OpusApp", "WindowsForms10.Window.8.app.0.141b42a_r6_ad1", "Edit", "#32770", "", null })
             check(!PastePlan.IsXamlHostClass(c), $"paste plan: '{c ?? "null"}' is not a XAML host");
 
-        say("--- what Alt+C does first (DB-324) ---");
+        say("--- what Alt+C does first ---");
         // A capture already running is refused first, wherever the focus is.
         var wired = true;
         // Busy must win over every combination of own window and terminal, so it is tested first

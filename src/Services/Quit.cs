@@ -17,11 +17,11 @@ public enum TrayCommand
 public enum OnbPhase { Connecting, Unreachable, Intro, Route, Write, Upload, Done }
 
 /// <summary>
-/// <para>What "exit" asks (SW-240 W16), as on the Mac. Plain when nothing is on its way; the split
+/// <para>What "exit" asks, as on the Mac. Plain when nothing is on its way; the split
 /// question when a run in pieces is running and its end is not waiting for the Setup; the file question
-/// when a file run is in the air (SW-240 round 4, 中-7, DB-347・L17). WinSparkle's <c>can_shutdown</c>,
+/// when a file run is in the air. WinSparkle's <c>can_shutdown</c>,
 /// which asks the same question when it is about to restart the app for the Setup, passes the yes on to
-/// WinSparkle, and the yes is remembered for the 2 minutes the Setup can take (DB-345・L15).</para>
+/// WinSparkle, and the yes is remembered for the 2 minutes the Setup can take.</para>
 ///
 /// <para>The two rules — which question, and for how long a yes stands — are plain arithmetic, so the
 /// window's thread and WinSparkle's thread decide them alike, and the self-test checks them.</para>
@@ -36,7 +36,7 @@ public static class QuitRules
         /// <summary>A run in pieces is running and its end is not waiting for the Setup — the split question.</summary>
         Split,
 
-        /// <summary>A file run — the file question (SW-240 round 4, 中-7, DB-347・L17).</summary>
+        /// <summary>A file run — the file question.</summary>
         Files,
     }
 
@@ -58,11 +58,11 @@ public static class QuitRules
     /// <summary>How long a yes to the quit question counts.</summary>
     public static readonly TimeSpan AgreedFor = TimeSpan.FromMinutes(2);
 
-    /// <summary>The buttons' keys: [0] quits anyway, [1] keeps the app running (SW-240 中7).</summary>
+    /// <summary>The buttons' keys: [0] quits anyway, [1] keeps the app running.</summary>
     public static readonly (string Confirm, string Keep) Buttons = ("split_quit_confirm", "split_quit_keep");
 
-    /// <summary>Whether an answer to the question should be remembered as the agreement (DB-343・L14,
-    /// 中2): only a yes to a question about a run. A yes given at once —
+    /// <summary>Whether an answer to the question should be remembered as the agreement:
+    /// only a yes to a question about a run. A yes given at once —
     /// nothing on its way (<see cref="Ask.Plain"/>) — must not be kept, or a run started within the two
     /// minutes would be cut off without being asked about. A no is never kept.</summary>
     public static bool RecordsAgreement(Ask ask, bool yes)
@@ -76,7 +76,7 @@ public static class QuitRules
 }
 
 /// <summary>
-/// The remembered yes to the quit question (SW-240 中7): when it was given, and whether it still stands.
+/// The remembered yes to the quit question: when it was given, and whether it still stands.
 /// An object, not static state, so the self-test can feed it its own clock.
 /// </summary>
 public sealed class QuitAgreement
@@ -92,7 +92,7 @@ public sealed class QuitAgreement
     public void Agree(DateTime nowUtc)
         => Interlocked.Exchange(ref _atTicks, nowUtc.Ticks);
 
-    /// <summary>Lets a remembered agreement go (DB-345・L15, SW-240 round 4, low E): after WinSparkle's
+    /// <summary>Lets a remembered agreement go: after WinSparkle's
     /// error or cancel the restart never comes, so the next request is asked again.</summary>
     public void Forget() => Interlocked.Exchange(ref _atTicks, 0);
 
@@ -108,14 +108,14 @@ public sealed class QuitAgreement
 }
 
 /// <summary>
-/// The window rules' self-test (SW-240 W16/W22/W23), driven from the entry's self-test like the other
+/// The window rules' self-test, driven from the entry's self-test like the other
 /// *Selftest methods — the rule tables are plain arithmetic, no window needed.
 /// </summary>
 public static class WindowRulesSelftest
 {
     public static void Run(Action<bool, string> check, Action<string> say)
     {
-        say("--- the hotkey toast (SW-240 W22) ---");
+        say("--- the hotkey toast ---");
         check(HudRules.StayMs(1) == 2500, "hud: one line stays 2.5 s (the Mac's)");
         // 2500 + 1200×1 = 3700 and 2500 + 1200×2 = 4900.
         check(HudRules.StayMs(2) == 3700 && HudRules.StayMs(3) == 4900, "hud: 1.2 s more for every line past the first");
@@ -135,7 +135,7 @@ public static class WindowRulesSelftest
         // The gap is 20×1.25 = 25, and the area's own origin is added to both coordinates.
         check(o.X == 2925 && o.Y == 1099, "hud: a work area that does not start at 0 (a second screen, a taskbar on top): its own corner");
 
-        say("--- the person-icon menu (SW-240 W17/W23) ---");
+        say("--- the person-icon menu ---");
         check(MenuRules.AccountItems(true) && !MenuRules.AccountItems(false), "menu: the account's items only with the cloud engine");
         var (shown, enabled) = MenuRules.CheckUpdates(storeBuild: false, running: true, checking: false);
         check(shown && enabled, "menu: updates: running and idle: shown and pressable");
@@ -153,7 +153,7 @@ public static class WindowRulesSelftest
         // A now earlier than the stamp fails the now >= at test.
         check(!MenuRules.StillChecking(t, t.AddSeconds(-5)), "menu: a clock set back does not keep the item off");
 
-        say("--- what quitting asks (SW-31, SW-240 W16, DB-324 中-7・L8) ---");
+        say("--- what quitting asks ---");
         check(QuitRules.For(false, false) == QuitRules.Ask.Plain && QuitRules.Keys(QuitRules.Ask.Plain) is null,
             "quit: nothing on its way: the plain question (the menu's), no run's question");
         check(QuitRules.For(true, false) == QuitRules.Ask.Split
@@ -161,13 +161,13 @@ public static class WindowRulesSelftest
             "quit: a run in pieces: the split question");
         check(QuitRules.For(false, true) == QuitRules.Ask.Files
             && QuitRules.Keys(QuitRules.Ask.Files) is ("files_quit_title", "files_quit_body"),
-            "quit: a file run: the file question (中-7)");
+            "quit: a file run: the file question");
         // In For, a file run is tested first, so it wins over a split run.
         check(QuitRules.For(true, true) == QuitRules.Ask.Files, "quit: both (cannot happen): the file run's question");
         check(QuitRules.Buttons is ("split_quit_confirm", "split_quit_keep"), "quit: either question has the split question's two buttons");
         var then = new DateTime(2026, 10, 28, 22, 0, 0, DateTimeKind.Utc);
         check(!QuitRules.AgreementHolds(null, then), "quit: no yes given: nothing stands");
-        check(QuitRules.AgreementHolds(then, then.AddSeconds(5)), "quit: a yes to the update 5 s ago stands (the Setup's signal is not asked again, L8)");
+        check(QuitRules.AgreementHolds(then, then.AddSeconds(5)), "quit: a yes to the update 5 s ago stands (the Setup's signal is not asked again)");
         // The end is exclusive, so exactly AgreedFor after the yes no longer holds.
         check(!QuitRules.AgreementHolds(then, then + QuitRules.AgreedFor), "quit: a yes stands no longer than its while");
         check(!QuitRules.AgreementHolds(then, then.AddSeconds(-1)), "quit: a clock set back does not make an old yes stand");
@@ -179,19 +179,19 @@ public static class WindowRulesSelftest
         check(qa.Holds(then.AddSeconds(1)) && !qa.Holds(then.AddMinutes(3)), "quit: the agreement holds for its while, then goes");
         qa.Agree(then);
         qa.Forget();
-        check(!qa.Holds(then.AddSeconds(1)), "quit: WinSparkle's error or cancel after the yes lets it go at once: the next request is asked again (round 4, low E)");
+        check(!qa.Holds(then.AddSeconds(1)), "quit: WinSparkle's error or cancel after the yes lets it go at once: the next request is asked again");
         // A Forget on an empty agreement only writes zero again, and a new Agree then stands as
         // usual.
         qa.Forget(); qa.Agree(then.AddSeconds(10));
         check(qa.Holds(then.AddSeconds(11)), "quit: after a forget, a new yes stands again (and a second forget is no harm)");
         // Only a yes to the split or file question is kept. A plain yes is not, so a run started
         // within the two minutes is still asked about.
-        check(!QuitRules.RecordsAgreement(QuitRules.Ask.Plain, true), "quit: a yes given at once (nothing on its way) is not kept: a run started next is asked about (L8, round 3)");
+        check(!QuitRules.RecordsAgreement(QuitRules.Ask.Plain, true), "quit: a yes given at once (nothing on its way) is not kept: a run started next is asked about");
         check(QuitRules.RecordsAgreement(QuitRules.Ask.Files, true) && QuitRules.RecordsAgreement(QuitRules.Ask.Split, true),
             "quit: a yes to the question about a run, asked, is kept for the Setup's signal");
         check(!QuitRules.RecordsAgreement(QuitRules.Ask.Files, false) && !QuitRules.RecordsAgreement(QuitRules.Ask.Split, false), "quit: a no is never kept");
 
-        say("--- the start-up problem (SW-240 W19) ---");
+        say("--- the start-up problem ---");
         check(AppModel.StartupProblemLines(null, null).Count == 0, "startup: nothing unreadable, nothing failed: no dialog");
         var both = AppModel.StartupProblemLines("C:\\copy\\app_strings.ja.json: unexpected end", "C:\\state\\server.out");
         check(both.Count == 2 && both[0].StartsWith("C:\\copy\\", StringComparison.Ordinal) && both[1] == "C:\\state\\server.out",

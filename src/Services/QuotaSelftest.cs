@@ -11,7 +11,7 @@ using System.Text.Json;
 namespace PelraTia.App.Services;
 
 /// <summary>
-/// The month's allowance (HQ-106 / SW-186), the band for it coming up, and the
+/// The month's allowance, the band for it coming up, and the
 /// screen not warming an engine that cannot answer. Reached only by
 /// <c>--selftest-quota</c>.
 /// </summary>
@@ -40,7 +40,7 @@ public static class QuotaSelftest
         string Date(double ms) => Fmt.ShortDate(ms);
 
         line("");
-        line("--- the month's allowance (HQ-106 / SW-186) ---");
+        line("--- the month's allowance ---");
 
         // 1. account.quota is read, field for field; anything short of a whole
         //    reading is no reading at all.
@@ -59,7 +59,7 @@ public static class QuotaSelftest
               && StatusSnapshot.From(JsonNode.Parse("{\"model_ok\": true, \"engine\": \"cloud\", \"account\": {\"signed_in\": true}}")) ?.Quota == null,
             "quota: null, an unknown unit, a negative or non-number left, no extra, or no quota at all is no reading");
 
-        // Words are a unit as well as characters (SW-209), and what is absent is off.
+        // Words are a unit as well as characters, and what is absent is off.
         check(Parse("{\"unit\": \"words\", \"left\": 5, \"extra\": {\"left\": 0, \"next_expires_at\": null}, \"notice\": \"later\"}") is
                   { Unit: "words", Notice: null, ResetsAt: null, ExtraNextExpiresAt: null, CanBuyExtra: false, CanUpgrade: false },
               "quota: words are a unit; a notice other than near/out is nothing; what is absent is off");
@@ -193,7 +193,7 @@ public static class QuotaSelftest
             check(buyWords == "quota_out_body_buy_words" && m.QuotaOutBodyKey == "quota_out_body_upgrade",
                 $"quota: counted in words, buy only → its words twin; upgrade only has no twin ({buyWords} / {m.QuotaOutBodyKey})");
 
-            // The buttons lead to the account page, on the ?buy= of what they buy (SW-189).
+            // The buttons lead to the account page, on the ?buy= of what they buy.
             string fromExtra = QuotaPage.UrlFor("ja", QuotaBuy.Extra);
             check(fromExtra == AccountPage.UrlFor("ja") + "?buy=extra"
                   && QuotaPage.UrlFor("ja", QuotaBuy.Upgrade) == AccountPage.UrlFor("ja") + "?buy=upgrade"
@@ -201,7 +201,7 @@ public static class QuotaSelftest
                   && QuotaPage.UrlFor("de", QuotaBuy.Extra) != fromExtra,
                 "quota: the buttons lead to the account page with ?buy=extra / ?buy=upgrade, in the screen's language (" + fromExtra + ")");
 
-            // Coming back to the front falls to the store's own look (SW-191) — and spends the mark, so
+            // Coming back to the front falls to the store's own look — and spends the mark, so
             // the next time does not ask again; the test of bringing the window forward is its own.
             var returned = new DateTime(2026, 10, 20, 12, 0, 0, DateTimeKind.Utc);
             // The mark is set five minutes before the return, which falls inside the window where
@@ -218,7 +218,7 @@ public static class QuotaSelftest
             // Clears the mark, so the warming checks that follow start without one.
             m.MarkQuotaBuyOpenedForSelftest(null);
 
-            // 4. The warming rule (SW-274): an engine is warmed as the rewrite screen comes forward,
+            // 4. The warming rule: an engine is warmed as the rewrite screen comes forward,
             //    never on a greeting (the old trigger, the account greeting, was the defect — a cold
             //    purchase's only token is the rewrite), for the writing language, only while the
             //    today's cloud path is true, and not while the reply window cannot accept one. The
@@ -244,7 +244,7 @@ public static class QuotaSelftest
             // The rewrite screen is marked as showing here, so bringing the window forward has
             // every other condition met and still must not ask.
             m.WindowActivated(returned);
-            check(WaitWarmAsked(0) == 0, "warm: coming back to the front sends nothing (SW-274)");
+            check(WaitWarmAsked(0) == 0, "warm: coming back to the front sends nothing");
 
             m.Tab = AppModel.AppTab.Onboarding;
             check(WaitWarmAsked(0) == 0, "warm: the onboarding screen does not ask");

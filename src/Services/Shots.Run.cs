@@ -403,7 +403,7 @@ public static partial class Shots
                 // chosen and held back.
                 m.ShowIntroForShots(GuideInfo.From(JsonNode.Parse(
                     "{\"signed_in\": true, \"has_style\": true, \"train\": " + train + ", \"training\": null, \"uses\": {}, \"error\": null}")), use);
-                saved += await Shoot(page, lang, id, log, onb.PageForShots, "shots-only: ShowIntroForShots (a use chosen and held back, HQ-127)");
+                saved += await Shoot(page, lang, id, log, onb.PageForShots, "shots-only: ShowIntroForShots (a use chosen and held back)");
             }
             // No answer at all must still draw the guide panel.
             m.ShowIntroForShots(null, null);

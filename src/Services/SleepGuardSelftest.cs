@@ -9,7 +9,7 @@ public static class SleepGuardSelftest
 {
     public static void Run(Action<bool, string> check, Action<string> say)
     {
-        say("--- keeping the PC awake while a rewrite runs (SW-31) ---");
+        say("--- keeping the PC awake while a rewrite runs ---");
         {
             var calls = new List<bool>();
             // A list stands in for the system call, so the exact edges passed on can be checked

@@ -8,24 +8,24 @@ namespace PelraTia.App.Services;
 
 public static class SplitModelSelftest
 {
-    // The screen's say about a run that comes back already in pieces (SW-31):
+    // The screen's say about a run that comes back already in pieces:
     // it keeps its form with an estimate, and without one it reads what it read.
-    // "and how long" (SW-35): a run that will write several pieces says, once
+    // "and how long": a run that will write several pieces says, once
     // the measurement has come back, how long the rest takes.
-    // "stop what is running" (SW-39): a run of several pieces is one that
+    // "stop what is running": a run of several pieces is one that
     // closing asks about, and a run of one piece is not.
     public static void Run(Action<bool, string> check, Action<string> say)
     {
-        say("--- a draft written in pieces: the model (SW-31) ---");
+        say("--- a draft written in pieces: the model ---");
         var raw = new Dictionary<string, string>
         {
-            // What the screen wording check requires of every screen (S90):
+            // What the screen wording check requires of every screen:
             ["progress_chunks_pattern"] = "piece {i} of {n}",
             ["progress_chunks_eta_pattern"] = "piece {i} of {n}, about {min} min left",
             ["split_stopped_pattern"] = "{i} of {n} pieces written",
             ["status_error_network"] = "no network",
             ["status_error_generic"] = "went wrong",
-            // "say which piece, again" (SW-32) — wchk reads its own words even
+            // "say which piece, again" — wchk reads its own words even
             // when nothing is shown, so they are here too.
             ["redo_left_pattern"] = "{n} redos left",
             ["status_error_redo_limit_item"] = "no redo left",
@@ -59,7 +59,7 @@ public static class SplitModelSelftest
             check(m.StatusLine == "piece 3 of 5",
                 "split model: without an estimate it is the line it always was: " + m.StatusLine);
 
-            // And the stop (SW-39): a run of five pieces is one that closing
+            // And the stop: a run of five pieces is one that closing
             // asks about; a run of one piece is not.
             check(m.HasLongRunInFlight, "split model: a run of five pieces is one that closing asks about");
             m.ApplyPolledForSelftest(JobResult.From(JsonNode.Parse(
@@ -68,7 +68,7 @@ public static class SplitModelSelftest
             // depends on the latest progress.
             check(!m.HasLongRunInFlight, "split model: a run of one piece is not");
 
-            // A run that stops after writing pieces (SW-31). The screen keeps
+            // A run that stops after writing pieces. The screen keeps
             // the pieces and, where the server says so, the way on; half a
             // text is not pasted, and a new run forgets them.
             m.SetJobIdForSelftest("job1");
@@ -88,7 +88,7 @@ public static class SplitModelSelftest
             check(m.SplitStoppedLine.Length > 0 && !m.CanResume, "split model: no button where the server did not say resumable");
 
             // A run the person stops (canceled) CAN still be resumable — the
-            // server keeps the pieces it finished (SW-31 / SW-60 P81).
+            // server keeps the pieces it finished.
             m.BeginRunForSelftest();
             m.SetJobIdForSelftest("job3");
             m.ApplyPolledForSelftest(JobResult.From(JsonNode.Parse(
@@ -113,7 +113,7 @@ public static class SplitModelSelftest
             m.BeginRunForSelftest();                     // the person ran something again: today's run forgets
             check(m.SplitStoppedLine.Length == 0 && !m.CanResume && m.StatusLine != "", "split model: a new run forgets the last one's stop");
 
-            // Sign-out (SW-56 P58): a stopped run is no account's — the pieces,
+            // Sign-out: a stopped run is no account's — the pieces,
             // the way on and the plan line go.
             m.ApplyPolledForSelftest(JobResult.From(JsonNode.Parse(
                 "{\"state\":\"error\",\"error\":\"status_error_network\",\"partial\":\"ab\",\"done_parts\":2,\"parts_total\":5,\"resumable\":true}")));
@@ -131,34 +131,34 @@ public static class SplitModelSelftest
             m.DisconnectForSelftest();
         }
 
-        // 「意味が変わった」，かたまりごとに (SW-32): with the list, a result
+        // 「意味が変わった」，かたまりごとに: with the list, a result
         // written in pieces asks which one; a result written whole stays
         // exactly as it has been.
         RedoByPart(check, say);
 
-        // When the writing stops (SW-37): what stopped it is one line, whatever
+        // When the writing stops: what stopped it is one line, whatever
         // was written stays copyable, and "意味が変わった" still works per
         // piece on it.
         StoppedScreen(check, say);
 
-        // A history row that stopped part way (SW-43): opening it is the stopped
+        // A history row that stopped part way: opening it is the stopped
         // screen of the run, with the row's own reason and numbers — no redo,
         // no again, nothing to send.
         PartialHistoryRow(check, say);
     }
 
-    // "意味が変わった，かたまりごとに" (SW-32): with the list, a result written
+    // "意味が変わった，かたまりごとに": with the list, a result written
     // in pieces asks which one, and a piece that was corrected asks before it
-    // is sent (SW-57); a result written whole stays exactly as it has been.
+    // is sent; a result written whole stays exactly as it has been.
     static void RedoByPart(Action<bool, string> check, Action<string> say)
     {
         // Every answer here parses and is treated as a final poll result.
         static JobResult Done(string json) => JobResult.From(JsonNode.Parse(json)!);
 
-        say("--- 意味が変わった, piece by piece: the model (SW-32) ---");
+        say("--- 意味が変わった, piece by piece: the model ---");
         var raw = new Dictionary<string, string>
         {
-            // What the screen wording check requires of every screen (S90): these
+            // What the screen wording check requires of every screen: these
             // must be words the two rows already say, never key names or English words.
             ["redo_left_pattern"] = "{n} redos left",        // "あと N 回"
             ["status_error_redo_limit_item"] = "no redo left",
@@ -166,7 +166,7 @@ public static class SplitModelSelftest
             ["redo_part_title"] = "Which part?",             // 「どの部分ですか」
             ["redo_part_row_pattern"] = "{i}. {head}",       // "part N, what it begins with"
             ["redo_part_left_pattern"] = "{n} left",         // "あと N"
-            // What a correction taking part of a result back costs (SW-57): the
+            // What a correction taking part of a result back costs: the
             // question built from the server's numbers — they run from one, as
             // the rows do.
             ["redo_revert_part_pattern"] = "part {i} was corrected",  // 「第 i 改は変更されています」
@@ -294,7 +294,7 @@ public static class SplitModelSelftest
             var asked = new List<RevertAsk>();
             m.RevertAsked += asked.Add;
 
-            // 意味が変わった, vol. 2 (SW-57): a piece that was corrected asks
+            // 意味が変わった, vol. 2: a piece that was corrected asks
             // first, naming what goes back with it — and the list marks it.
             m.BeginRunForSelftest();
             m.SetJobIdForSelftest("j5");
@@ -431,7 +431,7 @@ public static class SplitModelSelftest
         }
     }
 
-    // A stopped run (SW-37 / SW-39): one line says why, the way on is there
+    // A stopped run: one line says why, the way on is there
     // only where the server says resumable, what was written can be copied,
     // 意味が変わった works per piece, and a purchase or wait stop is asked
     // about again.
@@ -439,11 +439,11 @@ public static class SplitModelSelftest
     {
         static JobResult R(string json) => JobResult.From(JsonNode.Parse(json)!);
 
-        say("--- a stopped run: the reason, asking again, copy and 意味が変わった (SW-37) ---");
+        say("--- a stopped run: the reason, asking again, copy and 意味が変わった ---");
         var raw = new Dictionary<string, string>
         {
             ["split_stopped_pattern"] = "{i} of {n} pieces written",
-            // What the screen wording check requires of every screen (S90):
+            // What the screen wording check requires of every screen:
             ["split_stop_purchase"] = "buy to go on",
             ["split_stop_wait"] = "wait a little",
             ["split_stop_wait_pattern"] = "about {minutes} min",
@@ -463,7 +463,7 @@ public static class SplitModelSelftest
         };
         m.UseStringsForSelftest(strings);
         m.UseBackendForSelftest(new Backend("http://127.0.0.1:1"));   // 🔐 nothing goes to the network
-        // "say how long, then quiet" (SW-51): the delay is set far off while
+        // "say how long, then quiet": the delay is set far off while
         // these tests run, and put back afterwards.
         AppModel.StoppedNowDelayMs = 600000;
 
@@ -547,7 +547,7 @@ public static class SplitModelSelftest
                 "stopped again: a run begun since is not touched by a late answer");
 
             // Coming to the front of the window asks again about a purchase
-            // stop, and not about a limit (SW-37).
+            // stop, and not about a limit.
             m.SetJobIdForSelftest("s1");
             m.ApplyPolledForSelftest(R(StoppedJob("\"stop\":\"limit\"")));
             // Activation is given the current UTC time. Whether it asks again depends on the
@@ -565,7 +565,7 @@ public static class SplitModelSelftest
             check(!m.StoppedRefetchPending && m.StopReasonLine.Length == 0 && !m.CanCopy && !m.RedoOffered,
                 "stopped: a sign-out forgets the stop, stops asking, and takes the buttons away");
 
-            // The wait minutes (SW-41): a wait stop that says how long says the
+            // The wait minutes: a wait stop that says how long says the
             // minutes, asking again follows the number, an answer without it
             // goes back to the plain line, and the end of the wait is the button.
             m.BeginRunForSelftest();
@@ -707,7 +707,7 @@ public static class SplitModelSelftest
          + extra + ",\"redo\":{\"root\":\"" + id + "\",\"left\":2,\"parts\":"
          + "[{\"i\":1,\"left\":1,\"head\":\"first\"},{\"i\":2,\"left\":1,\"head\":\"second\"}]}}";
 
-    // A row that stopped part way is not a result (SW-43): its mark, pieces,
+    // A row that stopped part way is not a result: its mark, pieces,
     // reason and kind of stop are read, and opening it is the stopped screen
     // of a run — with nothing to send, nothing to run again, and no redo.
     static void PartialHistoryRow(Action<bool, string> check, Action<string> say)
@@ -715,11 +715,11 @@ public static class SplitModelSelftest
         // The null-forgiving operators assume every JSON literal here parses and yields a row.
         static HistoryItem H(string json) => HistoryItem.From(JsonNode.Parse(json)!)!;
 
-        say("--- a history row that stopped part way (SW-43) ---");
+        say("--- a history row that stopped part way ---");
         var raw = new Dictionary<string, string>
         {
             ["split_stopped_pattern"] = "{i} of {n} pieces written",
-            // What the screen wording check requires of every screen (S90):
+            // What the screen wording check requires of every screen:
             ["history_partial_tag"] = "part way",
             ["history_partial_note"] = "stopped before the end",
             ["history_restore_hint"] = "open",

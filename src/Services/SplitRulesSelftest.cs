@@ -6,7 +6,7 @@ using Sj = System.Text.Json;
 
 namespace PelraTia.App.Services;
 
-/// <summary>SelfTest §42: a draft split to fit the output limit — when the plan is asked (500 units up), the minutes
+/// <summary>SelfTest: a draft split to fit the output limit — when the plan is asked (500 units up), the minutes
 /// the screen says, the confirmation (only where the server asks), the pieces a stop wrote, the pieces that can be redone,
 /// and the closing asked about (only with a run in pieces going).</summary>
 public static class SplitRulesSelftest {
@@ -14,7 +14,7 @@ public static class SplitRulesSelftest {
     //    <param name="say">reports a line that is not a check</param>
 
     public static void Run(Action<bool, string> check, Action<string> say) {
-        say("--- a draft written in pieces (SW-31) ---");
+        say("--- a draft written in pieces ---");
         // The threshold is inclusive: 499 units asks no plan and 500 does.
         check(!SplitRules.AsksPlan(0) && !SplitRules.AsksPlan(499), "split: under 500 units no plan is asked");
         check(SplitRules.AsksPlan(500) && SplitRules.AsksPlan(30000), "split: from 500 units the plan is asked");
@@ -50,20 +50,20 @@ public static class SplitRulesSelftest {
         // The note line needs a plan of more than one piece.
         check(!SplitRules.ShowsNote(p1) && !SplitRules.ShowsNote(null), "split: no line for one piece, none for no plan");
         check(SplitRules.ShowsNote(pB) && SplitRules.ShowsNote(pM), "split: the line for a plan of pieces");
-        // The line names the plan's minutes, and the start is confirmed only where the server asks (§42.1)
+        // The line names the plan's minutes, and the start is confirmed only where the server asks
         check(SplitRules.PlanMinutes(pB) == 15 && SplitRules.PlanMinutes(pM) == 5, "split: the line's minutes are the plan's");
         // A split plan without an estimate still says at least 1 minute, by the same rounding as
         // EtaMinutes.
         check(SplitRules.PlanMinutes(new SplitPlan(2, 0, false)) == 1, "split: a plan of pieces without an estimate says 1 min at least");
         check(SplitRules.Confirms(pB) && !SplitRules.Confirms(pM) && !SplitRules.Confirms(p1) && !SplitRules.Confirms(null), "split: it is asked before starting only where the server says confirm");
 
-        // While the pieces go by, the line names the minutes left (§42.1): only for a run of more than one piece with an estimate
+        // While the pieces go by, the line names the minutes left: only for a run of more than one piece with an estimate
         check(SplitRules.ShowsEta(3, 600) && SplitRules.ShowsEta(2, 60), "split: a run in pieces with an estimate names the time left");
         // A null or zero estimate hides the time left even when the run has several pieces.
         check(!SplitRules.ShowsEta(3, null) && !SplitRules.ShowsEta(3, 0), "split: no estimate, no time left on the line");
         check(!SplitRules.ShowsEta(1, 600) && !SplitRules.ShowsEta(0, 600), "split: a run of one piece names none");
 
-        // The job answer's pieces: the server's estimate, the laps and what was written (§42.1)
+        // The job answer's pieces: the server's estimate, the laps and what was written
         JobResult? running = JobResult.From(Sj.Nodes.JsonNode.Parse(
             "{\"state\":\"running\",\"partial\":\"ab\",\"progress\":{\"chunk\":2,\"chunks\":5},\"eta_sec\":1500}"));
         check(running is { EtaSec: 1500, Chunk: 2, Chunks: 5, Resumable: false, DoneParts: null },
@@ -112,7 +112,7 @@ public static class SplitRulesSelftest {
         check(!SplitRules.QuitNeedsConfirm(false, 5),
             "split: closing with nothing running is not");
 
-        // Job answer's pieces still to redo (SW-30 S9): the button is shown only where the server listed them
+        // Job answer's pieces still to redo: the button is shown only where the server listed them
         JobResult? wholeDone = JobResult.From(Sj.Nodes.JsonNode.Parse(
             "{\"state\":\"done\",\"output\":\"abc\",\"redo\":{\"root\":\"j1\",\"left\":2}}"));
         // A redo view without "parts" keeps the count but leaves RedoParts null, so the screen
@@ -183,7 +183,7 @@ public static class SplitRulesSelftest {
         check(SplitRules.HeadOneLine("a\nb\r\nc") == "a b c" && SplitRules.HeadOneLine("  x ") == "x" && SplitRules.HeadOneLine("") == "",
             "redo parts: the head is one line");
 
-        // A result whose pieces were corrected (SW-30 S10): the mark and the run each piece takes back
+        // A result whose pieces were corrected: the mark and the run each piece takes back
         JobResult? corrected = JobResult.From(Sj.Nodes.JsonNode.Parse(
             "{\"state\":\"done\",\"redo\":{\"left\":2,\"parts\":[{\"i\":1,\"left\":1,\"head\":\"a\"},"
             + "{\"i\":2,\"left\":1,\"head\":\"b\",\"edited\":true,\"reverts\":[2,3]},"
@@ -223,7 +223,7 @@ public static class SplitRulesSelftest {
             && !HistoryItem.From(Sj.Nodes.JsonNode.Parse("{\"id\":\"j\",\"redo\":{\"left\":1}}"))!.RedoEdited
             && HistoryItem.From(Sj.Nodes.JsonNode.Parse("{\"id\":\"j\",\"redo\":{\"left\":1,\"parts\":[{\"i\":1,\"left\":1,\"edited\":true,\"reverts\":[1,1]}]}}"))!.RedoParts![0] is { Edited: true },
             "redo edited: a history row says it too");
-        // What the screen asks before it sends (SW-30 S10): a corrected piece, or a corrected result written whole
+        // What the screen asks before it sends: a corrected piece, or a corrected result written whole
         check(SplitRules.NeedsRevertConfirm(corrected.RedoParts, false, 2) && SplitRules.NeedsRevertConfirm(corrected.RedoParts, false, 4)
                 && !SplitRules.NeedsRevertConfirm(corrected.RedoParts, false, 1) && !SplitRules.NeedsRevertConfirm(corrected.RedoParts, false, null)
                 && !SplitRules.NeedsRevertConfirm(corrected.RedoParts, false, 9),
@@ -231,12 +231,12 @@ public static class SplitRulesSelftest {
         // Without a list, the result-level edited flag alone decides.
         check(SplitRules.NeedsRevertConfirm(null, true, null) && !SplitRules.NeedsRevertConfirm(null, false, null),
             "redo edited: a result written whole is asked about when it was corrected");
-        // The words that ask, by what will be taken back (SW-30 S14): the whole result, a piece alone, a run the corrections reach
+        // The words that ask, by what will be taken back: the whole result, a piece alone, a run the corrections reach
         check(SplitRules.RevertBodyKey(2, new RevertRange(2, 2)) == "redo_revert_part_pattern" && SplitRules.RevertBodyKey(2, null) == "redo_revert_part_pattern"
                 && SplitRules.RevertBodyKey(2, new RevertRange(2, 3)) == "redo_revert_run_pattern" && SplitRules.RevertBodyKey(3, new RevertRange(2, 3)) == "redo_revert_run_pattern"
                 && SplitRules.RevertBodyKey(null, null) == "redo_revert_whole_body",
             "redo edited: a piece alone, a run, or the whole result each have their own words");
-        // What a stopped assembly says (SW-30 S14): which line, and whether there is a stop to show
+        // What a stopped assembly says: which line, and whether there is a stop to show
         check(SplitRules.StopReasonKey("purchase") == "split_stop_purchase" && SplitRules.StopReasonKey("wait") == "split_stop_wait" && SplitRules.StopReasonKey("limit") == "split_stop_limit"
                 && SplitRules.StopReasonKey("stop") == "split_stop_other",
             "stop: purchase, wait and limit each say their own line, 「stop」 the plain one");
@@ -253,16 +253,16 @@ public static class SplitRulesSelftest {
         check(SplitRules.StopKind("purchase", false) == "purchase" && SplitRules.StopKind("purchase", true) == null
                 && SplitRules.StopKind(null, false) == null && SplitRules.StopKind("", false) == null,
             "stop: a resumable run has no stop to show, and a stop from before the field has none");
-        // The way on is the server's word, not a stop's kind (SW-30 S17): where there is a stop nothing can go on, and a stop from before the field is as a stop always was
+        // The way on is the server's word, not a stop's kind: where there is a stop nothing can go on, and a stop from before the field is as a stop always was
         check(!SplitRules.OffersResume("error", 2, true, "purchase") && !SplitRules.OffersResume("canceled", 2, false, "wait")
                 && SplitRules.OffersResume("error", 2, true, null) && SplitRules.OffersResume("error", 2, true, null),
             "stop: the way on is not offered where there is a stop");
-        // The screen asks again while it is shown (SW-30 S17): only for a purchase or a wait
+        // The screen asks again while it is shown: only for a purchase or a wait
         check(SplitRules.RefetchesWhileStopped("purchase") && SplitRules.RefetchesWhileStopped("wait")
                 && !SplitRules.RefetchesWhileStopped("limit") && !SplitRules.RefetchesWhileStopped("stop")
                 && !SplitRules.RefetchesWhileStopped("brand-new") && !SplitRules.RefetchesWhileStopped(null),
             "stop: only purchase and wait are asked about again while the screen is shown");
-        // How long the wait is (SW-30 S20): the line with the server's minutes; 0 and an answer that says none keep
+        // How long the wait is: the line with the server's minutes; 0 and an answer that says none keep
         // the old line so an answer from before the number still reads
         check(SplitRules.StopReasonKey("wait", 3) == "split_stop_wait_pattern" && SplitRules.StopReasonKey("wait", 1) == "split_stop_wait_pattern"
                 && SplitRules.StopReasonKey("wait", null) == "split_stop_wait",
@@ -283,13 +283,13 @@ public static class SplitRulesSelftest {
             && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":null}"))!.WaitMin == null,
             "wait_min: a whole number from 1 is read; absent, 0, a negative, a word, a fraction and null are not");
         check(true, "stop: the question is asked about every ten seconds");
-        // A stopped result's pieces, as the server sent them (SW-30 S14)
+        // A stopped result's pieces, as the server sent them
         JobResult? stoppedParts = JobResult.From(Sj.Nodes.JsonNode.Parse(
             "{\"state\":\"error\",\"error\":\"status_error_not_entitled\",\"partial\":\"ab\",\"done_parts\":2,\"parts_total\":5,"
             + "\"stop\":\"purchase\",\"redo\":{\"root\":\"j1\",\"left\":2,\"parts\":[{\"i\":1,\"left\":1,\"head\":\"a\"},{\"i\":2,\"left\":1,\"head\":\"b\"}]}}"));
         check(stoppedParts is { Stop: "purchase", Resumable: false, DoneParts: 2, RedoParts: { Count: 2 } },
             "stop: the stop and the pieces of a stopped result are read");
-        // The pieces a stopped assembly wrote last time can be redone too (SW-30 S20): asked only with some written
+        // The pieces a stopped assembly wrote last time can be redone too: asked only with some written
         check(SplitRules.OffersStoppedRedo(stoppedParts.DoneParts, stoppedParts.RedoParts)
                 && !SplitRules.OffersStoppedRedo(0, stoppedParts.RedoParts) && !SplitRules.OffersStoppedRedo(2, null)
                 && !SplitRules.OffersStoppedRedo(null, stoppedParts.RedoParts),
@@ -300,7 +300,7 @@ public static class SplitRulesSelftest {
             && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":7}"))!.Stop == "stop"
             && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"\"}"))!.Stop == "stop",
             "stop: no field is no stop; a field that is not a word is the plain stop");
-        // The redo request (SW-30 S14): the body lines its pieces up with the server's
+        // The redo request: the body lines its pieces up with the server's
         check(Backend.RedoBody("j1", 2, true).ToJsonString() == "{\"id\":\"j1\",\"part\":2,\"revert\":true}"
                 && Backend.RedoBody("j1", null, true).ToJsonString() == "{\"id\":\"j1\",\"revert\":true}"
                 && Backend.RedoBody("j1", 2, false).ToJsonString() == "{\"id\":\"j1\",\"part\":2}",

@@ -11,7 +11,7 @@ public static class TraySelftest
 {
     public static void Run(Action<bool, string> check, Action<string> say)
     {
-        say("--- the notification-area menu (SW-240) ---");
+        say("--- the notification-area menu ---");
 
         // MenuText: the caption escapes a '&' itself (the menu draws one as an underline).
         // Build(): the rows in the Mac's order, the account ones only when there is one, the unload
@@ -183,7 +183,7 @@ public static class TraySelftest
         LoginItemSelftest(check);
     }
 
-    /// <summary>The shortcut's backing file (SW-305): that the placed shortcut means the item, and
+    /// <summary>The shortcut's backing file: that the placed shortcut means the item, and
     /// that removing it turns the item off again — on a folder of its own, so nothing in the user's
     /// Startup folder is written.</summary>
     static void LoginItemSelftest(Action<bool, string> check)

@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace PelraTia.App.Services;
 
-/// <summary>The trial before delivery (A-6 案 B): the candidates the status reports, the
+/// <summary>The trial before delivery: the candidates the status reports, the
 /// switcher's source, the monthly_result notices, the menu's titles and the style row.</summary>
 public static class TrialSelftest
 {
@@ -14,7 +14,7 @@ public static class TrialSelftest
     public static void Run(Action<bool, string> check, Action<string> line)
     {
         line("");
-        line("--- the trial before delivery (A-6 案 B) ---");
+        line("--- the trial before delivery ---");
 
         // -- the signed-in home -------------------------------------------------
         var s = StatusSnapshot.From(System.Text.Json.Nodes.JsonNode.Parse(
@@ -39,7 +39,7 @@ public static class TrialSelftest
         // null.
         check(StatusSnapshot.From(System.Text.Json.Nodes.JsonNode.Parse("""{"model_ok": true}"""))
                   ?.Candidates.Count == 0,
-            "trial: a server before A-6 has no candidates");
+            "trial: an older server has no candidates");
 
         // Only a key from the five, under an object with ok true, comes back. A known-looking but
         // unlisted key, a missing ok and a null object all give null.
@@ -116,15 +116,15 @@ public static class TrialSelftest
             // This leaves the model with one candidate, which the next check reads.
             check(!m.CanSwitchProfile, "trial: one style, no switch");
 
-            // SW-274: one candidate left must still be choosable through the button.
+            // One candidate left must still be choosable through the button.
             check(m.CanChooseTried,
-                "trial: one candidate, 「この候補に決める」 still pressable (SW-274)");
-            // SW-274: no candidate, no button to press.
+                "trial: one candidate, 「この候補に決める」 still pressable");
+            // No candidate, no button to press.
             m.IngestStatusForSelftest(Any(current: "p1", cs: Array.Empty<Candidate>()));
             // With no candidates at all, the choose button is disabled even though a style is in
             // use.
             check(!m.CanChooseTried,
-                "trial: no candidate, 「この候補に決める」 not pressable (SW-274)");
+                "trial: no candidate, 「この候補に決める」 not pressable");
             // This restores the one-candidate state after the empty case.
             m.IngestStatusForSelftest(Any(current: "p1", cs: [a]));
 
@@ -141,7 +141,7 @@ public static class TrialSelftest
                     Any(cs: [new Candidate("p3", 1, "t3", "2026-09-29"), dated]), false, true),
                 ("one style", Any(trial: false, cs: [a]), false, false),
                 ("the local engine's two coefficient files", Any(cloud: false, cs: [a, b]), true, false),
-                ("no styles (a server before §A)",
+                ("no styles (an older server)",
                     Any(trial: false, current: null, cs: Array.Empty<Candidate>()), false, false),
             };
             var wrong = new List<string>();
@@ -181,7 +181,7 @@ public static class TrialSelftest
         }
     }
 
-    /// <summary>A snapshot with the fields the A-6 案 B selftest reads. cloud: the cloud
+    /// <summary>A snapshot with the fields the selftest reads. cloud: the cloud
     /// engine is the switcher's home.</summary>
     internal static StatusSnapshot Any(bool cloud = true, bool trial = true,
                                        string? current = "p1",

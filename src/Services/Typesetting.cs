@@ -68,7 +68,7 @@ public static class Typesetting
                                TextWrapping = TextWrapping.Wrap };
     }
 
-    /// <summary>The parts of a text box's own chrome whose wording is real text (P13/SW-219):
+    /// <summary>The parts of a text box's own chrome whose wording is real text:
     /// the placeholder and the header.</summary>
     private static readonly string[] BoxWordsParts =
         ["PlaceholderTextContentPresenter", "HeaderContentPresenter"];

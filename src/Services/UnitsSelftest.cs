@@ -165,7 +165,7 @@ public static class UnitsSelftest
               && UnitsTable.From(JsonNode.Parse(full.Replace("\"min_any\": 3000",
                   "\"write_route\": \"yes\", \"min_any\": 3000"))) is { WriteRoute: false }
               && table is { WriteRoute: false },
-            "wire: units.upload.write_route is the written route's switch, and a table without it reads closed (SW-274)");
+            "wire: units.upload.write_route is the written route's switch, and a table without it reads closed");
         var snap = StatusSnapshot.From(JsonNode.Parse(
             @"{""state"": ""ready"", ""model_ok"": true, ""lang"": ""en"", ""units"": {""lang"": ""en"", ""unit"": ""words"", ""rewrite"": {""min"": 50, ""max"": 20000},
  ""onb"": {""target"": 3850, ""piece_min"": 100, ""warmup_min"": 150, ""task_min"": 180},

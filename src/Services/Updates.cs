@@ -8,20 +8,20 @@ using System.Threading.Tasks;
 namespace PelraTia.App.Services;
 
 /// <summary>
-/// <para>WinSparkle behind the app's "Check for updates" (SW-240 W23, plan §10.5/§10.6): an update that
+/// <para>WinSparkle behind the app's "Check for updates": an update that
 /// waits for the end of the work, like the Mac's Sparkle. WinSparkle.dll sits beside the executable, and
 /// its imports search the application directory only.</para>
 ///
-/// <para>Not started without the public key (§10.6): the menu's item stays off and nothing reads the
+/// <para>Not started without the public key: the menu's item stays off and nothing reads the
 /// appcast. With the key, WinSparkle reads the appcast on its own schedule and shows its own dialogs.
 /// <c>win_sparkle_init</c> starts that cycle. Whether the work allows a restart for the Setup is what
-/// <see cref="MayShutdown"/> answers (plan §9.3's quit path).</para>
+/// <see cref="MayShutdown"/> answers.</para>
 /// </summary>
 public static class Updates
 {
     public const string AppcastUrl = "https://updates.example/style/app/appcast-windows.xml";
 
-    /// <summary>The EdDSA public key to trust (ADR 0006's one key, owned by the packaging — plan §10.6).
+    /// <summary>The EdDSA public key to trust (one key, owned by the packaging).
     /// When it is empty, <see cref="Start"/> starts nothing.</summary>
     public const string PublicKey = "2dRX9V8IT2PSWC4ZwKrIx56HdpuykJYmqZJB4wo8cV8=";
 
@@ -30,9 +30,9 @@ public static class Updates
     /// so the value is read and written atomically.</summary>
     private static long _checkingSince;
 
-    /// <summary>True while WinSparkle's own check is under way (W23). The window's "Check for updates"
+    /// <summary>True while WinSparkle's own check is under way. The window's "Check for updates"
     /// stays off meanwhile. A check that is never reported over does not keep the item off forever: it
-    /// ends after <see cref="MenuRules.CheckingCap"/> (SW-240 round 4, low W, DB-347・L18).</summary>
+    /// ends after <see cref="MenuRules.CheckingCap"/>.</summary>
     public static bool Checking
     {
         get
@@ -46,20 +46,19 @@ public static class Updates
     }
 
     /// <summary>Stamp, or clear to zero, the time a check for updates was begun. A time stamp rather than
-    /// a flag is what lets a check that is never reported over expire (DB-347・L18).</summary>
+    /// a flag is what lets a check that is never reported over expire.</summary>
     private static void MarkChecking(bool on) =>
         Interlocked.Exchange(ref _checkingSince, on ? DateTime.UtcNow.Ticks : 0);
 
-    /// <summary>True once WinSparkle is running — the window's item only works then (plan §10.6).</summary>
+    /// <summary>True once WinSparkle is running — the window's item only works then.</summary>
     public static bool Available { get; private set; }
 
     /// <summary>Begin watching for updates. With no public key, or a key WinSparkle refuses, nothing is
-    /// watched (plan §10.6). A missing or unusable WinSparkle.dll only goes in the log.</summary>
+    /// watched. A missing or unusable WinSparkle.dll only goes in the log.</summary>
     /// <param name="quit">What "exit" means here: ends the app when WinSparkle asks for the restart.</param>
-    /// <param name="mayQuit">"May the app quit now?" — answered by the window, which may open a dialog
-    /// (plan §9.3).</param>
+    /// <param name="mayQuit">"May the app quit now?" — answered by the window, which may open a dialog.</param>
     /// <param name="attemptEnded">Runs when WinSparkle reports an error or a cancel, so the window lets go
-    /// of the agreed yes (SW-240 round 4, low E). Optional: a caller with no such moment (the self-test)
+    /// of the agreed yes. Optional: a caller with no such moment (the self-test)
     /// passes nothing.</param>
     public static void Start(Action quit, Func<Task<bool>> mayQuit, Action? attemptEnded = null)
     {
@@ -67,7 +66,7 @@ public static class Updates
         // WinSparkle.dll, so the menu item stays off.
         if (string.IsNullOrEmpty(PublicKey))
         {
-            NativeLog.Write("updates: no public key yet (plan §10.6) — WinSparkle is not started");
+            NativeLog.Write("updates: no public key yet — WinSparkle is not started");
             return;
         }
         try
@@ -103,7 +102,7 @@ public static class Updates
         }
     }
 
-    /// <summary>The window's "check for updates" (W23). Does nothing when Available is false or a check
+    /// <summary>The window's "check for updates". Does nothing when Available is false or a check
     /// is already under way.</summary>
     public static void CheckWithUI()
     {
@@ -115,7 +114,7 @@ public static class Updates
     }
 
     /// <summary>Wire WinSparkle's per-check notifications into <see cref="Checking"/>. WinSparkle's errors
-    /// and cancels also end the quit attempt they interrupted (SW-240 round 4, low E) through
+    /// and cancels also end the quit attempt they interrupted through
     /// <paramref name="attemptEnded"/>. The delegates are kept in fields so they outlive these calls.</summary>
     private static void WatchChecks(Action? attemptEnded)
     {
@@ -181,7 +180,7 @@ public static class Updates
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate void ShutdownRequestCallback();
 
-    /// <summary>WinSparkle's per-check notifications (SW-240 W23) — no arguments.</summary>
+    /// <summary>WinSparkle's per-check notifications — no arguments.</summary>
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     private delegate void EventCallback();
 
@@ -256,8 +255,8 @@ public static class Updates
     [DllImport(Dll, CallingConvention = CallingConvention.Cdecl)]
     private static extern void win_sparkle_check_update_with_ui();
 
-    /// <summary>"May WinSparkle restart for the Setup now?" — the same question the plain "exit" asks (W16,
-    /// W21), answered by waiting for the window.</summary>
+    /// <summary>"May WinSparkle restart for the Setup now?" — the same question the plain "exit" asks,
+    /// answered by waiting for the window.</summary>
     private static bool MayShutdown(Func<Task<bool>> mayQuit)
     {
         // Continuations run asynchronously, so whoever completes the ask, including Stop, never
