@@ -120,9 +120,8 @@ public sealed class FilesFlow
         Changed?.Invoke();
         try
         {
-            var rows = folders;
             var plan = await AskPlan(backend, files, lang, id, epoch);
-            return FilesRules.AddingFolders(rows, plan);
+            return FilesRules.AddingFolders(folders, plan);
         }
         catch (ApiException e)
         {

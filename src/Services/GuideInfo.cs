@@ -32,7 +32,7 @@ public sealed class GuideInfo {
         // A missing uses object yields an empty map, and entries whose value is not a string are
         // dropped rather than failing the parse.
         if (o["uses"] is JsonObject usesObj)
-            foreach (var (use, n) in usesObj) if (n is JsonValue v && v.TryGetValue<string>(out var licenseKey)) uses[use] = licenseKey;
+            foreach (var (sid, n) in usesObj) if (n is JsonValue v && v.TryGetValue<string>(out var use)) uses[sid] = use;
         return new GuideInfo {
             SignedIn = signedIn,
             HasStyle = Json.Bool(o, "has_style") ?? false,

@@ -1058,8 +1058,7 @@ public sealed partial class OnboardingModel : INotifyPropertyChanged
 			// The unit-specific key is used when either copy has it, then the plain key. App copy
 			// is preferred over onboarding copy.
 			var name = CopyWith(plain) != null ? plain : key;
-			var copy = CopyWith(name);
-			return copy?.Fill(name, vars);
+			return CopyWith(name)?.Fill(name, vars);
 		}
 
 		public string? UploadFloorNote => FloorLine("upload_floor_note", ("min_any", Fmt.Count(Upload.MinAny)));
@@ -1106,10 +1105,8 @@ public sealed partial class OnboardingModel : INotifyPropertyChanged
 			get
 			{
 				if (Phase != OnbPhase.Upload || Sid is not { } sid) return false;
-				int fired;
 				// A run that recorded no counted amount never blocks a new start.
-				if (Upload.FiredCounted is not { } firedOut) return false;
-				fired = firedOut;
+				if (Upload.FiredCounted is not { } fired) return false;
 				return _training.Sid == sid
 					&& _training.IsFailed && _training.FailureKey == "upload_too_little"
 					&& !(OffersUseStored && UseStored && _training.Status?.UsedStored != true)
@@ -1127,7 +1124,7 @@ public sealed partial class OnboardingModel : INotifyPropertyChanged
 		bool _useStored;
 
 		public bool OffersUseStored =>
-			Phase == OnbPhase.Upload && Upload.StoredTexts && (Guide?.Train?.Styles is not { } syles || syles.Has(Use, Lang));
+			Phase == OnbPhase.Upload && Upload.StoredTexts && (Guide?.Train?.Styles is not { } styles || styles.Has(Use, Lang));
 
 		public async Task Pick(string id)
 		{
@@ -1205,14 +1202,14 @@ public sealed partial class OnboardingModel : INotifyPropertyChanged
 		{
 			string body = PasteText.Trim();
 			if (body.Length == 0) return Task.CompletedTask;
-			if (Sid is not { } at) return Task.CompletedTask;
+			if (Sid is not { } pasteSid) return Task.CompletedTask;
 			// The paste box and its stored draft are cleared only when the answer was adopted for
 			// this same session. A failed import keeps the text.
 			return RunImport($"paste {Measure(body)} {UnitTable.Unit}", (b, sid) => b.OnbImport(sid, Array.Empty<string>(), body), () =>
 			{
 				_pasteCts?.Cancel();
 				PasteText = "";
-				_store.SetPasteDraft("", at);
+				_store.SetPasteDraft("", pasteSid);
 			});
 		}
 

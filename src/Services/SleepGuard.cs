@@ -55,7 +55,7 @@ internal static class ExecutionState
     /// Requests are queued in the order given, so the single thread applies hold and release in the
     /// same order as SleepGuard.
     /// </summary>
-    private static readonly BlockingCollection<bool> Words = [];
+    private static readonly BlockingCollection<bool> Requests = [];
     private static int _started;
 
     [DllImport("kernel32.dll")]
@@ -67,12 +67,12 @@ internal static class ExecutionState
         // same time.
         if (Interlocked.Exchange(ref _started, 1) == 0)
             new Thread(Loop) { IsBackground = true, Name = "zalvaren-style-awake" }.Start();
-        Words.Add(hold);
+        Requests.Add(hold);
     }
 
     private static void Loop()
     {
-        foreach (var hold in Words.GetConsumingEnumerable())
+        foreach (var hold in Requests.GetConsumingEnumerable())
         {
             try
             {

@@ -32,30 +32,29 @@ public sealed record UnitsTable(string Lang, string Unit, int RewriteMin, int Re
         var unit = Json.Str(o, "unit");
         if (lang is null || unit is null) return null;
         if (o["rewrite"] is not JsonObject rw) return null;
-        if (o["onb"] is not JsonObject on) return null;
+        if (o["onb"] is not JsonObject onb) return null;
         if (o["upload"] is not JsonObject up) return null;
         // Positive values only; a zero, negative or non-integer field counts as absent and rejects
         // the whole table.
-        int? P(JsonObject x, string k) { int? v = Json.Int(x, k); return v is > 0 ? v : null; }
-        if (P(rw, "min") is not { } rMin) return null;
-        if (P(rw, "max") is not { } rMax) return null;
-        if (P(on, "target") is not { } oT) return null;
-        if (P(on, "piece_min") is not { } oP) return null;
-        if (P(on, "warmup_min") is not { } oW) return null;
-        if (P(on, "task_min") is not { } oK) return null;
-        if (P(up, "min_any") is not { } uA) return null;
-        if (P(up, "min_full") is not { } uF) return null;
-        if (P(up, "cap") is not { } uC) return null;
+        int? Positive(JsonObject x, string k) { int? v = Json.Int(x, k); return v is > 0 ? v : null; }
+        if (Positive(rw, "min") is not { } rMin) return null;
+        if (Positive(rw, "max") is not { } rMax) return null;
+        if (Positive(onb, "target") is not { } onbTarget) return null;
+        if (Positive(onb, "piece_min") is not { } pieceMin) return null;
+        if (Positive(onb, "warmup_min") is not { } warmupMin) return null;
+        if (Positive(onb, "task_min") is not { } taskMin) return null;
+        if (Positive(up, "min_any") is not { } minAny) return null;
+        if (Positive(up, "min_full") is not { } minFull) return null;
+        if (Positive(up, "cap") is not { } cap) return null;
         var pts = o["points"] as JsonObject;
         // Points limits fall back to the rewrite limits field by field, so a table with only
         // "points.min" keeps the rewrite max.
-        var t = new UnitsTable(lang, unit, rMin, rMax, oT, oP, oW, oK, uA, uF, uC)
+        return new UnitsTable(lang, unit, rMin, rMax, onbTarget, pieceMin, warmupMin, taskMin, minAny, minFull, cap)
         {
-            PointsMin = (pts is null ? null : P(pts, "min")) ?? rMin,
-            PointsMax = (pts is null ? null : P(pts, "max")) ?? rMax,
+            PointsMin = (pts is null ? null : Positive(pts, "min")) ?? rMin,
+            PointsMax = (pts is null ? null : Positive(pts, "max")) ?? rMax,
             WriteRoute = Json.Bool(up, "write_route") ?? false
         };
-        return t;
     }
 
     /// <summary>
