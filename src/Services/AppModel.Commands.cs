@@ -899,8 +899,7 @@ public sealed partial class AppModel
     private void RewriteChecked()
     {
         if (Working) return;
-        var form = CurrentForm;
-        StartAfterSplitQuestion(InputLength, WritingLang, form, () => Rewrite());
+        StartAfterSplitQuestion(InputLength, WritingLang, CurrentForm, () => Rewrite());
     }
 
     public bool Rewrite(string? forceForm = null)
@@ -1078,7 +1077,7 @@ public sealed partial class AppModel
             RedoParts = parts;
             NativeLog.Write($"redo: refused on a stopped run ({key}, {code})");
             RaiseStopped();
-            ScheduleStoppedRefetch(10000);
+            ScheduleStoppedRefetch(SplitRules.StoppedRefetchMs);
         };
     }
 

@@ -669,7 +669,7 @@ public sealed partial class AppModel : INotifyPropertyChanged
         var form = CurrentForm;
         _ = Task.Run(async () =>
         {
-            try { await Task.Delay(400, wait.Token); }
+            try { await Task.Delay(SplitRules.QuietMs, wait.Token); }
             catch (OperationCanceledException) { return; }
             SplitPlan? plan = null;
             // Any failure just means no note; the text can still be sent.
@@ -874,7 +874,7 @@ public sealed partial class AppModel : INotifyPropertyChanged
         RaiseResultFlags();
         // The server may still change what a stopped run allows, for example once a wait has
         // passed, so it is asked again after 10 seconds.
-        ScheduleStoppedRefetch(10000);
+        ScheduleStoppedRefetch(SplitRules.StoppedRefetchMs);
     }
 
     internal bool OnStoppedScreen => Result == ResultKind.Canceled && _stoppedDone > 0;
@@ -932,7 +932,7 @@ public sealed partial class AppModel : INotifyPropertyChanged
                 Post(() =>
                 {
                     if (!cts.IsCancellationRequested && ReferenceEquals(_stoppedRefetch, cts))
-                        ScheduleStoppedRefetch(10000);
+                        ScheduleStoppedRefetch(SplitRules.StoppedRefetchMs);
                 });
             }
         });

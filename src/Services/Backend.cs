@@ -208,7 +208,7 @@ public sealed class Backend
     private const double AccountTimeoutSec = 30;
 
     /// <summary>
-    /// This constant is not used in the class itself.
+    /// The files plan's timeout (PlanFiles).
     /// </summary>
     public const int PlanTimeoutSeconds = 600;
 
@@ -335,7 +335,7 @@ public sealed class Backend
     /// Returns the status code. The now form gets a 6 s timeout, the plain one 3 s.
     /// </summary>
     public async Task<int> Quit(bool now = false)
-        => (await Send(Url("/api/quit"), HttpMethod.Post, QuitBody(now), now && SendsQuitNow ? 6 : 3)).Code;
+        => (await Send(Url("/api/quit"), HttpMethod.Post, QuitBody(now), now && SendsQuitNow ? QuitNowTimeoutSec : 3)).Code;
 
     /// <summary>
     /// Because this is a readonly field rather than a constant, the now branches stay live code
@@ -349,7 +349,7 @@ public sealed class Backend
         => now && SendsQuitNow ? new JsonObject { [QuitNowKey] = true } : new JsonObject();
     public const string QuitNowKey = "now";
     /// <summary>
-    /// This mirrors the 6 in Quit but is not read there; change both together.
+    /// The now form's timeout in Quit.
     /// </summary>
     public const double QuitNowTimeoutSec = 6;
 
@@ -588,7 +588,7 @@ public sealed class Backend
     /// </summary>
     public async Task<FilesPlan> PlanFiles(IReadOnlyList<string> paths, string lang, string? planId = null)
     {
-        var (code, doc) = await Send(Url("/api/files/plan"), HttpMethod.Post, PlanBody(paths, lang, planId), 600);
+        var (code, doc) = await Send(Url("/api/files/plan"), HttpMethod.Post, PlanBody(paths, lang, planId), PlanTimeoutSeconds);
         // A 200 whose plan cannot be read throws "files_error_no_job" with code 200.
         return code == 200 ? FilesPlan.From(doc) ?? throw new ApiException("files_error_no_job", code)
                            : throw ErrorFor(code, doc as JsonObject);

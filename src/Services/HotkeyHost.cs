@@ -113,7 +113,7 @@ public sealed class HotkeyHost
             NativeLog.Write("hotkey: the pump did not stop within 1s");
     }
 
-    void Pump(HotkeySpec cap, HotkeySpec pas)
+    void Pump(HotkeySpec capture, HotkeySpec paste)
     {
         // Kept in a field so the delegate behind the native function pointer is not
         // garbage-collected while the window lives.
@@ -146,8 +146,8 @@ public sealed class HotkeyHost
         // All clipboard I/O from this process rides on THIS window now.
         Clip.OwnerWindow = _hwnd;
 
-        Register(IdCapture, cap, "capture");
-        Register(IdPaste, pas, "paste");
+        Register(IdCapture, capture, "capture");
+        Register(IdPaste, paste, "paste");
 
         // GetMessage returns 0 on WM_QUIT (from teardown) and -1 on error; both end the loop.
         while (GetMessageW(out var msg, IntPtr.Zero, 0, 0) > 0)
@@ -256,7 +256,7 @@ public sealed class HotkeyHost
                     var watch = Stopwatch.StartNew();
                     // Waits up to 300 ms in 15 ms steps for the target app to answer Ctrl+C; no
                     // change means nothing was selected.
-                    while (watch.ElapsedMilliseconds < 300)
+                    while (watch.ElapsedMilliseconds < CopyPlan.WaitMs)
                     {
                         // Clipboard calls on this thread may need sent messages handled, and this
                         // thread is the one pumping them.
@@ -266,7 +266,7 @@ public sealed class HotkeyHost
                             changed = true;
                             break;
                         }
-                        Thread.Sleep(15);
+                        Thread.Sleep(CopyPlan.PollMs);
                     }
                 }
 
