@@ -83,7 +83,7 @@ public partial class App : Application, IXamlMetadataProvider
         if (Selftest.Requested) { Selftest.Run(Model, window.DispatcherQueue); return; }
         if (Shots.Requested) { Shots.Run(Model, window); return; }
         Updates.Start(QuitForUpdate,
-            () => MayQuitForUpdate("WinSparkle's update"),
+            () => MayQuitForUpdate(QuitAsker.Update),
             UpdateQuitAgreed.Forget);
     }
 
@@ -267,7 +267,7 @@ public partial class App : Application, IXamlMetadataProvider
     /// grace plus SessionEndMargin.
     /// </summary>
     internal static TimeSpan SessionEndWait => Backend.SendsQuitNow
-        ? TimeSpan.FromSeconds(6) + LocalServer.QuitNowExitGrace + TimeSpan.FromSeconds(1)
+        ? TimeSpan.FromSeconds(Backend.QuitNowTimeoutSec) + LocalServer.QuitNowExitGrace + TimeSpan.FromSeconds(1)
         : LocalServer.FilesQuitGrace + SessionEndMargin;
 
     internal static string ShutdownReason() => Model.Strings.Has("files_shutdown_saving")

@@ -101,7 +101,7 @@ public sealed partial class FilesPanel : UserControl
         var rows = Rows.Children.OfType<Grid>().ToList();
         // A row counts as revealable when its grid holds a button, and only the reveal button is
         // placed there.
-        var touched = rows.Count(r => r.Children.OfType<Button>().Any());
+        var revealRows = rows.Count(r => r.Children.OfType<Button>().Any());
         var failed = rows.Count(r => r.Children.OfType<StackPanel>().Any(t => t.Children.OfType<TextBlock>().Any(b => b.Tag as string == "reason")));
         var cut = rows.Count(r => r.Children.OfType<StackPanel>().Any(t => t.Children.OfType<TextBlock>().Any(b => b.Tag as string == "cut")));
         var runningRows = rows.Count(r => r.Children.OfType<StackPanel>().Any(t => t.Children.OfType<Grid>().Any(l => l.Children.OfType<ProgressRing>().Any())));
@@ -111,7 +111,7 @@ public sealed partial class FilesPanel : UserControl
         var note = rows.Count(r => r.Children.OfType<StackPanel>().Any(t => t.Children.OfType<TextBlock>().Any(b => b.Tag as string == "dropped note")));
         var counted = rows.Count(r => r.Children.OfType<StackPanel>().Any(t => t.Children.OfType<TextBlock>().Any(b => b.Tag as string == "counted note")));
         // Rows whose spoken name ends with their cut line.
-        var farewell = Rows.Children.OfType<Grid>().Count(r =>
+        var cutReadLast = Rows.Children.OfType<Grid>().Count(r =>
         {
             var finished = r.Children.OfType<StackPanel>().FirstOrDefault();
             // The last cut line of the row's first stack panel is taken, matching the order in
@@ -122,10 +122,10 @@ public sealed partial class FilesPanel : UserControl
         });
         int Stamp(string tag)
             => rows.Count(r => r.Children.OfType<StackPanel>().Any(t => t.Children.OfType<Grid>().Any(l => l.Children.OfType<TextBlock>().Any(b => b.Tag as string == tag))));
-        return $"{Rows.Children.Count} rows, {touched} reveal"
+        return $"{Rows.Children.Count} rows, {revealRows} reveal"
             + (failed > 0 ? $", {failed} reason" : "")
             + (cut > 0 ? $", {cut} cut" : "")
-            + (farewell > 0 ? $", {farewell} cut read last" : "")
+            + (cutReadLast > 0 ? $", {cutReadLast} cut read last" : "")
             + (runningRows > 0 ? $", {runningRows} spinner" : "")
             + (notWritten > 0 ? $", {notWritten} not written" : "")
             + (notSaved > 0 ? $", {notSaved} not saved counted" : "")

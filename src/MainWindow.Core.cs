@@ -402,7 +402,7 @@ public sealed partial class MainWindow : Window
     {
         List<string> tags = TextIn(dialog.Content).Select(b => b.Tag as string ?? "").ToList();
         List<string> words = new[] { "reason", "unchanged", "cut", "over month", "over trial" }
-            .Select(tag => LaneWord(tag, tags)).Where(w => w.Length > 0).ToList();
+            .Select(tag => TagCount(tag, tags)).Where(w => w.Length > 0).ToList();
         words.Add(string.IsNullOrEmpty(dialog.PrimaryButtonText) ? "close only" : "start");
         return string.Join(", ", words);
     }

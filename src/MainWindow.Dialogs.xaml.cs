@@ -85,7 +85,7 @@ public sealed partial class MainWindow : Window
             {
                 if (waiting.HasValue)
                     NativeLog.Write("quit: what the installer (Setup or the uninstaller) waited on has closed; the question now");
-                return await AskToQuitFor("the installer (Setup or the uninstaller)", ask, withdrawn);
+                return await AskToQuitFor(App.QuitAsker.Installer, ask, withdrawn);
             }
             // A withdrawal during the delay ends the wait early; the exception is swallowed so the
             // loop's top check turns it into a no and logs it.
@@ -102,7 +102,7 @@ public sealed partial class MainWindow : Window
         var yes = false;
         try
         {
-            yes = await AskToQuitFor("the installer (Setup or the uninstaller)", ask, withdrawn);
+            yes = await AskToQuitFor(App.QuitAsker.Installer, ask, withdrawn);
         }
         finally
         {
@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
         if (_signIn != null || _redoPartsDialog != null)
             return false;
         var model = _model;
-        var dialog = SplitDialog(model.T("redo_revert_title"), model.RevertBodyText(ask),
+        var dialog = TwoButtonDialog(model.T("redo_revert_title"), model.RevertBodyText(ask),
             model.T("redo_revert_confirm"), model.T("cancel_button"), ContentDialogButton.Close);
         // The validity check stays with the dialog so the ask can be judged again while it is
         // open; only the primary button confirms, and Cancel is the default.
@@ -231,7 +231,7 @@ public sealed partial class MainWindow : Window
             button.Click += (_, _) => onPick(number);
             list.Children.Add(button);
         }
-        var dialog = new ContentDialog
+        return new ContentDialog
         {
             XamlRoot = Content.XamlRoot,
             Language = AppLanguage.TypesettingTag,
@@ -240,15 +240,14 @@ public sealed partial class MainWindow : Window
             CloseButtonText = model.T("cancel_button"),
             DefaultButton = ContentDialogButton.Close,
         };
-        return dialog;
     }
 
     // A ContentDialog with a title, a wrapped body, a primary and a close button.
-    internal Microsoft.UI.Xaml.Controls.ContentDialog SplitDialog(
+    internal Microsoft.UI.Xaml.Controls.ContentDialog TwoButtonDialog(
         string title, string body, string primary, string close,
         ContentDialogButton defaultButton = ContentDialogButton.Close)
     {
-        var dialog = new ContentDialog
+        return new ContentDialog
         {
             XamlRoot = Content.XamlRoot,
             Language = AppLanguage.TypesettingTag,
@@ -258,7 +257,6 @@ public sealed partial class MainWindow : Window
             CloseButtonText = close,
             DefaultButton = defaultButton,
         };
-        return dialog;
     }
 
     // A yes / no the app asks: one content dialog with an Ok primary and a Cancel close.
@@ -267,14 +265,13 @@ public sealed partial class MainWindow : Window
     {
         if (_signIn != null)
             return false;
-        var dialog = ChoiceDialog(title, body);
-        return await ShowOther(dialog) == ContentDialogResult.Primary;
+        return await ShowOther(ChoiceDialog(title, body)) == ContentDialogResult.Primary;
     }
 
     // The yes / no dialog: the title, the body, Ok and Cancel.
     internal Microsoft.UI.Xaml.Controls.ContentDialog ChoiceDialog(string title, string body)
     {
-        var dialog = new ContentDialog
+        return new ContentDialog
         {
             XamlRoot = Content.XamlRoot,
             Language = AppLanguage.TypesettingTag,
@@ -284,7 +281,6 @@ public sealed partial class MainWindow : Window
             CloseButtonText = SystemStrings.Cancel,
             DefaultButton = ContentDialogButton.Close,
         };
-        return dialog;
     }
 
     // A message dialog with nothing to ask: the content, then Ok. Not shown while the
@@ -295,8 +291,7 @@ public sealed partial class MainWindow : Window
         // notice will show.
         if (_signIn != null) return;
         BringToFront("a second launch");
-        var dialog = NoticeDialog(key, warning);
-        await ShowOther(dialog);
+        await ShowOther(NoticeDialog(key, warning));
     }
 
     // The notice dialog. Content: the message, and when warning the error glyph with the

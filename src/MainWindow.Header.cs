@@ -236,7 +236,7 @@ public sealed partial class MainWindow : Window
         System.Reflection.Assembly asm = System.Reflection.Assembly.GetEntryAssembly() ?? typeof(App).Assembly;
         System.Version? v = asm.GetName().Version;
         string version = v is null ? "" : $"{v.Major}.{v.Minor}.{v.Build}";
-        string authors = ((System.Reflection.AssemblyCopyrightAttribute?)asm.GetCustomAttributes(typeof(System.Reflection.AssemblyCopyrightAttribute), false).OfType<System.Reflection.AssemblyCopyrightAttribute>().FirstOrDefault())?.Copyright ?? "";
+        string authors = asm.GetCustomAttributes(typeof(System.Reflection.AssemblyCopyrightAttribute), false).OfType<System.Reflection.AssemblyCopyrightAttribute>().FirstOrDefault()?.Copyright ?? "";
 
         StackPanel panel = new() { Spacing = 6 };
         panel.Children.Add(new TextBlock { Text = "ZALVAREN Style", Style = (Style)Application.Current.Resources["SubtitleTextBlockStyle"] });
@@ -487,7 +487,7 @@ public sealed partial class MainWindow : Window
         List<(string Sid, string Label)> choices = [.. m.Profiles.Select(p => (p.Sid, m.ProfileMenuTitle(p)))];
 
         // Rebuild only when the set actually changed, and not while the list is open.
-        string onsets = string.Join("\n", choices.Select(r => r.Sid + "\t" + r.Label));
+        string signature = string.Join("\n", choices.Select(r => r.Sid + "\t" + r.Label));
         // The flag keeps OnStyleSwitchChanged from treating the rebuild and reselection as a
         // user's pick. The finally block clears it even if building throws.
         _syncingStyleSwitch = true;
@@ -495,9 +495,9 @@ public sealed partial class MainWindow : Window
         {
             // Clearing the items of an open list would pull the choices out from under the user.
             // The signature stays unchanged, so a later sync rebuilds the list.
-            if (onsets != _styleSwitchBuilt && !StyleSwitchBox.IsDropDownOpen)
+            if (signature != _styleSwitchBuilt && !StyleSwitchBox.IsDropDownOpen)
             {
-                _styleSwitchBuilt = onsets;
+                _styleSwitchBuilt = signature;
                 StyleSwitchBox.Items.Clear();
                 foreach ((string sid, string label) in choices)
                 {

@@ -35,7 +35,7 @@ public sealed partial class MainWindow : Window
 		}
 	}
 
-	private static string LaneWord(string tag, IEnumerable<string> tags)
+	private static string TagCount(string tag, IEnumerable<string> tags)
 	{
 		int n = System.Linq.Enumerable.Count(tags, t => t == tag);
 		// A tag with no matches yields an empty string, not "0 tag". For example, tags

@@ -128,7 +128,7 @@ public sealed partial class MainWindow : Window
             KpFieldsPanel.Children.Add(row);
         }
 
-        // the preview (D92): selectable plain text with a note under it.
+        // the preview: selectable plain text with a note under it.
         _kpPreviewButton = new HyperlinkButton { Padding = new Thickness(0) };
         _kpPreviewButton.Click += (_, _) =>
         {

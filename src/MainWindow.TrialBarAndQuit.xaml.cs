@@ -479,7 +479,7 @@ public sealed partial class MainWindow
 
     AppModel m = _model!;
     // The minutes are written with invariant culture so the pattern never gets locale digits.
-    ContentDialog dlg = SplitDialog(m.T("split_confirm_title"),
+    ContentDialog dlg = TwoButtonDialog(m.T("split_confirm_title"),
         m.Strings.Fill(m.FormKey("split_confirm_body_pattern"),
             ("min", minutes.ToString(System.Globalization.CultureInfo.InvariantCulture))),
         m.T("split_confirm_start"), m.T("split_confirm_cancel"), ContentDialogButton.Primary);
@@ -499,7 +499,7 @@ public sealed partial class MainWindow
     AppModel m = _model!;
     (var titleKey, var bodyKey) = QuitRules.Keys(ask) ?? QuitRules.Keys(QuitRules.Ask.Split)!.Value;
     // Close is the default button, so Enter or Escape does not agree to quit.
-    return SplitDialog(m.T(titleKey), m.T(bodyKey), m.T(QuitRules.Buttons.Item1), m.T(QuitRules.Buttons.Item2), ContentDialogButton.Close);
+    return TwoButtonDialog(m.T(titleKey), m.T(bodyKey), m.T(QuitRules.Buttons.Item1), m.T(QuitRules.Buttons.Item2), ContentDialogButton.Close);
   }
 
   // Whether an update (or the installer) may quit the app: yes when already quitting, when a quit
@@ -528,7 +528,7 @@ public sealed partial class MainWindow
     }
 
     // The installer has its own path, before the check for a quit question already up.
-    if (asker == "the installer (Setup or the uninstaller)")
+    if (asker == App.QuitAsker.Installer)
     {
       return await MayQuitForInstallerAsync(withdrawn);
     }

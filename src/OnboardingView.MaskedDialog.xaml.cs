@@ -17,7 +17,7 @@ namespace PelraTia.App;
 
 public sealed partial class OnboardingView : UserControl
 {
-    private sealed partial class dg
+    private sealed partial class MaskedDialogState
     {
         internal void Rebuild()
         {
@@ -51,12 +51,12 @@ public sealed partial class OnboardingView : UserControl
                 row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
                 StackPanel text = new() { Spacing = 2 };
-                TextBlock lr = new() { Text = item.W, TextWrapping = TextWrapping.Wrap, MaxLines = 2, TextTrimming = TextTrimming.CharacterEllipsis };
+                TextBlock wordText = new() { Text = item.W, TextWrapping = TextWrapping.Wrap, MaxLines = 2, TextTrimming = TextTrimming.CharacterEllipsis };
                 if (item.Kept)
                 {
-                    lr.Foreground = secondary;
+                    wordText.Foreground = secondary;
                 }
-                text.Children.Add(lr);
+                text.Children.Add(wordText);
 
                 StackPanel sub = new() { Orientation = Orientation.Horizontal, Spacing = 8 };
                 sub.Children.Add(KindChip(KindLabel(item.Kind)));
@@ -139,9 +139,9 @@ public sealed partial class OnboardingView : UserControl
                 words.Children.Add(row);
             }
 
-            // The refusal message is shown only when a refusal key is set and bco._app is
+            // The refusal message is shown only when a refusal key is set and view._app is
             // non-null; otherwise the text stays empty and the block is hidden.
-            refusal.Text = m.RefusalKey is { } rk && bco._app != null ? m.ErrorLine(rk) : "";
+            refusal.Text = m.RefusalKey is { } rk && view._app != null ? m.ErrorLine(rk) : "";
             refusal.Visibility = Vis(refusal.Text.Length > 0);
         }
 
@@ -200,7 +200,7 @@ public sealed partial class OnboardingView : UserControl
             field.Text = "";
             // Scrolling is queued at low priority so it runs after the new row has been laid out;
             // ScrollableHeight then includes the added word.
-            _ = bco.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low,
+            _ = view.DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low,
                 () =>
                 {
                     scroll.UpdateLayout();
@@ -228,17 +228,17 @@ public sealed partial class OnboardingView : UserControl
         {
             // Property changes can arrive off the UI thread, so the rebuild is always marshalled
             // onto the dispatcher.
-            _ = bco.DispatcherQueue.TryEnqueue(Rebuild);
+            _ = view.DispatcherQueue.TryEnqueue(Rebuild);
         }
 
-        internal void ConsentDialog_Opened(ContentDialog sender, ContentDialogOpenedEventArgs args)
+        internal void Dialog_Opened(ContentDialog sender, ContentDialogOpenedEventArgs args)
         {
             // The view follows model changes only while the dialog is open; Closed removes this
             // same handler, so a closed dialog is not rebuilt.
             m.PropertyChanged += follow;
         }
 
-        internal void ConsentDialog_Closed(ContentDialog sender, ContentDialogClosedEventArgs args)
+        internal void Dialog_Closed(ContentDialog sender, ContentDialogClosedEventArgs args)
         {
             m.PropertyChanged -= follow;
         }
@@ -250,9 +250,9 @@ public sealed partial class OnboardingView : UserControl
     /// </summary>
     internal ContentDialog MaskedDialog()
     {
-        dg d = new()
+        MaskedDialogState d = new()
         {
-            bco = this,
+            view = this,
             m = _m!,
             secondary = (Brush)Application.Current.Resources["TextFillColorSecondaryBrush"],
             note = (Style)Resources["NoteText"],
@@ -312,15 +312,15 @@ public sealed partial class OnboardingView : UserControl
             CloseButtonText = d.m.Copy.T("upload_masked_close"),
             DefaultButton = ContentDialogButton.Close,
         };
-        dialog.Opened += d.ConsentDialog_Opened;
-        dialog.Closed += d.ConsentDialog_Closed;
+        dialog.Opened += d.Dialog_Opened;
+        dialog.Closed += d.Dialog_Closed;
         return dialog;
     }
 
     // The other half of the dialog's state: what MaskedDialog builds, and the helpers Rebuild uses.
-    private sealed partial class dg
+    private sealed partial class MaskedDialogState
     {
-        internal OnboardingView bco = null!;
+        internal OnboardingView view = null!;
         internal OnboardingModel m = null!;
         internal Brush secondary = null!;
         internal Style note = null!;
@@ -396,7 +396,7 @@ public sealed partial class OnboardingView : UserControl
         }
         try
         {
-            // UI_NOTES 5.2: a different file gets a fresh picker instance.
+            // A different file gets a fresh picker instance.
             Microsoft.Windows.Storage.Pickers.FileOpenPicker picker = new(
                 XamlRoot.ContentIslandEnvironment.AppWindowId)
             {
