@@ -373,9 +373,9 @@ public static partial class Shots
 
     /// <summary>A session record for the guide's shots: the use, pieces written, characters, the
     /// route taken (null before one is) and when it began (Unix seconds).</summary>
-    private static OnbSession ShotsSession(string use, int pieces, int chars, string? phase, long at,
+    private static OnbSession ShotsSession(string use, int pieces, int chars, string? route, long at,
         OnbUpload? upload = null) =>
-        new() { Sid = "sid-shots", Use = use, Pieces = pieces, Chars = chars, Route = phase, Started = at, Upload = upload };
+        new() { Sid = "sid-shots", Use = use, Pieces = pieces, Chars = chars, Route = route, Started = at, Upload = upload };
 
     /// <summary>The guide's answer around a train part, for a person with or without a style.</summary>
     private static GuideInfo ShotsGuide(string train, bool hasStyle) =>

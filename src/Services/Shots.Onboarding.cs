@@ -23,7 +23,7 @@ public static partial class Shots
         long sessionAt = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 1260;
         var viaSessionGuide = ShotsGuide(ShotsTrain(null, true, 3, false), true);
         // This guide answer is reused wherever a used-up allowance is needed: done screen 86,
-        // refused training 89d, start-button check and account menu shot 92.
+        // refused training 89d, another-use item check and account menu shot 92.
         var tokenOut = ShotsGuide(ShotsTrain("train_allowance_used", true, 0, false), true);   // a Token plan that has used its trainings
         var menu = new List<string>();   // each item's state and route, beside its picture
         Exception? thrown = null;
@@ -110,10 +110,9 @@ public static partial class Shots
             taken += await Shoot(root, lang, "88-onb-done-training-running", log, onb.PageForShots,
                 "shots-only: OnboardingModel.ShowDoneForShots + Training.IngestForSelftest (running)");
             DoneTrace("88-onb-done-training-running", GuideRules.StepState.Current, false);
-            TrainingMonitor wtm = model.Training;
             // The selection is self-consistent: 40 units in and 31 used leaves 9 dropped. The
             // dropped reasons add up to exactly that: 2 + 1 × 7 = 9.
-            wtm.IngestForSelftest(new TrainStatus("done", null, 3480, "onb-shots", null, new TrainSelection
+            model.Training.IngestForSelftest(new TrainStatus("done", null, 3480, "onb-shots", null, new TrainSelection
             {
                 UnitsIn = 40,
                 UnitsUsed = 31,
@@ -158,20 +157,20 @@ public static partial class Shots
             model.Training.ForgetFinished();
             // These checks run after ForgetFinished, so the done training ingested above does not
             // shape what the start button shows.
-            await CheckStartButton("a training on its way (the button is not on the finished screen)", viaSessionGuide, true);
-            await CheckStartButton("can start", viaSessionGuide, false);
-            await CheckStartButton("the plan's trainings used up", tokenOut, false);
-            await CheckStartButton("not asked since", null, false);
+            await CheckAnotherUseItem("a training on its way (the button is not on the finished screen)", viaSessionGuide, true);
+            await CheckAnotherUseItem("can start", viaSessionGuide, false);
+            await CheckAnotherUseItem("the plan's trainings used up", tokenOut, false);
+            await CheckAnotherUseItem("not asked since", null, false);
             foreach ((string key, string train) in new (string, string)[]
             {
                 ("job_busy", ShotsTrain("job_busy", true, 3, true)),
                 ("quota_exceeded", ShotsTrain("quota_exceeded", true, 3, false)),
                 ("not_entitled", ShotsTrain("not_entitled", false, 0, false)),
             })
-                await CheckStartButton(key + " (the card on the next screen says it)", ShotsGuide(train, true), false);
+                await CheckAnotherUseItem(key + " (the card on the next screen says it)", ShotsGuide(train, true), false);
             // Same answer as viaSessionGuide, except for the second ShotsGuide argument. This case
             // isolates the user with no style yet.
-            await CheckStartButton("a person who has made no style yet", ShotsGuide(ShotsTrain(null, true, 3, false), false), false);
+            await CheckAnotherUseItem("a person who has made no style yet", ShotsGuide(ShotsTrain(null, true, 3, false), false), false);
 
             // A failure to write the menu file is only logged, so the account-menu and rewrite
             // shots below still run.
@@ -303,7 +302,7 @@ public static partial class Shots
         // The account menu's another-use item for one guide answer: what the rule says against what
         // the menu draws, one line of the menu file each. A training on its way is watched for the
         // check alone and put away after it.
-        async Task CheckStartButton(string label, GuideInfo? guide, bool onItsWay)
+        async Task CheckAnotherUseItem(string label, GuideInfo? guide, bool onItsWay)
         {
             if (onItsWay) model.Training.Watch("onb-shots");
             m.ShowIntroForShots(guide);

@@ -61,11 +61,11 @@ public static partial class Shots
             // The session is dated 1260 seconds in the past, so it looks 21 minutes old.
             long started = DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 1260;
             // The session's id follows whether the guide says a style exists: "sid-demo" with one,
-            // otherwise an empty id. The use (the box), counts, phase and upload vary per shot; the
+            // otherwise an empty id. The use, counts, route and upload vary per shot; the
             // pieces count picks the task shown (0 is the warm-up).
-            OnbSession Session(string box, int pieces, int chars, string? phase, OnbUpload? upload) =>
+            OnbSession Session(string use, int pieces, int chars, string? route, OnbUpload? upload) =>
                 new() { Sid = model.Onboarding.Guide?.HasStyle == true ? "sid-demo" : "", Started = started,
-                    Use = box, Chars = chars, Route = phase, Upload = upload, Pieces = pieces };
+                    Use = use, Chars = chars, Route = route, Upload = upload, Pieces = pieces };
 
             m.ShowForShots(Session("", 0, 0, null, null), "", null, null);
             saved += await Shoot(page, lang, "02-onb-intro", log, null, ViaSession);
