@@ -666,7 +666,7 @@ public static class AccountSwitchSelftest
     {
         // Status snapshots for each case of the gate: the local engine, a cloud account still
         // loading, a cloud account ready, and a cloud engine with nobody signed in.
-        var localRy = Snap("ready", ", \"engine\": \"local\" ");
+        var readyLocal = Snap("ready", ", \"engine\": \"local\" ");
         var loadingCloud = Snap("loading", ", \"engine\": \"cloud\", \"account\": {\"signed_in\": true}");
         var readyCloud = Snap("ready", ", \"engine\": \"cloud\", \"account\": {\"signed_in\": true}");
         var signedOut = Snap("error", ", \"engine\": \"cloud\", \"account\": {\"signed_in\": false}", "status_error_signin");
@@ -689,7 +689,7 @@ public static class AccountSwitchSelftest
 
             app.IngestStatusForSelftest(null);
             check(!app.WritingScreenWaitsForSignIn(), "gate: before any status the screen does not wait");
-            app.IngestStatusForSelftest(localRy);
+            app.IngestStatusForSelftest(readyLocal);
             check(!app.WritingScreenWaitsForSignIn(), "gate: the local engine has no account to wait for");
             app.IngestStatusForSelftest(loadingCloud);
             check(!app.WritingScreenWaitsForSignIn(), "gate: a signed-in account that is still loading does not wait");
@@ -999,11 +999,11 @@ public static class AccountSwitchSelftest
             // …-3001 goes through.
             var held = engine.HoldNext("GET", "/api/train/status?sid=onb-20261005-3002");
             var restoring = training.RestoreIfNeeded();
-            bool held1 = await Arrived(held);
+            bool statusArrived = await Arrived(held);
             training.ForgetAll();
             held.Release();
             bool standing = await restoring;
-            check(held1 && standing && training.Sid == null && !training.IsOnItsWay
+            check(statusArrived && standing && training.Sid == null && !training.IsOnItsWay
                   && training.Status == null,
                 "restore: a look for the running training that was on its way at the sign-out puts nothing on the watch");
             engine.Loading = true;

@@ -50,16 +50,16 @@ public static class DiffSelftest
         foreach (var (before, after) in pairs)
         {
             var runs = TextDiff.Runs(before, after);
-            var (side, other) = Rebuild(runs);
+            var (rebuiltBefore, rebuiltAfter) = Rebuild(runs);
             // Each pair is held to three rules: both sides rebuild exactly, no run is empty, and
             // no two neighbours share an Op.
-            bool ok = side == before && other == after
+            bool ok = rebuiltBefore == before && rebuiltAfter == after
                 && runs.All(r => r.Text.Length > 0)
                 && runs.Zip(runs.Skip(1)).All(p => p.First.Op != p.Second.Op);
             // Counted once per pair, however many of its four checks fail.
             if (!ok) failures++;
-            check(side == before, $"diff table: the draft side of {runs.Count} runs rebuilds \"{Esc(before)}\"");
-            check(other == after, $"diff table: the rewrite side of {runs.Count} runs rebuilds \"{Esc(after)}\"");
+            check(rebuiltBefore == before, $"diff table: the draft side of {runs.Count} runs rebuilds \"{Esc(before)}\"");
+            check(rebuiltAfter == after, $"diff table: the rewrite side of {runs.Count} runs rebuilds \"{Esc(after)}\"");
             check(runs.All(r => r.Text.Length > 0), $"diff table: no empty run in \"{Esc(before)}\" -> \"{Esc(after)}\"");
             check(runs.Zip(runs.Skip(1)).All(p => p.First.Op != p.Second.Op),
                 $"diff table: no two runs of one kind in a row in \"{Esc(before)}\" -> \"{Esc(after)}\"");

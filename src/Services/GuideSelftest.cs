@@ -35,7 +35,7 @@ public static class GuideSelftest
         // offsets from it. 1790432000000 is 432,000,000 ms later, exactly five days. 1790388800000
         // is 4.5 days later and must round up to 5. 1790007200000 is two hours later and must be
         // 1, not 0. 1789913600000 is one day earlier and must still be 1.
-        var midJst = DateTimeOffset.FromUnixTimeMilliseconds(1790000000000);
+        var now = DateTimeOffset.FromUnixTimeMilliseconds(1790000000000);
         (string, string, GuideRules.Card)[] cards =
         [
             // (line, server's answer, the card it reads)
@@ -52,10 +52,10 @@ public static class GuideSelftest
             ("blocked with no key at all is still blocked", Train("x").Replace("\"blocked_by\": \"x\"", "\"blocked_by\": null"), new GuideRules.Card("blocked", null, "other", null)),
         ];
         // Each tuple gives a label, the raw train JSON and the card expected from it, read at
-        // midJst without the copy flag.
+        // now without the copy flag.
         foreach (var (item, json, expected) in cards)
         {
-            var card = GuideRules.CardOf(Info(json), midJst, false);
+            var card = GuideRules.CardOf(Info(json), now, false);
             check(card == expected, $"guide: {item}: card read as {card}");
         }
         // A missing answer and an answer whose train is null are both read as no card. The guide
@@ -154,22 +154,22 @@ public static class GuideSelftest
         // The used-up base: 3 of 3 included trainings done, so remaining is 0 and the gate is
         // train_allowance_used.
         var base0 = TrainJ("train_allowance_used", 3, 3);
-        var read = G(With(base0, Buyable))?.Train?.Retrain;
+        var read = SignedInGuide(With(base0, Buyable))?.Train?.Retrain;
         Check(read == new GuideRetrain(true, 3000, 0, null, null), $"the service's retrain was not read ({read})");
-        Check(GuideRules.RetrainOffer(G(With(base0, Buyable))) == 3000,
+        Check(GuideRules.RetrainOffer(SignedInGuide(With(base0, Buyable))) == 3000,
             "a used-up card that can buy must offer the price");
         // The price comes from the service. 1500 instead of 3000 must be passed through unchanged
         // and not replaced by a constant.
-        Check(GuideRules.RetrainOffer(G(With(base0, Buyable.Replace("3000", "1500")))) == 1500,
+        Check(GuideRules.RetrainOffer(SignedInGuide(With(base0, Buyable.Replace("3000", "1500")))) == 1500,
             "Platinum's price must be the service's");
-        Check(GuideRules.RetrainOffer(G(With(base0, BuyWith("\"can_buy\": false, \"reason\": \"payments_off\"")))) is null,
+        Check(GuideRules.RetrainOffer(SignedInGuide(With(base0, BuyWith("\"can_buy\": false, \"reason\": \"payments_off\"")))) is null,
             "a retrain the service says cannot be bought must not be offered");
-        Check(GuideRules.RetrainOffer(G(base0)) is null, "an older service (no retrain) must not offer one");
+        Check(GuideRules.RetrainOffer(SignedInGuide(base0)) is null, "an older service (no retrain) must not offer one");
         // The offer belongs to the used-up card only. A thirty-day block or a card that can start
         // offers nothing, even when a retrain is buyable.
-        Check(GuideRules.RetrainOffer(G(With(TrainJ("quota_exceeded"), Buyable))) is null,
+        Check(GuideRules.RetrainOffer(SignedInGuide(With(TrainJ("quota_exceeded"), Buyable))) is null,
             "only the used-up card offers buying (the thirty days' card says its own)");
-        Check(GuideRules.RetrainOffer(G(With(TrainJ(null), Buyable))) is null, "a card that can start offers nothing");
+        Check(GuideRules.RetrainOffer(SignedInGuide(With(TrainJ(null), Buyable))) is null, "a card that can start offers nothing");
         // Refusal reasons and the text key each one maps to. A null key means the used-up card's
         // own text is shown. That includes reasons the app does not know yet.
         foreach (var (reason, key) in new (string, string?)[]
@@ -184,15 +184,15 @@ public static class GuideSelftest
             ("something_new", null),
         })
         {
-            var info = G(With(base0, BuyWith("\"can_buy\": false, \"reason\": \"" + reason + "\"")));
+            var info = SignedInGuide(With(base0, BuyWith("\"can_buy\": false, \"reason\": \"" + reason + "\"")));
             Check(GuideRules.RetrainOffer(info) is null && GuideRules.RetrainRefusalKey(info) == key,
                 $"{reason}: no offer, the text {key ?? "of the used-up card"} ({GuideRules.RetrainRefusalKey(info)})");
         }
-        Check(GuideRules.RetrainRefusalKey(G(With(base0, Buyable))) is null,
+        Check(GuideRules.RetrainRefusalKey(SignedInGuide(With(base0, Buyable))) is null,
             "can buy is no refusal text");
         // The refusal text also belongs to the used-up card only. Under a thirty-day block a
         // no_monthly reason gives no key.
-        Check(GuideRules.RetrainRefusalKey(G(With(TrainJ("quota_exceeded"),
+        Check(GuideRules.RetrainRefusalKey(SignedInGuide(With(TrainJ("quota_exceeded"),
             BuyWith("\"can_buy\": false, \"reason\": \"no_monthly\"")))) is null, "only the used-up card says why none can be bought");
         // Each malformed retrain (wrong shape, a non-bool can_buy, price 0 or null, held missing
         // or negative) must be dropped alone. The train and its gate stay readable.
@@ -206,31 +206,31 @@ public static class GuideSelftest
             Buyable.Replace("\"held\": 0", "\"held\": -1"),
         })
         {
-            var info = G(With(base0, broken));
+            var info = SignedInGuide(With(base0, broken));
             Check(info?.Train is not null && info.Train.Retrain is null, "a malformed retrain must be dropped, the gate kept: " + broken);
         }
         // TrainJ(null, 1, 1) gives remaining 0, so it is set to 1 here. The held extra training
         // then counts as the one left.
         var heldNow = With(TrainJ(null, 1, 1).Replace("\"remaining\": 0", "\"remaining\": 1"), HeldOne);
-        Check(G(heldNow)?.Train?.Retrain == new GuideRetrain(false, 3000, 1, 1801234567000, "already_held"),
+        Check(SignedInGuide(heldNow)?.Train?.Retrain == new GuideRetrain(false, 3000, 1, 1801234567000, "already_held"),
             "the held one was not read");
         // HeldUntil reports the held retrain's expiry only when the card depends on it. It is null
         // when none is held.
-        Check(GuideRules.HeldUntil(G(heldNow)) == 1801234567000, "the held one's end was not read");
-        Check(GuideRules.HeldUntil(G(With(TrainJ(null), Buyable))) is null,
+        Check(GuideRules.HeldUntil(SignedInGuide(heldNow)) == 1801234567000, "the held one's end was not read");
+        Check(GuideRules.HeldUntil(SignedInGuide(With(TrainJ(null), Buyable))) is null,
             "none held: no held line");
-        Check(GuideRules.CardOf(G(heldNow), null, false) == new GuideRules.Card("ok", 1, null, null), "a held one: the card can start");
+        Check(GuideRules.CardOf(SignedInGuide(heldNow), null, false) == new GuideRules.Card("ok", 1, null, null), "a held one: the card can start");
         // TrainJ(null, 1, 3) gives remaining 2, raised here to 3. With the plan's own trainings
         // left, the held retrain is not what allows the start, so no held line is shown.
-        var thirtyD = With(TrainJ(null, 1, 3).Replace("\"remaining\": 2", "\"remaining\": 3"), HeldOne);
-        Check(GuideRules.HeldUntil(G(thirtyD)) is null
-            && GuideRules.CardOf(G(thirtyD), null, false) == new GuideRules.Card("ok", 3, null, null),
-            $"the plan's own trainings left: no held line ({G(thirtyD)?.Train?.Remaining})");
+        var planLeft = With(TrainJ(null, 1, 3).Replace("\"remaining\": 2", "\"remaining\": 3"), HeldOne);
+        Check(GuideRules.HeldUntil(SignedInGuide(planLeft)) is null
+            && GuideRules.CardOf(SignedInGuide(planLeft), null, false) == new GuideRules.Card("ok", 3, null, null),
+            $"the plan's own trainings left: no held line ({SignedInGuide(planLeft)?.Train?.Remaining})");
         // The third argument of AnotherUseOf is false here, so these cases test the behaviour
         // without the extra-use copy.
-        Check(GuideRules.AnotherUseOf(G(With(base0, Buyable), true), false, false)
+        Check(GuideRules.AnotherUseOf(SignedInGuide(With(base0, Buyable), true), false, false)
             == GuideRules.AnotherUse.On, "used up but one can be bought: the second entry leads to the card that sells it");
-        Check(GuideRules.AnotherUseOf(G(base0, true), false, false)
+        Check(GuideRules.AnotherUseOf(SignedInGuide(base0, true), false, false)
             == GuideRules.AnotherUse.Off, "used up and nothing to buy: the second entry stays off");
         // The purchase button goes to the account page with a buy parameter naming what is bought.
         var buy = QuotaPage.UrlFor("ja", QuotaBuy.Retrain);
@@ -259,12 +259,12 @@ public static class GuideSelftest
         var usedUp = TrainJ("train_allowance_used", 3, 3);
         var available = TrainJ(null, 1, 3);
         var held = Styles(WorkMailJa, false, "style_slots_used");
-        var info = G(With(usedUp, held + ", " + ExtraBuyable));
+        var info = SignedInGuide(With(usedUp, held + ", " + ExtraBuyable));
         Check(info?.Train?.Styles is { NewOk: false, Held: [{ Use: "work_mail", Lang: "ja" }] },
             $"the styles were not read ({info?.Train?.Styles})");
         // new_ok true together with a blocked_by reason is a contradiction. The styles object is
         // discarded and the train is kept.
-        var disagreeing = G(With(usedUp, Styles(WorkMailJa, true, "style_slots_used")));
+        var disagreeing = SignedInGuide(With(usedUp, Styles(WorkMailJa, true, "style_slots_used")));
         Check(disagreeing?.Train != null && disagreeing.Train.Styles == null, "new_ok and blocked_by must agree, or the styles are dropped");
         (string, string?, string, string, GuideRules.UseChoice)[] ways =
         [
@@ -293,7 +293,7 @@ public static class GuideSelftest
         foreach (var (item, styles, use, language, expected) in ways)
         {
             var fromMe = styles is null ? usedUp : With(usedUp, styles);
-            var choice = GuideRules.UseChoiceOf(G(fromMe), use, language);
+            var choice = GuideRules.UseChoiceOf(SignedInGuide(fromMe), use, language);
             Check(choice == expected, $"{item}: {choice}, expected {expected}");
         }
         // Turns the buyable extra use into a held one with the same end time as the held retrain.
@@ -301,9 +301,9 @@ public static class GuideSelftest
             "\"held\": 1, \"expires_at\": 1801234567000, \"can_buy\": false, \"reason\": \"already_held\"");
         // Styles say new_ok with no block, because a held extra use pays for the new style. The
         // choice then carries the held item's expiry.
-        var heldSince = G(With(usedUp, Styles(WorkMailJa, true, null) + ", " + heldExtra));
-        Check(GuideRules.UseChoiceOf(heldSince, "blog", "ja") == NewChoice("ok", null, null, 1801234567000), "a held extra use: a new style can start");
-        Check(GuideRules.ExtraUseHeldUntil(heldSince) == 1801234567000, "the held extra use's end was not read");
+        var heldExtraUse = SignedInGuide(With(usedUp, Styles(WorkMailJa, true, null) + ", " + heldExtra));
+        Check(GuideRules.UseChoiceOf(heldExtraUse, "blog", "ja") == NewChoice("ok", null, null, 1801234567000), "a held extra use: a new style can start");
+        Check(GuideRules.ExtraUseHeldUntil(heldExtraUse) == 1801234567000, "the held extra use's end was not read");
         Check(GuideRules.ExtraUseHeldUntil(info) is null, "none held: no line");
         // The used-up card, compared against below both as the first card and as the card shown
         // after the choice.
@@ -312,18 +312,18 @@ public static class GuideSelftest
         // chosen. A remake may be blocked while a new style is not.
         Check(GuideRules.CardOf(info, null, true) == GuideRules.Card.None, "used up with styles: no first card (the remake's card comes after the choice)");
         Check(GuideRules.CardOf(info, null, false) == used0, "without the copy: the first card as before");
-        Check(GuideRules.CardOf(G(usedUp), null, true) == used0, "an older service: the first card as before");
+        Check(GuideRules.CardOf(SignedInGuide(usedUp), null, true) == used0, "an older service: the first card as before");
         // A running job blocks remakes and new styles alike, so it is still said on the first
         // card.
-        Check(GuideRules.CardOf(G(With(TrainJ("job_busy"), held)), null, true)
+        Check(GuideRules.CardOf(SignedInGuide(With(TrainJ("job_busy"), held)), null, true)
             == new GuideRules.Card("blocked", null, "job_busy", null), "a training running stops both: the first card");
         Check(GuideRules.UseCardOf(info, "work_mail", "ja", null) == new GuideRules.UseCard(used0, null), "the held use, used up: the used-up card after the choice");
-        Check(GuideRules.UseCardOf(G(With(available, held)), "work_mail", "ja", null) is null, "the held use, can start: go on");
+        Check(GuideRules.UseCardOf(SignedInGuide(With(available, held)), "work_mail", "ja", null) is null, "the held use, can start: go on");
         Check(GuideRules.UseCardOf(info, "blog", "ja", null) == new GuideRules.UseCard(null, new GuideRules.NewStyle("buy", 6000, null, null)), "a new use: the buy card");
-        Check(GuideRules.UseCardOf(heldSince, "blog", "ja", null) is null, "a new use with a held extra use: go on");
+        Check(GuideRules.UseCardOf(heldExtraUse, "blog", "ja", null) is null, "a new use with a held extra use: go on");
         // retrain_tries_used is held back like the used-up gate and shown only after the held use
         // is chosen.
-        var tries = G(With(TrainJ("retrain_tries_used", 3, 3), held));
+        var tries = SignedInGuide(With(TrainJ("retrain_tries_used", 3, 3), held));
         Check(GuideRules.CardOf(tries, null, true) == GuideRules.Card.None &&
             GuideRules.UseCardOf(tries, "work_mail", "ja", null) == new GuideRules.UseCard(new GuideRules.Card("blocked", null, "retrain_tries_used", null), null),
             "three retraining tries: said after the held use is chosen");
@@ -337,9 +337,9 @@ public static class GuideSelftest
             ("can start a remake", With(available, held), GuideRules.AnotherUse.On),
         })
         {
-            Check(GuideRules.AnotherUseOf(G(fromMe, true), false, true) == expected, "second entry — " + item);
+            Check(GuideRules.AnotherUseOf(SignedInGuide(fromMe, true), false, true) == expected, "second entry — " + item);
         }
-        Check(GuideRules.AnotherUseOf(G(With(usedUp, held + ", " + ExtraBuyable), true), false, false)
+        Check(GuideRules.AnotherUseOf(SignedInGuide(With(usedUp, held + ", " + ExtraBuyable), true), false, false)
             == GuideRules.AnotherUse.Off, "without the copy: the second entry as before");
         // Tries that are used up cannot be solved by buying, so both the card and the 402 refusals
         // lead to the contact form. style_slots_used goes to the account page.
@@ -371,7 +371,7 @@ public static class GuideSelftest
     /// Wraps a train (null for an older service) in a signed-in answer with empty uses and no
     /// training state.
     /// </summary>
-    internal static GuideInfo? G(string? train, bool hasStyle = false)
+    internal static GuideInfo? SignedInGuide(string? train, bool hasStyle = false)
         => GuideInfo.From(JsonNode.Parse("{\"signed_in\": true, \"has_style\": " + (hasStyle ? "true" : "false")
             + ", \"train\": " + (train ?? "null") + ", \"training\": null, \"uses\": {}, \"error\": null}"));
 
@@ -387,39 +387,39 @@ public static class GuideSelftest
         line("");
         line("--- the guide's screens (1.0.3, U2) ---");
         // A train that can start, used as the ordinary service answer for the band cases.
-        var screenDone = G(TrainJ(null));
+        var canStart = SignedInGuide(TrainJ(null));
         (string, OnbPhase, string?, bool, GuideInfo?, GuideRules.Band?)[] bands =
         [
-            ("connecting says nothing", OnbPhase.Connecting, null, false, screenDone, null),
+            ("connecting says nothing", OnbPhase.Connecting, null, false, canStart, null),
             ("unreachable says nothing", OnbPhase.Unreachable, null, false, null, null),
-            ("the choice of a use: 3 now", OnbPhase.Intro, null, false, screenDone,
+            ("the choice of a use: 3 now", OnbPhase.Intro, null, false, canStart,
                 B(GuideRules.StepState.Current, GuideRules.StepState.Upcoming, GuideRules.StepState.Upcoming)),
             ("…with a service that says nothing", OnbPhase.Intro, null, false, null,
                 B(GuideRules.StepState.Current, GuideRules.StepState.Upcoming, GuideRules.StepState.Upcoming)),
             ("…not bought: no band (the card says why)", OnbPhase.Intro, null, false,
-                G(TrainJ("not_entitled")), null),
+                SignedInGuide(TrainJ("not_entitled")), null),
             ("…the plan's trainings used: no band", OnbPhase.Intro, null, false,
-                G(TrainJ("train_allowance_used", 3, 3)), null),
+                SignedInGuide(TrainJ("train_allowance_used", 3, 3)), null),
             ("…three in thirty days: no band", OnbPhase.Intro, null, false,
-                G(TrainJ("quota_exceeded")), null),
+                SignedInGuide(TrainJ("quota_exceeded")), null),
             ("…a gate the app does not know: no band", OnbPhase.Intro, null, false,
-                G(TrainJ("other")), null),
+                SignedInGuide(TrainJ("other")), null),
             ("…no consent to the terms on record: no band", OnbPhase.Intro, null, false,
-                G(TrainJ("policy_consent")), null),
+                SignedInGuide(TrainJ("policy_consent")), null),
             ("…a training on another device: 5 now", OnbPhase.Intro, null, false,
-                G(TrainJ("job_busy")),
+                SignedInGuide(TrainJ("job_busy")),
                 B(GuideRules.StepState.Done, GuideRules.StepState.Done, GuideRules.StepState.Current)),
-            ("the choice of the way: 4 now", OnbPhase.Route, null, false, screenDone,
+            ("the choice of the way: 4 now", OnbPhase.Route, null, false, canStart,
                 B(GuideRules.StepState.Done, GuideRules.StepState.Current, GuideRules.StepState.Upcoming)),
-            ("writing: 4 now", OnbPhase.Write, "write", false, screenDone,
+            ("writing: 4 now", OnbPhase.Write, "write", false, canStart,
                 B(GuideRules.StepState.Done, GuideRules.StepState.Current, GuideRules.StepState.Upcoming)),
-            ("handing over: 4 now", OnbPhase.Upload, "upload", false, screenDone,
+            ("handing over: 4 now", OnbPhase.Upload, "upload", false, canStart,
                 B(GuideRules.StepState.Done, GuideRules.StepState.Current, GuideRules.StepState.Upcoming)),
-            ("the finished screen, the training under way: 5 now", OnbPhase.Done, "upload", false, screenDone,
+            ("the finished screen, the training under way: 5 now", OnbPhase.Done, "upload", false, canStart,
                 B(GuideRules.StepState.Done, GuideRules.StepState.Done, GuideRules.StepState.Current)),
-            ("the finished screen, the training done: all three done", OnbPhase.Done, "upload", true, screenDone,
+            ("the finished screen, the training done: all three done", OnbPhase.Done, "upload", true, canStart,
                 B(GuideRules.StepState.Done, GuideRules.StepState.Done, GuideRules.StepState.Done)),
-            ("the finished screen of the written route, done", OnbPhase.Done, "write", true, screenDone,
+            ("the finished screen of the written route, done", OnbPhase.Done, "write", true, canStart,
                 B(GuideRules.StepState.Done, GuideRules.StepState.Done, GuideRules.StepState.Done)),
         ];
         // route is null before a way is chosen. trainDone marks the finished training. The final
@@ -430,7 +430,7 @@ public static class GuideSelftest
             Check(band == expected, $"band — {item}: {band?.ToString() ?? "none"}");
         }
         // A failure is shown only on the finished screen, and only on the train step.
-        Check(GuideRules.BandOf(OnbPhase.Done, "upload", false, screenDone, true)
+        Check(GuideRules.BandOf(OnbPhase.Done, "upload", false, canStart, true)
             == B(GuideRules.StepState.Done, GuideRules.StepState.Done, GuideRules.StepState.Failed),
             "band — a failed training: ⑤ failed");
         Check(GuideRules.BandOf(OnbPhase.Done, "write", false, null, true)
@@ -444,8 +444,8 @@ public static class GuideSelftest
         // A failure is marked on the finished screen only.
         foreach (var phase in new[] { OnbPhase.Intro, OnbPhase.Route, OnbPhase.Write, OnbPhase.Upload })
         {
-            Check(GuideRules.BandOf(phase, "upload", false, screenDone, true)
-                == GuideRules.BandOf(phase, "upload", false, screenDone, false),
+            Check(GuideRules.BandOf(phase, "upload", false, canStart, true)
+                == GuideRules.BandOf(phase, "upload", false, canStart, false),
                 $"band — a failure is marked on the finished screen only ({phase})");
         }
         Check(B(GuideRules.StepState.Done, GuideRules.StepState.Done, GuideRules.StepState.Failed).Current
@@ -473,13 +473,13 @@ public static class GuideSelftest
         GuideInfo?[] infos =
         [
             null,
-            screenDone,
-            G(TrainJ("not_entitled")),
-            G(TrainJ("train_allowance_used", 3, 3)),
-            G(TrainJ("job_busy")),
-            G(TrainJ("quota_exceeded")),
-            G(TrainJ("other")),
-            G(TrainJ("policy_consent")),
+            canStart,
+            SignedInGuide(TrainJ("not_entitled")),
+            SignedInGuide(TrainJ("train_allowance_used", 3, 3)),
+            SignedInGuide(TrainJ("job_busy")),
+            SignedInGuide(TrainJ("quota_exceeded")),
+            SignedInGuide(TrainJ("other")),
+            SignedInGuide(TrainJ("policy_consent")),
         ];
         // Enumerates every phase, route, done flag, answer and failure flag. It checks that each
         // band has at most one Current or Failed step, that this step is the first that is not
@@ -694,23 +694,23 @@ public static class GuideSelftest
         // The second entry into the guide.
         var signedOut = GuideInfo.From(JsonNode.Parse("{\"signed_in\": false}"));
         // One training done and a style held, so the second entry can be offered.
-        var withStyle = G(TrainJ(null, 1, 3), true);
+        var withStyle = SignedInGuide(TrainJ(null, 1, 3), true);
         foreach (var (item, info, onItsWay, expected) in new (string, GuideInfo?, bool, GuideRules.AnotherUse)[]
         {
             ("nothing read yet", null, false, GuideRules.AnotherUse.Hidden),
             ("nobody signed in", signedOut, false, GuideRules.AnotherUse.Hidden),
-            ("a service that says nothing about trainings", G(null, true), false, GuideRules.AnotherUse.Hidden),
-            ("a person who has made no style and has no training behind them", G(TrainJ(null)), false, GuideRules.AnotherUse.Hidden),
+            ("a service that says nothing about trainings", SignedInGuide(null, true), false, GuideRules.AnotherUse.Hidden),
+            ("a person who has made no style and has no training behind them", SignedInGuide(TrainJ(null)), false, GuideRules.AnotherUse.Hidden),
             ("a style, a place left", withStyle, false, GuideRules.AnotherUse.On),
-            ("a training done and no style yet in this language", G(TrainJ(null, 1, 3)), false, GuideRules.AnotherUse.On),
+            ("a training done and no style yet in this language", SignedInGuide(TrainJ(null, 1, 3)), false, GuideRules.AnotherUse.On),
             ("a training is on its way here", withStyle, true, GuideRules.AnotherUse.Off),
-            ("the plan's trainings used up", G(TrainJ("train_allowance_used", 3, 3), true), false, GuideRules.AnotherUse.Off),
-            ("…and one on its way besides", G(TrainJ("train_allowance_used", 3, 3), true), true, GuideRules.AnotherUse.Off),
-            ("used up, no style in this language but trainings behind", G(TrainJ("train_allowance_used", 3, 3)), false, GuideRules.AnotherUse.Off),
-            ("one running on another device (the next screen's card says it)", G(TrainJ("job_busy", 1, 3), true), false, GuideRules.AnotherUse.On),
-            ("three in thirty days (the card says it)", G(TrainJ("quota_exceeded", 1, 3), true), false, GuideRules.AnotherUse.On),
-            ("not bought (the card says it)", G(TrainJ("not_entitled", 1, 3), true), false, GuideRules.AnotherUse.On),
-            ("a gate the app does not know (the card says it)", G(TrainJ("other", 1, 3), true), false, GuideRules.AnotherUse.On),
+            ("the plan's trainings used up", SignedInGuide(TrainJ("train_allowance_used", 3, 3), true), false, GuideRules.AnotherUse.Off),
+            ("…and one on its way besides", SignedInGuide(TrainJ("train_allowance_used", 3, 3), true), true, GuideRules.AnotherUse.Off),
+            ("used up, no style in this language but trainings behind", SignedInGuide(TrainJ("train_allowance_used", 3, 3)), false, GuideRules.AnotherUse.Off),
+            ("one running on another device (the next screen's card says it)", SignedInGuide(TrainJ("job_busy", 1, 3), true), false, GuideRules.AnotherUse.On),
+            ("three in thirty days (the card says it)", SignedInGuide(TrainJ("quota_exceeded", 1, 3), true), false, GuideRules.AnotherUse.On),
+            ("not bought (the card says it)", SignedInGuide(TrainJ("not_entitled", 1, 3), true), false, GuideRules.AnotherUse.On),
+            ("a gate the app does not know (the card says it)", SignedInGuide(TrainJ("other", 1, 3), true), false, GuideRules.AnotherUse.On),
         })
         {
             var got = GuideRules.AnotherUseOf(info, onItsWay, false);
@@ -927,7 +927,7 @@ public static class GuideSelftest
            + ", \"blocked_by\": " + (blockedBy == null ? "null" : "\"" + blockedBy + "\"") + extra + "}";
 
     /// <summary>
-    /// Like G, except that the uses map onb-1 to work_mail and the training state can be supplied.
+    /// Like SignedInGuide, except that the uses map onb-1 to work_mail and the training state can be supplied.
     /// </summary>
     internal static GuideInfo? Info(string trainJson, bool hasStyle = false, string training = "null")
         => GuideInfo.From(JsonNode.Parse("{\"signed_in\": true, \"has_style\": " + (hasStyle ? "true" : "false")

@@ -220,16 +220,16 @@ public static class InputBoxSelftest
         check(prog.Text == "" && prog.Box.Text == "", "inputbox: and it stays empty");
 
         // A change by the program shows even while a keystroke is in flight.
-        var sameProg = new Rig(Which.Input);
-        sameProg.Box.Type("abc");
-        sameProg.Box.Deliver();
-        sameProg.Box.Type("d");           // typed, its TextChanged still in flight
+        var inFlight = new Rig(Which.Input);
+        inFlight.Box.Type("abc");
+        inFlight.Box.Deliver();
+        inFlight.Box.Type("d");           // typed, its TextChanged still in flight
         // The program's change comes after the unreported "d", so the model wins and the late
         // report of "abc d" must not undo it.
-        sameProg.Text = "Alt+C text";    // the program clears / replaces whatever the box holds
-        sameProg.Box.Deliver();
-        sameProg.Poll();
-        check(sameProg.Box.Text == "Alt+C text" && sameProg.Text == "Alt+C text",
+        inFlight.Text = "Alt+C text";    // the program clears / replaces whatever the box holds
+        inFlight.Box.Deliver();
+        inFlight.Poll();
+        check(inFlight.Box.Text == "Alt+C text" && inFlight.Text == "Alt+C text",
             "inputbox: a change by the program shows even with a keystroke in flight (the model's word is the later)");
 
         // A change by the program to the text the box already holds puts nothing in it.

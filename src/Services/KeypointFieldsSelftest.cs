@@ -335,11 +335,10 @@ public static class KeypointFieldsSelftest
         string kept = noEngine.Input;
         noEngine.AssembleFails = true;
         noEngine.Kp.SetValue("party", "宮本さんへ");
-        // AssembleNow returns false when the engine gives no answer. The name "failed" holds that
-        // return value, so !failed means the failure was reported.
-        bool failed = await noEngine.Kp.AssembleNow();
+        // AssembleNow returns false when the engine gives no answer.
+        bool ok = await noEngine.Kp.AssembleNow();
         // The input keeps the earlier text and nothing stays pending after a failed call.
-        check(!failed && noEngine.Input == kept && !noEngine.Kp.AssemblePending,
+        check(!ok && noEngine.Input == kept && !noEngine.Kp.AssemblePending,
               "kp fields: when the engine does not answer, AssembleNow says so and the input is not written");
         noEngine.AssembleFails = false;
         // The same values are sent again by this call, so the input follows once the engine

@@ -247,12 +247,12 @@ public static class OnboardingSelftest
         // On the warmup (goal 150), 75 characters make exactly 0.5. 300 characters would be 2.0
         // and must be held at 1.0.
         model.Text = new string('あ', 75);
-        double atGoal = model.Progress;
+        double atHalf = model.Progress;
         model.Text = new string('あ', 300);
         double capped = model.Progress;
         model.Text = "";
-        check(atGoal == 0.5 && capped == 1.0 && model.Progress == 0.0,
-              $"onb: the meter moves in 5% steps and stops at 100% ({atGoal}, {capped})");
+        check(atHalf == 0.5 && capped == 1.0 && model.Progress == 0.0,
+              $"onb: the meter moves in 5% steps and stops at 100% ({atHalf}, {capped})");
 
         // Characters: 次へ waits for the warmup's minimum (150 to write), and goes once it is there.
         model.Text = new string('あ', 149);
@@ -357,13 +357,13 @@ public static class OnboardingSelftest
 
         // Too little handed over, or the texts deleted on the way: add writing, no start over.
         training.IngestForSelftest(new TrainStatus("failed", "learn", 60, "shots", "upload_too_little", null, null, false, false));
-        bool retry = model.CanAddWriting && !model.CanStartOver && model.HeadingText == "F" && model.LeadText.Length == 0;
+        bool tooLittle = model.CanAddWriting && !model.CanStartOver && model.HeadingText == "F" && model.LeadText.Length == 0;
         training.IngestForSelftest(new TrainStatus("failed", "learn", 60, "shots", "training_purged", null, null, false, false));
-        bool begin = model.CanAddWriting && !model.CanStartOver;
+        bool purged = model.CanAddWriting && !model.CanStartOver;
 
         // A retryable failure on its own says to go again.
         training.IngestForSelftest(new TrainStatus("failed", "learn", 60, "shots", "train_failed", null, null, true, false));
-        bool again = !model.CanAddWriting && !model.CanStartOver && model.CanRetryTraining;
+        bool retryable = !model.CanAddWriting && !model.CanStartOver && model.CanRetryTraining;
 
         // Adding writing goes back to the upload screen only where it is offered.
         model.AddWritingAfterFailure();
@@ -371,23 +371,23 @@ public static class OnboardingSelftest
         training.IngestForSelftest(new TrainStatus("failed", "learn", 60, "shots", "upload_too_little", null, null, false, false));
         model.AddWritingAfterFailure();
         bool toUpload = model.Phase == OnbPhase.Upload;
-        check(openSid == ("shots", OnbPhase.Done) && retry && begin && again && toDone && toUpload,
+        check(openSid == ("shots", OnbPhase.Done) && tooLittle && purged && retryable && toDone && toUpload,
               $"onb failed screen: too little or deleted on the way → 文章を足す (back to the upload screen), a retryable one → やり直す, " +
-              $"the heading says it is not made ({retry}/{begin}/{again}/{toDone}/{toUpload})");
+              $"the heading says it is not made ({tooLittle}/{purged}/{retryable}/{toDone}/{toUpload})");
 
         // A session that wrote: its failure offers a start over, a refused start keeps its line, a running one is finished.
         var wrote = session("mail", 20, 3900, "write");
-        var withUpload = TrainView(wrote, FailedStatus("pairs_too_few"));
-        var finished = TrainView(wrote, new TrainStatus("none", null, 0, "onb-20260928-2200", "train_allowance_used", null, null, false, false));
+        var writtenFailed = TrainView(wrote, FailedStatus("pairs_too_few"));
+        var refused = TrainView(wrote, new TrainStatus("none", null, 0, "onb-20260928-2200", "train_allowance_used", null, null, false, false));
         // The monitor is stopped between views so a finished status does not carry over into the
         // running one.
         training.Stop();
         var running = TrainView(wrote, new TrainStatus("running", "learn", 10, "onb-20260928-2200", null, null, null, false, false));
-        check(withUpload.Heading == "F" && !withUpload.Writing && withUpload.Over &&
-              withUpload.Lead == "" && finished.Heading == "F" && !finished.Over && finished.Lead == "" &&
+        check(writtenFailed.Heading == "F" && !writtenFailed.Writing && writtenFailed.Over &&
+              writtenFailed.Lead == "" && refused.Heading == "F" && !refused.Over && refused.Lead == "" &&
               running.Heading == "D" && !running.Over,
               $"onb failed screen: the written route's failure offers 最初からやり直す, a refused start keeps its line with the heading changed, " +
-              $"a running one is the finished heading ({withUpload}/{finished}/{running})");
+              $"a running one is the finished heading ({writtenFailed}/{refused}/{running})");
 
         // With no server, a start over asks nothing and changes nothing.
         int asked = 0;
@@ -400,9 +400,9 @@ public static class OnboardingSelftest
         };
         model.AdoptForSelftest(session("mail", 2, 400, "write"));
         training.Stop();
-        string b4 = $"{model.Sid}/{model.Phase}/{model.Pieces}";
+        string before = $"{model.Sid}/{model.Phase}/{model.Pieces}";
         model.StartOver().GetAwaiter().GetResult();
-        check($"{model.Sid}/{model.Phase}/{model.Pieces}" == b4 && asked == 0,
+        check($"{model.Sid}/{model.Phase}/{model.Pieces}" == before && asked == 0,
               $"onb way back: with no server the start over asks nothing and changes nothing (asked={asked})");
 
         // The paste box's text is looked up per session: not another session's.
@@ -461,9 +461,9 @@ public static class OnboardingSelftest
 
         // A guide with no training yet, one with a style made, and one where the training
         // allowance is used up. The tests below switch between these three.
-        var fresh = GuideSelftest.G(GuideSelftest.TrainJ(null, 0, 3), false);
-        var made = GuideSelftest.G(GuideSelftest.TrainJ(null, 1, 3), true);
-        var engineDown = GuideSelftest.G(GuideSelftest.TrainJ("train_allowance_used", 3, 3), true);
+        var fresh = GuideSelftest.SignedInGuide(GuideSelftest.TrainJ(null, 0, 3), false);
+        var made = GuideSelftest.SignedInGuide(GuideSelftest.TrainJ(null, 1, 3), true);
+        var usedUp = GuideSelftest.SignedInGuide(GuideSelftest.TrainJ("train_allowance_used", 3, 3), true);
 
         // The band per screen, and with the training done.
         model.NoteGuide(fresh);
@@ -480,10 +480,10 @@ public static class OnboardingSelftest
             check(got == want, $"onb guide: the band at {name}: {got?.ToString() ?? "none"}");
 
         // A purchase that is missing has no band; a missing consent is the consent card.
-        model.NoteGuide(GuideSelftest.G(GuideSelftest.TrainJ("not_entitled", 0, 3), false));
+        model.NoteGuide(GuideSelftest.SignedInGuide(GuideSelftest.TrainJ("not_entitled", 0, 3), false));
         check(BandAt(session("", 0, 0, null), false) is null,
               "onb guide: a purchase that is missing has no band (the card says why)");
-        model.NoteGuide(GuideSelftest.G(GuideSelftest.TrainJ("policy_consent", 0, 3), false));
+        model.NoteGuide(GuideSelftest.SignedInGuide(GuideSelftest.TrainJ("policy_consent", 0, 3), false));
         check(BandAt(session("", 0, 0, null), false) is null &&
               model.Start is { Kind: "blocked", Reason: "policy_consent" },
               $"onb guide: a consent missing at the account service is the consent card, with no band ({model.Start})");
@@ -507,13 +507,13 @@ public static class OnboardingSelftest
 
         // The pieces it takes on the written route, none for an unknown use.
         model.AdoptForSelftest(session("mail", 0, 0, "write"));
-        int? getting = model.ExpectedPieces;
+        int? expectedPieces = model.ExpectedPieces;
         model.AdoptForSelftest(session("no-such-use", 0, 0, "write"));
-        check(getting == 8 && model.ExpectedPieces == null,
-              $"onb guide: the written route's pieces ({getting}: the warm-up's 150, then 300 a piece up to 2,000), none for a use the app does not have");
+        check(expectedPieces == 8 && model.ExpectedPieces == null,
+              $"onb guide: the written route's pieces ({expectedPieces}: the warm-up's 150, then 300 a piece up to 2,000), none for a use the app does not have");
 
         // Whether a way has anything in that the guide counts as work in progress.
-        (string Name, bool Like, bool Has)[] ways =
+        (string Name, bool Want, bool Has)[] ways =
         {
             ("a choice of a use", false, OnbHasWorkInProgress(session("", 0, 0, null))),
             ("a choice of a way", false, OnbHasWorkInProgress(session("mail", 0, 0, null))),
@@ -531,27 +531,27 @@ public static class OnboardingSelftest
             check(like == has, $"onb guide: work in progress — {name}: {has}");
 
         // The offer of another use: only from a style made and a place left.
-        var pending = DateTime.UtcNow.AddMinutes(-5);
-        var asOfNow = DateTime.UtcNow.AddMinutes(5);
+        var fiveMinutesAgo = DateTime.UtcNow.AddMinutes(-5);
+        var inFiveMinutes = DateTime.UtcNow.AddMinutes(5);
         model.NoteGuide(made);
-        bool offered = model.OffersAnotherUse(pending);
-        bool notYet = model.OffersAnotherUse(asOfNow);
+        bool offered = model.OffersAnotherUse(fiveMinutesAgo);
+        bool notYet = model.OffersAnotherUse(inFiveMinutes);
         bool unknown = model.OffersAnotherUse(null);            // without a form time there is nothing to compare
         // A reading of the guide that is signed out is ignored, and the last guide read stays in
         // place.
         model.NoteGuide(GuideInfo.From(JsonNode.Parse("{\"signed_in\": false}"))!);
-        bool gone = ReferenceEquals(model.Guide, made);         // a reading that did not arrive keeps the last
-        model.NoteGuide(engineDown);
-        bool noLimit = model.OffersAnotherUse(pending);
+        bool kept = ReferenceEquals(model.Guide, made);         // a reading that did not arrive keeps the last
+        model.NoteGuide(usedUp);
+        bool usedUpOffered = model.OffersAnotherUse(fiveMinutesAgo);
         model.NoteGuide(made);
         training.Watch("onb-selftest");                          // the training still running means no
-        bool underway = model.OffersAnotherUse(pending);
+        bool underway = model.OffersAnotherUse(fiveMinutesAgo);
         training.Stop();
         model.ForgetGuide();
-        bool forgotten = model.OffersAnotherUse(pending);
-        check(offered && !notYet && !unknown && gone && !noLimit && !underway && !forgotten,
+        bool forgotten = model.OffersAnotherUse(fiveMinutesAgo);
+        check(offered && !notYet && !unknown && kept && !usedUpOffered && !underway && !forgotten,
               $"onb guide: another use is offered from an answer made after the training ended, a style made and a place left, " +
-              $"and not otherwise ({offered}/{notYet}/{unknown}/{gone}/{noLimit}/{underway}/{forgotten})");
+              $"and not otherwise ({offered}/{notYet}/{unknown}/{kept}/{usedUpOffered}/{underway}/{forgotten})");
 
         // Another use starts nothing and asks nothing where it cannot.
         int asked = 0;
@@ -568,9 +568,9 @@ public static class OnboardingSelftest
         string before = StartNewSessionSnapshot();
         model.StartNewSession().GetAwaiter().GetResult();
         bool notMade = StartNewSessionSnapshot() == before && asked == 0;
-        model.NoteGuide(engineDown);
+        model.NoteGuide(usedUp);
         model.StartNewSession().GetAwaiter().GetResult();
-        bool noLimit2 = StartNewSessionSnapshot() == before && asked == 0;
+        bool usedUpUnchanged = StartNewSessionSnapshot() == before && asked == 0;
         model.NoteGuide(made);
         model.AdoptForSelftest(session("", 0, 0, null));
         model.Text = "";
@@ -583,8 +583,8 @@ public static class OnboardingSelftest
         bool noSession = StartNewSessionSnapshot() == before && asked == 0 &&
                          model.Phase == OnbPhase.Connecting;   // no session at all has nothing to keep back
         model.ConfirmNewSession = _ => Task.FromResult(true);
-        check(notMade && noLimit2 && nothingToKeep && noSession,
-              $"onb guide: another use starts nothing and asks nothing where it cannot ({notMade}/{noLimit2}/{nothingToKeep}/{noSession}, asked={asked})");
+        check(notMade && usedUpUnchanged && nothingToKeep && noSession,
+              $"onb guide: another use starts nothing and asks nothing where it cannot ({notMade}/{usedUpUnchanged}/{nothingToKeep}/{noSession}, asked={asked})");
 
         string StartNewSessionSnapshot() =>
             $"{model.Sid}/{model.Phase}/{model.Pieces}/{model.Route}/{model.Text.Length}/{model.PasteText.Length}/{model.Sending}";

@@ -23,7 +23,7 @@ public static class PastePlanSelftest
             "paste plan: nothing held: Ctrl+V only");
 
         // every input: Escape only after the Alt tap, at most once; Ctrl+V once and last
-        var escapesHealthy = true;
+        var stepsHealthy = true;
         // Modifier held is forced true whenever Alt is, since Alt held without any modifier held
         // cannot happen.
         foreach (var other in new[] { false, true })
@@ -37,12 +37,12 @@ public static class PastePlanSelftest
                     var e = steps.IndexOf(PasteStep.Escape);
                     var tap = steps.IndexOf(PasteStep.TapAlt);
                     // An Escape with no Alt tap before it fails the check.
-                    if (e >= 0 && (tap < 0 || e < tap)) escapesHealthy = false;
+                    if (e >= 0 && (tap < 0 || e < tap)) stepsHealthy = false;
                     if (steps[steps.Count - 1] != PasteStep.CtrlV
-                        || steps.Count(x => x == PasteStep.CtrlV) != 1) escapesHealthy = false;
-                    if (steps.Count(x => x == PasteStep.Escape) > 1) escapesHealthy = false;
+                        || steps.Count(x => x == PasteStep.CtrlV) != 1) stepsHealthy = false;
+                    if (steps.Count(x => x == PasteStep.Escape) > 1) stepsHealthy = false;
                 }
-        check(escapesHealthy, "paste plan: Esc only after an Alt tap, at most once; Ctrl+V once and last, in all 8 inputs");
+        check(stepsHealthy, "paste plan: Esc only after an Alt tap, at most once; Ctrl+V once and last, in all 8 inputs");
 
         say("--- the synthetic copy of Alt+C ---");
         // the copy is the paste's order of keys, ending on Ctrl+C instead of Ctrl+V
@@ -57,11 +57,11 @@ public static class PastePlanSelftest
                 {
                     // The copy plan must equal the paste plan step for step except the final key,
                     // in all 8 inputs.
-                    var keysFirst = PastePlan.Steps(other | alt, alt, xaml).ToList();
-                    var copyFirst = PastePlan.Steps(other | alt, alt, xaml, copy: true).ToList();
-                    if (copyFirst.Count != keysFirst.Count || copyFirst[copyFirst.Count - 1] != PasteStep.CtrlC
-                        || copyFirst.Contains(PasteStep.CtrlV)
-                        || !copyFirst.Take(copyFirst.Count - 1).SequenceEqual(keysFirst.Take(keysFirst.Count - 1))) copyWired = false;
+                    var paste = PastePlan.Steps(other | alt, alt, xaml).ToList();
+                    var copy = PastePlan.Steps(other | alt, alt, xaml, copy: true).ToList();
+                    if (copy.Count != paste.Count || copy[copy.Count - 1] != PasteStep.CtrlC
+                        || copy.Contains(PasteStep.CtrlV)
+                        || !copy.Take(copy.Count - 1).SequenceEqual(paste.Take(paste.Count - 1))) copyWired = false;
                 }
         check(copyWired, "copy plan: in all 8 inputs the paste's keys first, then Ctrl+C once and last, never a Ctrl+V");
         // This check always passes; it only reports the watch timing.

@@ -131,9 +131,9 @@ public static class QuotaSelftest
                 ("plenty left", "{\"unit\":\"chars\",\"left\":90000,\"extra\":{\"left\":0},\"can_buy_extra\":true,\"can_upgrade\":true}", false, "quota_out_body", false),
             };
             var panelMismatches = new List<string>();
-            // out_ is whether the panel should be up, body is the expected body key, and resets is
+            // panelUp is whether the panel should be up, body is the expected body key, and resets is
             // whether a return line is expected.
-            foreach (var (label, quota, out_, body, resets) in cases)
+            foreach (var (label, quota, panelUp, body, resets) in cases)
             {
                 Ingest(quota);
                 string? key = m.QuotaOutBodyKey;
@@ -141,7 +141,7 @@ public static class QuotaSelftest
                 // be, or when the return line's presence is wrong. The body key is compared only
                 // where the panel should be up, because it is reported even when the panel is
                 // down.
-                if (m.ShowsQuotaOut != out_ || (out_ && key != body) || (m.QuotaResetsLine != null) != resets)
+                if (m.ShowsQuotaOut != panelUp || (panelUp && key != body) || (m.QuotaResetsLine != null) != resets)
                     panelMismatches.Add($"{label}: panel={m.ShowsQuotaOut} body={key ?? "-"} resets={m.QuotaResetsLine ?? "-"}");
             }
             check(panelMismatches.Count == 0,
@@ -302,7 +302,7 @@ public static class QuotaSelftest
         // set to.
         var when = new DateTime(2026, 11, 2, 9, 0, 0, DateTimeKind.Local); // a Monday
         // This time is after noon, so the 12-hour languages show their PM marker.
-        var order = new DateTime(2026, 10, 26, 23, 22, 0, DateTimeKind.Local); // "10/26 23:22" in ja
+        var historyAt = new DateTime(2026, 10, 26, 23, 22, 0, DateTimeKind.Local); // "10/26 23:22" in ja
         var expect = new (string Language, string DayOnly, string? Day, string? History)[]
         {
             ("ja", "2026年11月2日", "2026年11月2日 9:00", "10/26 23:22"),
@@ -326,7 +326,7 @@ public static class QuotaSelftest
         {
             string gotDay = Fmt.FullDate(when, language);
             string gotDayTime = Fmt.FullDateTime(when, language);
-            string gotHistory = Fmt.HistoryWhen(order, language);
+            string gotHistory = Fmt.HistoryWhen(historyAt, language);
             if (Spaces(gotDay) != Spaces(dayOnly)) mismatches.Add($"{language} day: {gotDay} (Mac {dayOnly})");
             // Where the expected day-and-time is null, the row only requires that the day-only
             // text appears inside it.

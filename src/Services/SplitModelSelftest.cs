@@ -385,14 +385,14 @@ public static class SplitModelSelftest
             m.ApplyPolledForSelftest(Done(
                 "{\"state\":\"done\",\"output\":\"abc\",\"parts\":3,\"redo\":{\"root\":\"j9b\",\"left\":1,\"parts\":"
                 + "[{\"i\":1,\"left\":1,\"head\":\"a\"},{\"i\":2,\"left\":1,\"head\":\"b\"},{\"i\":3,\"left\":1,\"head\":\"c\"}]}}"));
-            var pressV = m.BeginRedoForSelftest(part: 2, id: "j9b")!;
-            check(pressV is not null
-                && pressV(Backend.ErrorFor(409, JsonNode.Parse("{\"error\":\"redo_reverts_edit\",\"reverts\":[2,3]}") as JsonObject)!) && asked.Count == 1
-                && asked[0] is { Id: "j9b", Part: 2 } pv2 && pv2.Run is RevertRange run && run.From == 2 && run.To == 3,
+            var piecePress = m.BeginRedoForSelftest(part: 2, id: "j9b")!;
+            check(piecePress is not null
+                && piecePress(Backend.ErrorFor(409, JsonNode.Parse("{\"error\":\"redo_reverts_edit\",\"reverts\":[2,3]}") as JsonObject)!) && asked.Count == 1
+                && asked[0] is { Id: "j9b", Part: 2 } ask && ask.Run is RevertRange run && run.From == 2 && run.To == 3,
                 "redo edited model: a 409 for a piece asks about the run the server named");
             // The 409 leaves its mark on the list: piece 2 carries the server's run (2 to 3) and
             // asks next time, while piece 1 still goes at once.
-            check(m.RedoParts![1] is { Edited: true } wv && wv.Reverts is { From: 2, To: 3 } && !m.RedoParts[0].Edited
+            check(m.RedoParts![1] is { Edited: true } piece2 && piece2.Reverts is { From: 2, To: 3 } && !m.RedoParts[0].Edited
                 && m.RedoSend(part: 2, "j9b") is null && m.RedoSend(part: 2, "j9b", revert: true) is { Part: 2 } and { Revert: true }
                 && m.RedoSend(part: 1, "j9b") is { Part: 1 },
                 "redo edited model: the piece is marked as corrected now, so it is asked about next time and the others are not");
@@ -400,12 +400,12 @@ public static class SplitModelSelftest
 
             // Another refusal is not the question, and a busy screen has
             // nothing to press.
-            var pressW = m.BeginRedoForSelftest(part: 1, id: "j9b")!;
+            var refusedPress = m.BeginRedoForSelftest(part: 1, id: "j9b")!;
             // A 429 refusal is not the revert question. The press returns false so the ordinary
             // error path handles it, and no question is raised.
-            check(pressW is not null && !pressW(Backend.ErrorFor(429, JsonNode.Parse("{\"error\":\"status_error_redo_limit_item\"}") as JsonObject)!) && asked.Count == 0,
+            check(refusedPress is not null && !refusedPress(Backend.ErrorFor(429, JsonNode.Parse("{\"error\":\"status_error_redo_limit_item\"}") as JsonObject)!) && asked.Count == 0,
                 "redo edited model: another refusal is not the question");
-            // pressW is still out, so the screen is busy and a second press gets no delegate at
+            // refusedPress is still out, so the screen is busy and a second press gets no delegate at
             // all.
             check(m.BeginRedoForSelftest(part: 1, id: "j9b") is null, "redo edited model: (the screen is busy with the last press: nothing to press)");
             // This finishes the outstanding press with a done answer, so the screen can take a
@@ -620,10 +620,10 @@ public static class SplitModelSelftest
             m.SetJobIdForSelftest("s1");
             m.ApplyPolledForSelftest(R(StoppedJob("\"stop\":\"purchase\"")));
             {
-                var pressS = m.BeginRedoStoppedForSelftest(part: 2, id: "s1")!;
+                var stoppedPress = m.BeginRedoStoppedForSelftest(part: 2, id: "s1")!;
                 // The press keeps the written text under the busy line but drops the job id. A
                 // refetch for s1 therefore has nothing to match and stops.
-                check(pressS is not null && m.Result == AppModel.ResultKind.Busy && m.Working && m.Redoing
+                check(stoppedPress is not null && m.Result == AppModel.ResultKind.Busy && m.Working && m.Redoing
                     && m.Partial == "ab" && m.JobId is null && !m.StoppedRefetchPending,
                     "stopped redo: the press puts the busy line up over the text, and the old job's questions end");
                 m.SetJobIdForSelftest("s2");

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Text.Json.Nodes;
 using PelraTia.App.Services;
-using Sj = System.Text.Json;
 
 namespace PelraTia.App.Services;
 
@@ -35,16 +34,16 @@ public static class SplitRulesSelftest {
         const String one = "{\"parts\":1,\"eta_sec\":0,\"confirm\":false}";
         const String big = "{\"parts\":3,\"eta_sec\":900,\"confirm\":true,\"limit\":2500}";
         const String mid = "{\"parts\":2,\"eta_sec\":300,\"confirm\":false,\"limit\":2500}";
-        SplitPlan? p1 = SplitPlan.From(Sj.Nodes.JsonNode.Parse(one));
-        SplitPlan? pB = SplitPlan.From(Sj.Nodes.JsonNode.Parse(big));
-        SplitPlan? pM = SplitPlan.From(Sj.Nodes.JsonNode.Parse(mid));
+        SplitPlan? p1 = SplitPlan.From(JsonNode.Parse(one));
+        SplitPlan? pB = SplitPlan.From(JsonNode.Parse(big));
+        SplitPlan? pM = SplitPlan.From(JsonNode.Parse(mid));
         check(p1 is { Parts: 1, EtaSec: 0, Confirm: false }, "split: the plan of a draft that is not split is read");
         check(pB is { Parts: 3, EtaSec: 900, Confirm: true }, "split: the plan of a long draft is read");
         // "parts" is required and must be at least 1, so an error body or a body without it gives
         // no plan instead of a default.
-        check(SplitPlan.From(Sj.Nodes.JsonNode.Parse("{\"eta_sec\":300}")) == null, "split: an answer without parts is no plan");
-        check(SplitPlan.From(Sj.Nodes.JsonNode.Parse("{\"parts\":0}")) == null, "split: a plan of no pieces is no plan");
-        check(SplitPlan.From(Sj.Nodes.JsonNode.Parse("{\"error\":\"status_error_generic\"}")) == null, "split: a refusal is no plan");
+        check(SplitPlan.From(JsonNode.Parse("{\"eta_sec\":300}")) == null, "split: an answer without parts is no plan");
+        check(SplitPlan.From(JsonNode.Parse("{\"parts\":0}")) == null, "split: a plan of no pieces is no plan");
+        check(SplitPlan.From(JsonNode.Parse("{\"error\":\"status_error_generic\"}")) == null, "split: a refusal is no plan");
         check(SplitPlan.From(null) == null, "split: nothing is no plan");
 
         // The note line needs a plan of more than one piece.
@@ -64,26 +63,26 @@ public static class SplitRulesSelftest {
         check(!SplitRules.ShowsEta(1, 600) && !SplitRules.ShowsEta(0, 600), "split: a run of one piece names none");
 
         // The job answer's pieces: the server's estimate, the laps and what was written
-        JobResult? running = JobResult.From(Sj.Nodes.JsonNode.Parse(
+        JobResult? running = JobResult.From(JsonNode.Parse(
             "{\"state\":\"running\",\"partial\":\"ab\",\"progress\":{\"chunk\":2,\"chunks\":5},\"eta_sec\":1500}"));
         check(running is { EtaSec: 1500, Chunk: 2, Chunks: 5, Resumable: false, DoneParts: null },
             "split: a running answer's estimate is read");
-        JobResult? nosplit = JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"running\",\"partial\":\"\"}"));
+        JobResult? nosplit = JobResult.From(JsonNode.Parse("{\"state\":\"running\",\"partial\":\"\"}"));
         // A job that is not split leaves every piece field null and Resumable false, so older
         // answers parse as before.
         check(nosplit is { EtaSec: null, DoneParts: null, Parts: null, Resumable: false },
             "split: a job that is not split carries none of it");
-        JobResult? failed = JobResult.From(Sj.Nodes.JsonNode.Parse(
+        JobResult? failed = JobResult.From(JsonNode.Parse(
             "{\"state\":\"error\",\"error\":\"status_error_network\",\"partial\":\"ab\",\"done_parts\":2,\"parts_total\":5,\"resumable\":true}"));
         check(failed is { DoneParts: 2, PartsTotal: 5, Resumable: true, ErrorKey: "status_error_network" },
             "split: a failed answer's pieces are read");
-        JobResult? stopped = JobResult.From(Sj.Nodes.JsonNode.Parse(
+        JobResult? stopped = JobResult.From(JsonNode.Parse(
             "{\"state\":\"canceled\",\"output\":null,\"partial\":\"ab\",\"done_parts\":1,\"parts_total\":3}"));
         // Resumable is false unless the server sends it as true. Its absence here does not mean
         // "unknown".
         check(stopped is { DoneParts: 1, PartsTotal: 3, Resumable: false },
             "split: a canceled answer that cannot be resumed is read");
-        JobResult? done = JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"done\",\"output\":\"abc\",\"partial\":\"abc\",\"parts\":4}"));
+        JobResult? done = JobResult.From(JsonNode.Parse("{\"state\":\"done\",\"output\":\"abc\",\"partial\":\"abc\",\"parts\":4}"));
         check(done is { Parts: 4 },
             "split: a finished answer's number of pieces is read");
         check(SplitRules.ShowsStopped("error", 2) && SplitRules.ShowsStopped("canceled", 1),
@@ -113,13 +112,13 @@ public static class SplitRulesSelftest {
             "split: closing with nothing running is not");
 
         // Job answer's pieces still to redo: the button is shown only where the server listed them
-        JobResult? wholeDone = JobResult.From(Sj.Nodes.JsonNode.Parse(
+        JobResult? wholeDone = JobResult.From(JsonNode.Parse(
             "{\"state\":\"done\",\"output\":\"abc\",\"redo\":{\"root\":\"j1\",\"left\":2}}"));
         // A redo view without "parts" keeps the count but leaves RedoParts null, so the screen
         // keeps its count line.
         check(wholeDone is { RedoLeft: 2, RedoParts: null },
             "redo parts: a result written whole has no list and reads as it always did");
-        JobResult? partsDone = JobResult.From(Sj.Nodes.JsonNode.Parse(
+        JobResult? partsDone = JobResult.From(JsonNode.Parse(
             "{\"state\":\"done\",\"output\":\"abc\",\"parts\":3,\"redo\":{\"root\":\"j1\",\"left\":2,"
             + "\"parts\":[{\"i\":1,\"left\":0,\"head\":\"aaa\"},{\"i\":2,\"left\":2,\"head\":\"bbb\"},"
             + "{\"i\":3,\"left\":1,\"head\":\"ccc\"}],\"month\":{\"used_month\":1,\"limit_month\":5}}}"));
@@ -128,7 +127,7 @@ public static class SplitRulesSelftest {
             && partsDone.RedoParts is { Count: 3 } && partsDone.RedoParts[1] == new RedoPart(2, 2, "bbb") && partsDone.RedoParts[0].Left == 0,
             "redo parts: the pieces' places, counts and heads are read");
         // A piece named twice keeps the first, in the order of their places
-        JobResult? twice = JobResult.From(Sj.Nodes.JsonNode.Parse(
+        JobResult? twice = JobResult.From(JsonNode.Parse(
             "{\"state\":\"done\",\"redo\":{\"left\":1,\"parts\":[{\"i\":3,\"left\":1,\"head\":\"c\"},"
             + "{\"i\":1,\"left\":0,\"head\":\"a\"},{\"i\":3,\"left\":9,\"head\":\"again\"}]}}"));
         // The list is sorted by place, and on a duplicate place the entry that came first in the
@@ -136,7 +135,7 @@ public static class SplitRulesSelftest {
         check(twice!.RedoParts?.Count == 2 && twice.RedoParts[0].I == 1 && twice.RedoParts[1].I == 3 && twice.RedoParts[1].Head == "c",
             "redo parts: in the order of their places, a place named twice keeps the first");
         // What cannot be used is left out; a missing count is none left, a missing head is empty
-        JobResult? rough = JobResult.From(Sj.Nodes.JsonNode.Parse(
+        JobResult? rough = JobResult.From(JsonNode.Parse(
             "{\"state\":\"done\",\"redo\":{\"left\":1,\"parts\":[{\"left\":1,\"head\":\"no place\"},"
             + "{\"i\":0,\"left\":1},\"x\",{\"i\":2}]}}"));
         // Only an entry with a whole place from 1 is kept. The entry without "i", the one with i 0
@@ -146,20 +145,20 @@ public static class SplitRulesSelftest {
         // Once unusable entries are dropped, an empty result, a "parts" value that is not an array
         // and an empty array all give null, never an empty list. The picker tests further down
         // depend on that.
-        check(JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"done\",\"redo\":{\"left\":1,\"parts\":[]}}"))!.RedoParts == null
-            && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"done\",\"redo\":{\"left\":1,\"parts\":\"x\"}}"))!.RedoParts == null
-            && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"done\",\"redo\":{\"left\":1,\"parts\":[{\"left\":1}]}}"))!.RedoParts == null,
+        check(JobResult.From(JsonNode.Parse("{\"state\":\"done\",\"redo\":{\"left\":1,\"parts\":[]}}"))!.RedoParts == null
+            && JobResult.From(JsonNode.Parse("{\"state\":\"done\",\"redo\":{\"left\":1,\"parts\":\"x\"}}"))!.RedoParts == null
+            && JobResult.From(JsonNode.Parse("{\"state\":\"done\",\"redo\":{\"left\":1,\"parts\":[{\"left\":1}]}}"))!.RedoParts == null,
             "redo parts: an empty list, a list that is not one, or one with no usable entry is no list");
-        check(JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"done\",\"output\":\"abc\"}"))!.RedoParts == null,
+        check(JobResult.From(JsonNode.Parse("{\"state\":\"done\",\"output\":\"abc\"}"))!.RedoParts == null,
             "redo parts: no redo view, no list");
         // The same list for a job's entry read from a history row (redone after the app was closed)
-        HistoryItem? kept = HistoryItem.From(Sj.Nodes.JsonNode.Parse(
+        HistoryItem? kept = HistoryItem.From(JsonNode.Parse(
             "{\"id\":\"j9\",\"input\":\"in\",\"output\":\"out\",\"redo\":{\"root\":\"j9\",\"left\":1,\"parts\":[{\"i\":1,\"left\":1,\"head\":\"in\"},{\"i\":2,\"left\":0,\"head\":\"x\"}]}}"));
         // History rows are parsed with the same redo list rules as live job answers, so a redo can
         // be chosen after a restart.
         check(kept is { RedoLeft: 1, JobId: "j9", RedoParts: { Count: 2 } } && kept.RedoParts[0].Left == 1,
             "redo parts: a history row written in pieces carries the list too (redone after the app was closed)");
-        check(HistoryItem.From(Sj.Nodes.JsonNode.Parse("{\"id\":\"j9\",\"redo\":{\"left\":1}}"))!.RedoParts == null,
+        check(HistoryItem.From(JsonNode.Parse("{\"id\":\"j9\",\"redo\":{\"left\":1}}"))!.RedoParts == null,
             "redo parts: a history row written whole has none");
         // The button is asked for a result in pieces; an empty list is not asked about
         check(SplitRules.OffersPartPicker(partsDone.RedoParts) && !SplitRules.OffersPartPicker(wholeDone.RedoParts)
@@ -184,7 +183,7 @@ public static class SplitRulesSelftest {
             "redo parts: the head is one line");
 
         // A result whose pieces were corrected: the mark and the run each piece takes back
-        JobResult? corrected = JobResult.From(Sj.Nodes.JsonNode.Parse(
+        JobResult? corrected = JobResult.From(JsonNode.Parse(
             "{\"state\":\"done\",\"redo\":{\"left\":2,\"parts\":[{\"i\":1,\"left\":1,\"head\":\"a\"},"
             + "{\"i\":2,\"left\":1,\"head\":\"b\",\"edited\":true,\"reverts\":[2,3]},"
             + "{\"i\":3,\"left\":1,\"head\":\"c\",\"edited\":true,\"reverts\":[2,3]},"
@@ -202,7 +201,7 @@ public static class SplitRulesSelftest {
             "redo edited: a corrected piece with no range named takes back its own place alone");
         // A range that is not two whole numbers from 1 in order is taken as none being named, and an extra one that
         // says so without the mark is not read at all
-        JobResult? rangeBad = JobResult.From(Sj.Nodes.JsonNode.Parse(
+        JobResult? rangeBad = JobResult.From(JsonNode.Parse(
             "{\"state\":\"done\",\"redo\":{\"left\":1,\"parts\":[{\"i\":1,\"left\":1,\"edited\":true,\"reverts\":[3,2]},"
             + "{\"i\":2,\"left\":1,\"edited\":true,\"reverts\":[0,1]},"
             + "{\"i\":3,\"left\":1,\"edited\":true,\"reverts\":[1]},"
@@ -214,14 +213,14 @@ public static class SplitRulesSelftest {
         check(rangeBad!.RedoParts is { Count: 5 } && rangeBad.RedoParts.Take(4).All(p => p.Edited && p.Reverts == null)
             && !rangeBad.RedoParts[4].Edited && rangeBad.RedoParts[4].Reverts == null,
             "redo edited: a range that is not two whole numbers from 1 in order is none, and a range without the mark is not read");
-        check(JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"done\",\"redo\":{\"left\":1,\"edited\":true}}"))!.RedoEdited
-            && !JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"done\",\"redo\":{\"left\":1}}"))!.RedoEdited
-            && !JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"done\",\"redo\":{\"left\":1,\"edited\":false}}"))!.RedoEdited
-            && !JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"done\",\"output\":\"x\"}"))!.RedoEdited,
+        check(JobResult.From(JsonNode.Parse("{\"state\":\"done\",\"redo\":{\"left\":1,\"edited\":true}}"))!.RedoEdited
+            && !JobResult.From(JsonNode.Parse("{\"state\":\"done\",\"redo\":{\"left\":1}}"))!.RedoEdited
+            && !JobResult.From(JsonNode.Parse("{\"state\":\"done\",\"redo\":{\"left\":1,\"edited\":false}}"))!.RedoEdited
+            && !JobResult.From(JsonNode.Parse("{\"state\":\"done\",\"output\":\"x\"}"))!.RedoEdited,
             "redo edited: a result written whole says it was corrected, or it was not");
-        check(HistoryItem.From(Sj.Nodes.JsonNode.Parse("{\"id\":\"j\",\"redo\":{\"left\":1,\"edited\":true}}"))!.RedoEdited
-            && !HistoryItem.From(Sj.Nodes.JsonNode.Parse("{\"id\":\"j\",\"redo\":{\"left\":1}}"))!.RedoEdited
-            && HistoryItem.From(Sj.Nodes.JsonNode.Parse("{\"id\":\"j\",\"redo\":{\"left\":1,\"parts\":[{\"i\":1,\"left\":1,\"edited\":true,\"reverts\":[1,1]}]}}"))!.RedoParts![0] is { Edited: true },
+        check(HistoryItem.From(JsonNode.Parse("{\"id\":\"j\",\"redo\":{\"left\":1,\"edited\":true}}"))!.RedoEdited
+            && !HistoryItem.From(JsonNode.Parse("{\"id\":\"j\",\"redo\":{\"left\":1}}"))!.RedoEdited
+            && HistoryItem.From(JsonNode.Parse("{\"id\":\"j\",\"redo\":{\"left\":1,\"parts\":[{\"i\":1,\"left\":1,\"edited\":true,\"reverts\":[1,1]}]}}"))!.RedoParts![0] is { Edited: true },
             "redo edited: a history row says it too");
         // What the screen asks before it sends: a corrected piece, or a corrected result written whole
         check(SplitRules.NeedsRevertConfirm(corrected.RedoParts, false, 2) && SplitRules.NeedsRevertConfirm(corrected.RedoParts, false, 4)
@@ -274,17 +273,17 @@ public static class SplitRulesSelftest {
             "wait_min: only a wait uses it");
         // wait_min must be a whole number from 1. A fraction such as 2.5, a string, JSON null, 0
         // and negatives all read as null, the same as when the field is absent.
-        check(JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":4}"))!.WaitMin == 4
-            && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\"}"))!.WaitMin == null
-            && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":0}"))!.WaitMin == null
-            && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":-2}"))!.WaitMin == null
-            && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":\"soon\"}"))!.WaitMin == null
-            && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":2.5}"))!.WaitMin == null
-            && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":null}"))!.WaitMin == null,
+        check(JobResult.From(JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":4}"))!.WaitMin == 4
+            && JobResult.From(JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\"}"))!.WaitMin == null
+            && JobResult.From(JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":0}"))!.WaitMin == null
+            && JobResult.From(JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":-2}"))!.WaitMin == null
+            && JobResult.From(JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":\"soon\"}"))!.WaitMin == null
+            && JobResult.From(JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":2.5}"))!.WaitMin == null
+            && JobResult.From(JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"wait\",\"wait_min\":null}"))!.WaitMin == null,
             "wait_min: a whole number from 1 is read; absent, 0, a negative, a word, a fraction and null are not");
         check(true, "stop: the question is asked about every ten seconds");
         // A stopped result's pieces, as the server sent them
-        JobResult? stoppedParts = JobResult.From(Sj.Nodes.JsonNode.Parse(
+        JobResult? stoppedParts = JobResult.From(JsonNode.Parse(
             "{\"state\":\"error\",\"error\":\"status_error_not_entitled\",\"partial\":\"ab\",\"done_parts\":2,\"parts_total\":5,"
             + "\"stop\":\"purchase\",\"redo\":{\"root\":\"j1\",\"left\":2,\"parts\":[{\"i\":1,\"left\":1,\"head\":\"a\"},{\"i\":2,\"left\":1,\"head\":\"b\"}]}}"));
         check(stoppedParts is { Stop: "purchase", Resumable: false, DoneParts: 2, RedoParts: { Count: 2 } },
@@ -296,9 +295,9 @@ public static class SplitRulesSelftest {
             "stop: the list is offered for a stop with pieces written and listed");
         // Parsing keeps "no field" and "a field with an odd value" apart. An absent "stop" is
         // null, but a number or an empty string becomes "stop", so it still blocks resuming.
-        check(JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"resumable\":true}"))!.Stop == null
-            && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":7}"))!.Stop == "stop"
-            && JobResult.From(Sj.Nodes.JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"\"}"))!.Stop == "stop",
+        check(JobResult.From(JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"resumable\":true}"))!.Stop == null
+            && JobResult.From(JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":7}"))!.Stop == "stop"
+            && JobResult.From(JsonNode.Parse("{\"state\":\"error\",\"done_parts\":1,\"stop\":\"\"}"))!.Stop == "stop",
             "stop: no field is no stop; a field that is not a word is the plain stop");
         // The redo request: the body lines its pieces up with the server's
         check(Backend.RedoBody("j1", 2, true).ToJsonString() == "{\"id\":\"j1\",\"part\":2,\"revert\":true}"
@@ -307,14 +306,14 @@ public static class SplitRulesSelftest {
             "redo edited: revert goes in the body only when it is true");
         // ErrorFor flags RevertsEdit only for status 409 with error "redo_reverts_edit". The same
         // key under 400 does not, and neither does another key under 409.
-        ApiException? withRange = Backend.ErrorFor(409, Sj.Nodes.JsonNode.Parse("{\"error\":\"redo_reverts_edit\",\"reverts\":[2,3]}") as Sj.Nodes.JsonObject);
+        ApiException? withRange = Backend.ErrorFor(409, JsonNode.Parse("{\"error\":\"redo_reverts_edit\",\"reverts\":[2,3]}") as JsonObject);
         check(withRange is { RevertsEdit: true, Reverts: { From: 2, To: 3 } },
             "redo edited: the 409 of an out-of-date screen names the run it would take back");
-        ApiException? noRange = Backend.ErrorFor(409, Sj.Nodes.JsonNode.Parse("{\"error\":\"redo_reverts_edit\"}") as Sj.Nodes.JsonObject);
+        ApiException? noRange = Backend.ErrorFor(409, JsonNode.Parse("{\"error\":\"redo_reverts_edit\"}") as JsonObject);
         // A 500 with no body still gives an exception, with the generic key and no range.
         check(noRange is { RevertsEdit: true, Reverts: null }
-            && !Backend.ErrorFor(409, Sj.Nodes.JsonNode.Parse("{\"error\":\"other\"}") as Sj.Nodes.JsonObject)!.RevertsEdit
-            && !Backend.ErrorFor(400, Sj.Nodes.JsonNode.Parse("{\"error\":\"redo_reverts_edit\"}") as Sj.Nodes.JsonObject)!.RevertsEdit
+            && !Backend.ErrorFor(409, JsonNode.Parse("{\"error\":\"other\"}") as JsonObject)!.RevertsEdit
+            && !Backend.ErrorFor(400, JsonNode.Parse("{\"error\":\"redo_reverts_edit\"}") as JsonObject)!.RevertsEdit
             && Backend.ErrorFor(500, null) is { Key: "status_error_generic", Reverts: null },
             "redo edited: without a range it asks about the result written whole; other refusals are not it");
         JsonObject whole = Backend.RedoBody("j1", null, false);

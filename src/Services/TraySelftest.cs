@@ -123,11 +123,11 @@ public static class TraySelftest
             && !signedOut.Any(e => e.Command == TrayCommand.PurchasePage),
             "tray: サインアウト is off, not gone, while nobody is signed in");
         // Another use: there, and off when the guide says off — the Mac's appearance rule.
-        var noPortable = TrayMenu.Build(
+        var anotherUseOff = TrayMenu.Build(
             cloud with { AnotherUse = GuideRules.AnotherUse.Off, UpdatesCanCheck = false }, key => $"<{key}>");
-        check(!noPortable.Single(e => e.Command == TrayCommand.AnotherUse).Enabled,
+        check(!anotherUseOff.Single(e => e.Command == TrayCommand.AnotherUse).Enabled,
             "tray: another use is there and off when the guide says off");
-        check(!noPortable.Single(e => e.Command == TrayCommand.CheckUpdates).Enabled,
+        check(!anotherUseOff.Single(e => e.Command == TrayCommand.CheckUpdates).Enabled,
             "tray: the update check is off while WinSparkle is not running");
         // A check already under way outside the Store build, WinSparkle running: the row must still be
         // there, but off.

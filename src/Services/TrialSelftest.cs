@@ -73,17 +73,17 @@ public static class TrialSelftest
             // empty head with a null tried means no bar.
             var cases = new List<(string what, StatusSnapshot st, string? choice, string[] head, string? tried)>
             {
-                ("two of the latest training", Any(cs: [a, b]), null, ["p1", "p2"], "p1"),
-                ("the one in use comes first", Any(current: "p2", cs: [a, b]), null, ["p1", "p2"], "p2"),
-                ("set to candidate 2", Any(cs: [a, b]), "p2", ["p1", "p2"], "p2"),
-                ("set to one not offered", Any(cs: [a, b]), "p9", ["p1", "p2"], "p1"),
-                ("nothing in use: candidate 1", Any(current: null, cs: [a, b]), null, ["p1", "p2"], "p1"),
-                ("an older training is not offered", Any(cs: [a, b, old]), null, ["p1", "p2"], "p1"),
-                ("one candidate: the bar with the choose button", Any(cs: [a]), null, ["p1"], "p1"),
+                ("two of the latest training", Snapshot(cs: [a, b]), null, ["p1", "p2"], "p1"),
+                ("the one in use comes first", Snapshot(current: "p2", cs: [a, b]), null, ["p1", "p2"], "p2"),
+                ("set to candidate 2", Snapshot(cs: [a, b]), "p2", ["p1", "p2"], "p2"),
+                ("set to one not offered", Snapshot(cs: [a, b]), "p9", ["p1", "p2"], "p1"),
+                ("nothing in use: candidate 1", Snapshot(current: null, cs: [a, b]), null, ["p1", "p2"], "p1"),
+                ("an older training is not offered", Snapshot(cs: [a, b, old]), null, ["p1", "p2"], "p1"),
+                ("one candidate: the bar with the choose button", Snapshot(cs: [a]), null, ["p1"], "p1"),
                 ("one candidate, the style in use is another: it is still the one tried",
-                    Any(current: "p9", cs: [a]), null, ["p1"], "p1"),
-                ("no trial: no bar", Any(trial: false, cs: [a, b]), null, Array.Empty<string>(), null),
-                ("local engine: no bar", Any(cloud: false, cs: [a, b]), null, Array.Empty<string>(), null),
+                    Snapshot(current: "p9", cs: [a]), null, ["p1"], "p1"),
+                ("no trial: no bar", Snapshot(trial: false, cs: [a, b]), null, Array.Empty<string>(), null),
+                ("local engine: no bar", Snapshot(cloud: false, cs: [a, b]), null, Array.Empty<string>(), null),
             };
             var bad = new List<string>();
             foreach (var (what, st, choice, head, tried) in cases)
@@ -104,15 +104,15 @@ public static class TrialSelftest
                 + (bad.Count > 0 ? ": " + string.Join("; ", bad) : ""));
 
             // the secondary rows keep their own wording
-            m.IngestStatusForSelftest(Any(current: "p1", cs: [a, b]));
-            var sid = new ProfileRef("coef-a", "2026-09-01");
+            m.IngestStatusForSelftest(Snapshot(current: "p1", cs: [a, b]));
+            var coefficientFile = new ProfileRef("coef-a", "2026-09-01");
             // A candidate's menu title must not show its profile id. A coefficient file's title is
             // its sid, two spaces, then its date.
             check(!m.ProfileMenuTitle(new ProfileRef("p1", "2026-09-28")).Contains("p1")
-                  && m.ProfileMenuTitle(sid) == "coef-a  2026-09-01"
+                  && m.ProfileMenuTitle(coefficientFile) == "coef-a  2026-09-01"
                   && m.CanSwitchProfile,
                 "trial: a candidate's row is its number, a coefficient file's is its sid and date");
-            m.IngestStatusForSelftest(Any(current: "p1", cs: [a]));
+            m.IngestStatusForSelftest(Snapshot(current: "p1", cs: [a]));
             // This leaves the model with one candidate, which the next check reads.
             check(!m.CanSwitchProfile, "trial: one style, no switch");
 
@@ -120,13 +120,13 @@ public static class TrialSelftest
             check(m.CanChooseTried,
                 "trial: one candidate, 「この候補に決める」 still pressable");
             // No candidate, no button to press.
-            m.IngestStatusForSelftest(Any(current: "p1", cs: Array.Empty<Candidate>()));
+            m.IngestStatusForSelftest(Snapshot(current: "p1", cs: Array.Empty<Candidate>()));
             // With no candidates at all, the choose button is disabled even though a style is in
             // use.
             check(!m.CanChooseTried,
                 "trial: no candidate, 「この候補に決める」 not pressable");
             // This restores the one-candidate state after the empty case.
-            m.IngestStatusForSelftest(Any(current: "p1", cs: [a]));
+            m.IngestStatusForSelftest(Snapshot(current: "p1", cs: [a]));
 
             // -- the style row --------------------------------------------------
             var dated = new Candidate("p0", 1, "t1", "2026-09-20");
@@ -134,15 +134,15 @@ public static class TrialSelftest
             // trial bar should. The two must never both be true.
             var rows = new List<(string what, StatusSnapshot st, bool row, bool bar)>
             {
-                ("three styles, no trial", Any(trial: false, cs: [a, b, dated]), true, false),
-                ("two styles, no trial", Any(trial: false, cs: [a, b]), true, false),
-                ("the trial with two candidates: the bar instead", Any(cs: [a, b, dated]), false, true),
+                ("three styles, no trial", Snapshot(trial: false, cs: [a, b, dated]), true, false),
+                ("two styles, no trial", Snapshot(trial: false, cs: [a, b]), true, false),
+                ("the trial with two candidates: the bar instead", Snapshot(cs: [a, b, dated]), false, true),
                 ("the trial, its latest training with one candidate: the bar, not the row",
-                    Any(cs: [new Candidate("p3", 1, "t3", "2026-09-29"), dated]), false, true),
-                ("one style", Any(trial: false, cs: [a]), false, false),
-                ("the local engine's two coefficient files", Any(cloud: false, cs: [a, b]), true, false),
+                    Snapshot(cs: [new Candidate("p3", 1, "t3", "2026-09-29"), dated]), false, true),
+                ("one style", Snapshot(trial: false, cs: [a]), false, false),
+                ("the local engine's two coefficient files", Snapshot(cloud: false, cs: [a, b]), true, false),
                 ("no styles (an older server)",
-                    Any(trial: false, current: null, cs: Array.Empty<Candidate>()), false, false),
+                    Snapshot(trial: false, current: null, cs: Array.Empty<Candidate>()), false, false),
             };
             var wrong = new List<string>();
             foreach (var (what, st, row, bar) in rows)
@@ -159,7 +159,7 @@ public static class TrialSelftest
 
             // A run only holds the switch. The row stays visible but cannot be used until
             // EndRunForSelftest.
-            m.IngestStatusForSelftest(Any(trial: false, cs: [a, b, dated]));
+            m.IngestStatusForSelftest(Snapshot(trial: false, cs: [a, b, dated]));
             m.BeginRunForSelftest();
             var heldWhileRunning = m.ShowsStyleSwitch && !m.CanSwitchProfile;
             m.EndRunForSelftest(null);
@@ -168,7 +168,7 @@ public static class TrialSelftest
 
             // CurrentProfileSid must come from the status's profile. No title may contain any
             // profile's sid.
-            m.IngestStatusForSelftest(Any(trial: false, current: "p2", cs: [a, b, dated]));
+            m.IngestStatusForSelftest(Snapshot(trial: false, current: "p2", cs: [a, b, dated]));
             check(m.Profiles.Count == 3 && m.CurrentProfileSid == "p2"
                   && !m.Profiles.Any(p => m.ProfileMenuTitle(p).Contains(p.Sid)),
                 "style row: one line per style, a candidate named by its number, never its id; the one in use is the status's");
@@ -183,9 +183,9 @@ public static class TrialSelftest
 
     /// <summary>A snapshot with the fields the selftest reads. cloud: the cloud
     /// engine is the switcher's home.</summary>
-    internal static StatusSnapshot Any(bool cloud = true, bool trial = true,
-                                       string? current = "p1",
-                                       params Candidate[] cs)
+    internal static StatusSnapshot Snapshot(bool cloud = true, bool trial = true,
+                                            string? current = "p1",
+                                            params Candidate[] cs)
         => new()
         {
             ModelOk = true, State = "ready",

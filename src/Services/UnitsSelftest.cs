@@ -38,7 +38,7 @@ public static class UnitsSelftest
         // below then fails it.
         var arr = JsonNode.Parse(File.ReadAllText(at))?["cases"] as JsonArray ?? [];
         var bad = new List<string>();
-        var made = new Dictionary<string, int>();
+        var casesPerLanguage = new Dictionary<string, int>();
         foreach (var one in arr.OfType<JsonObject>())
         {
             var lang = (string?)one["lang"] ?? "";
@@ -46,7 +46,7 @@ public static class UnitsSelftest
             // A missing "want" becomes -1, which no count returns, so such a case always lands in
             // the mismatch list.
             var want = (int?)one["want"] ?? -1;
-            made[lang] = made.GetValueOrDefault(lang) + 1;
+            casesPerLanguage[lang] = casesPerLanguage.GetValueOrDefault(lang) + 1;
             var got = Units.Count(text, lang);
             if (got != want)
                 bad.Add($"{lang} \"{Escape(text)}\" → {got}, not {want} ({(string?)one["why"]})");
@@ -57,10 +57,10 @@ public static class UnitsSelftest
         // file, which would otherwise pass with zero cases.
         check(arr.Count >= 40 && bad.Count == 0,
             $"units: every shared case counts as the server counts it ({arr.Count} cases: "
-            + string.Join(", ", from kv in made select $"{kv.Key} {kv.Value}") + ")");
+            + string.Join(", ", from kv in casesPerLanguage select $"{kv.Key} {kv.Value}") + ")");
         // The case file must name exactly the writing languages, no more and no fewer. A language
         // with no case fails here even when every case counts right.
-        check(made.Keys.OrderBy(variable => variable)
+        check(casesPerLanguage.Keys.OrderBy(variable => variable)
                 .SequenceEqual(Units.WritingLanguages.OrderBy(variable => variable)),
             "units: the cases cover every writing language");
 
@@ -107,12 +107,12 @@ public static class UnitsSelftest
 
         // The switch's own keys: one title and one line per form, the title
         // never the line.
-        var titles = Enumerable.SelectMany(InputForm.Forms, f =>
+        var distinctKeys = Enumerable.SelectMany(InputForm.Forms, f =>
             new[] { InputForm.ChoiceKey(f), InputForm.HintKey(f) }).Distinct().Count();
         // A count of 4 means the two forms' choice and hint keys are all distinct, so no title
         // doubles as a line.
         check(InputForm.Forms.SequenceEqual(new[] { "keypoints", "draft" })
-            && titles == 4,
+            && distinctKeys == 4,
             "form: the switch shows key points first, then the draft, each with its own title and line");
     }
 

@@ -982,7 +982,7 @@ def left_out(s, text, n, sender, seen, counted):
 def upload_counts(s):
     """Counts the session's uploaded texts: what is counted, what is left out and why."""
     lang = s["lang"]
-    ex, seen, counted, used, boiler, files, senders = {}, set(), 0, [], 0, [], {}
+    excluded, seen, counted, used, boiler, files, senders = {}, set(), 0, [], 0, [], {}
     for inp in s["inputs"]:
         units = chars = 0
         for text, sender in inp["texts"]:
@@ -996,13 +996,13 @@ def upload_counts(s):
             reason = left_out(s, kept, n, sender, seen, counted)
             seen.add(kept)
             if reason:
-                ex[reason] = ex.get(reason, 0) + 1
+                excluded[reason] = excluded.get(reason, 0) + 1
             else:
                 counted += n
                 used.append(kept)
         files.append({"n": inp["n"], "name": inp["name"], "type": inp["type"], "units": units, "chars": chars,
                       "error": inp["error"]})
-    return {"ex": ex, "counted": counted, "used": used, "boiler": boiler, "files": files, "senders": senders}
+    return {"excluded": excluded, "counted": counted, "used": used, "boiler": boiler, "files": files, "senders": senders}
 
 
 def session_view(s):
@@ -1022,7 +1022,7 @@ def session_view(s):
                  stored_texts=(s["use"], s["lang"]) in S["stored"], fired_counted=s["fired_counted"])
         v["import"] = {"units": sum(f["units"] for f in c["files"]), "chars": sum(f["chars"] for f in c["files"]),
                        "counted_chars": c["counted"], "min_any": t["upload"]["min_any"], "min_full": t["upload"]["min_full"],
-                       "cap": t["upload"]["cap"], "boiler_lines": c["boiler"], "excluded": c["ex"],
+                       "cap": t["upload"]["cap"], "boiler_lines": c["boiler"], "excluded": c["excluded"],
                        "mbox_capped": sum(i["capped"] for i in s["inputs"]),
                        "senders": [{"addr": a, "n": n, "picked": a in s["picked"]} for a, n in sorted(c["senders"].items())],
                        "masked": {"n": sum(i["n"] for i in items if not i["kept"]), "kept": sum(i["kept"] for i in items),
@@ -1163,8 +1163,8 @@ def start_train(s, use_stored):
         c = upload_counts(s)
         n_in = sum(len(i["texts"]) for i in s["inputs"])
         sel = {"units_in": n_in, "units_used": len(c["used"]), "chars_used": c["counted"],
-               "dropped": {m: c["ex"][r] for r, m in (("short", "short_or_long"), ("not_ja", "not_ja"), ("not_lang", "not_lang"),
-                                                        ("dup", "twin"), ("over_cap", "over_budget")) if r in c["ex"]}}
+               "dropped": {m: c["excluded"][r] for r, m in (("short", "short_or_long"), ("not_ja", "not_ja"), ("not_lang", "not_lang"),
+                                                              ("dup", "twin"), ("over_cap", "over_budget")) if r in c["excluded"]}}
         s["fired_counted"] = c["counted"]
     else:
         sel = {"units_in": len(s["pieces"]), "units_used": len(s["pieces"]), "chars_used": s["chars"], "dropped": {}}

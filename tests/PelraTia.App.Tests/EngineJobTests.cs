@@ -52,7 +52,7 @@ public class EngineJobTests
         await Until(() => app.Model.IsReady, "ready");
         await Rewritten(app.Model, Plain);
         Assert.False(app.Model.ResultIsError);
-        Assert.Equal("今日は晴れです。明日は雨です。昨日の会議は長かった。資料は三つでした。次の会議は月曜日に開く予定です。", app.Model.Partial);
+        Assert.Equal(Polite, app.Model.Partial);
     }
 
     [Fact]
